@@ -1,0 +1,3 @@
+namespace MelbeFen.Licensing;
+
+public sealed record CommercialRequestIntent(string Operation, string RequestId, string Body);

@@ -1,0 +1,2 @@
+namespace MelbeFen.Core;
+public sealed record StemCacheSet(StemFileFormat Format,IReadOnlyList<string> Paths);

@@ -1,0 +1,6 @@
+namespace MelbeFen.Platform;
+
+public interface IFileRevealService
+{
+    bool Reveal(string path);
+}

@@ -1,0 +1,6 @@
+namespace MelbeFen.Platform;
+
+public interface IPlatformLauncher
+{
+    bool OpenUri(Uri uri);
+}
