@@ -1,9 +1,10 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 
 namespace MelbeFen.Licensing;
 
-public sealed class LicensePolicyValidator : IDisposable
+public sealed partial class LicensePolicyValidator : IDisposable
 {
     private readonly ECDsa _publicKey;
     private readonly object _gate = new();
@@ -143,14 +144,14 @@ public sealed class LicensePolicyValidator : IDisposable
             }
         }
 
-        if (!LicensePolicyValidator.SemanticVersion.TryParse(license.MinimumVersion, out var minimumVersion)
-            || !LicensePolicyValidator.SemanticVersion.TryParse(context.ApplicationVersion, out var currentVersion)
+        if (!SemanticVersion.TryParse(license.MinimumVersion, out var minimumVersion)
+            || !SemanticVersion.TryParse(context.ApplicationVersion, out var currentVersion)
             || currentVersion.CompareTo(minimumVersion) < 0)
         {
             return Invalid(LicenseFailure.VersionTooOld, "This build is older than the licensed version range.");
         }
 
-        if (!LicensePolicyValidator.SemanticVersion.TryParse(license.MaximumVersion, out var maximumVersion)
+        if (!SemanticVersion.TryParse(license.MaximumVersion, out var maximumVersion)
             || currentVersion.CompareTo(maximumVersion) > 0
             || (license.MaximumVersionExclusive && currentVersion.CompareTo(maximumVersion) == 0))
         {
@@ -158,7 +159,7 @@ public sealed class LicensePolicyValidator : IDisposable
         }
 
         if (state.DeniedApplicationVersions?.Any(value =>
-            LicensePolicyValidator.SemanticVersion.TryParse(value, out var denied)
+            SemanticVersion.TryParse(value, out var denied)
             && currentVersion.CompareTo(denied) == 0) == true)
         {
             return Invalid(LicenseFailure.Revoked, "This authorization is not active for this application version. Activation is required.");
@@ -207,7 +208,7 @@ public sealed class LicensePolicyValidator : IDisposable
             || license.ExpiresAt.Value.Offset != TimeSpan.Zero
             || license.ExpiresAt.Value - license.IssuedAt != TimeSpan.FromDays(90)
             || license.MaxOfflineDays != 90
-            || !LicensePolicyValidator.SemanticVersion.TryParse(license.MinimumVersion, out var minimum)
+            || !SemanticVersion.TryParse(license.MinimumVersion, out var minimum)
             || minimum.Major < 1
             || minimum.Major > 9999
             || minimum.Minor != 0 || minimum.Patch != 0 || minimum.PreRelease.Count != 0
@@ -224,14 +225,19 @@ public sealed class LicensePolicyValidator : IDisposable
 
         return true;
     }
+}
 
-    private sealed record SemanticVersion(
+/// <summary>A semantic version (major.minor.patch[-pre.release][+build]) with SemVer precedence.</summary>
+public sealed record SemanticVersion(
         int Major,
         int Minor,
         int Patch,
         IReadOnlyList<string> PreRelease) : IComparable<SemanticVersion>
     {
-        public static bool TryParse(string? value, out SemanticVersion? version)
+        /// <summary>The four-part System.Version text of the release (pre-release and build metadata dropped).</summary>
+        public string LegacyVersionText => new Version(Major, Minor, Patch, 0).ToString();
+
+        public static bool TryParse(string? value, [NotNullWhen(true)] out SemanticVersion? version)
         {
             version = null;
             if (string.IsNullOrWhiteSpace(value))
@@ -287,6 +293,9 @@ public sealed class LicensePolicyValidator : IDisposable
             return PreRelease.Count.CompareTo(other.PreRelease.Count);
         }
     }
+
+public sealed partial class LicensePolicyValidator
+{
 
     private static bool EqualsOrdinal(string? left, string? right)
     {

@@ -19,5 +19,6 @@ public enum LicenseFailure
     OfflineGraceExpired,
     ClockRollback,
     Revoked,
-    WrongEnvironment
+    WrongEnvironment,
+    TerminatedInSoftware
 }
