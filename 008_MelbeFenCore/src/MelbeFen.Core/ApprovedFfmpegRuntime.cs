@@ -22,6 +22,8 @@ public static class ApprovedFfmpegRuntime {
     public static ApprovedFfmpegLease Open() {
         var runtimeIdentifier = OperatingSystem.IsWindows() && RuntimeInformation.ProcessArchitecture == Architecture.X64 ? "win-x64"
             : OperatingSystem.IsMacOS() && RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "osx-arm64"
+            : OperatingSystem.IsLinux() && RuntimeInformation.ProcessArchitecture == Architecture.X64 ? "linux-x64"
+            : OperatingSystem.IsLinux() && RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "linux-arm64"
             : null;
         if (runtimeIdentifier == null) throw new NativeRuntimeIntegrityException();
         return Open(AppContext.BaseDirectory, runtimeIdentifier);
@@ -44,7 +46,7 @@ public static class ApprovedFfmpegRuntime {
     internal static ApprovedFfmpegLease Open(string applicationDirectory, string runtimeIdentifier) {
         var handles = new List<FileStream>();
         try {
-            string[] expected = runtimeIdentifier switch { "win-x64" => WindowsFiles, "osx-arm64" => ["ffmpeg"], _ => throw new NativeRuntimeIntegrityException() };
+            string[] expected = runtimeIdentifier switch { "win-x64" => WindowsFiles, "osx-arm64" or "linux-x64" or "linux-arm64" => ["ffmpeg"], _ => throw new NativeRuntimeIntegrityException() };
             var application = Path.GetFullPath(applicationDirectory);
             var directory = Path.Combine(application, "ffmpeg");
             RequireOrdinary(application, true); RequireOrdinary(directory, true);

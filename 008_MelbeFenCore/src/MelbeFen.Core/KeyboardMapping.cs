@@ -123,3 +123,124 @@ public static class KeyboardMappingPersistence
     private static KeyboardMappingState DefaultsState() =>
         new(KeyboardMapping.Defaults, new Dictionary<KeyboardAction, IReadOnlyList<KeyboardGesture>>());
 }
+
+public sealed class KeyboardMapping
+{
+    private static readonly IReadOnlyDictionary<KeyboardAction, IReadOnlyList<KeyboardGesture>> ProDefaults =
+        new Dictionary<KeyboardAction, IReadOnlyList<KeyboardGesture>>
+        {
+            [KeyboardAction.PlayPause] = [new KeyboardGesture("Space")],
+            [KeyboardAction.SeekBeginning] = [new KeyboardGesture("Home")],
+            [KeyboardAction.PreviousTrack] = [new KeyboardGesture("PageUp")],
+            [KeyboardAction.NextTrack] = [new KeyboardGesture("PageDown")],
+            [KeyboardAction.AddAudio] = [new KeyboardGesture("O", Ctrl: true)],
+            [KeyboardAction.OpenPlaylist] = [new KeyboardGesture("O", Ctrl: true, Shift: true)],
+            [KeyboardAction.AddPlaylist] = [new KeyboardGesture("O", Ctrl: true, Alt: true)],
+            [KeyboardAction.SelectAllTracks] = [new KeyboardGesture("A", Ctrl: true)],
+            [KeyboardAction.ChangeNudge] = [new KeyboardGesture("N")],
+            [KeyboardAction.SeekBackSmall] = [new KeyboardGesture("Left")],
+            [KeyboardAction.SeekForwardSmall] = [new KeyboardGesture("Right")],
+            [KeyboardAction.SeekBackLarge] = [new KeyboardGesture("Left", Shift: true)],
+            [KeyboardAction.SeekForwardLarge] = [new KeyboardGesture("Right", Shift: true)],
+            [KeyboardAction.IncreasePitch] = [new KeyboardGesture("Up", Shift: true)],
+            [KeyboardAction.DecreasePitch] = [new KeyboardGesture("Down", Shift: true)],
+            [KeyboardAction.IncreaseCents] = [new KeyboardGesture("Up", Alt: true)],
+            [KeyboardAction.DecreaseCents] = [new KeyboardGesture("Down", Alt: true)],
+            [KeyboardAction.IncreaseSpeed] = [new KeyboardGesture("OemPlus")],
+            [KeyboardAction.DecreaseSpeed] = [new KeyboardGesture("OemMinus")],
+            [KeyboardAction.IncreaseSpeedFast] = [new KeyboardGesture("OemPlus", Shift: true)],
+            [KeyboardAction.DecreaseSpeedFast] = [new KeyboardGesture("OemMinus", Shift: true)],
+            [KeyboardAction.SetLoopStart] = [new KeyboardGesture("I")],
+            [KeyboardAction.SetLoopEnd] = [new KeyboardGesture("O")],
+            [KeyboardAction.ToggleLoop] = [new KeyboardGesture("L")],
+            [KeyboardAction.ClearLoop] = [new KeyboardGesture("L", Shift: true)],
+            [KeyboardAction.ResetSpeed] = [new KeyboardGesture("S", Shift: true)],
+            [KeyboardAction.ResetPitch] = [new KeyboardGesture("P", Shift: true)],
+            [KeyboardAction.PlayFromStart] = [new KeyboardGesture("Space", Shift: true)],
+            [KeyboardAction.PlayFromLoopStart] = [new KeyboardGesture("I", Shift: true)],
+            [KeyboardAction.ToggleRecording] = [new KeyboardGesture("R")],
+            [KeyboardAction.StopTransport] = [new KeyboardGesture("S")],
+            [KeyboardAction.UndoRecording] = [new KeyboardGesture("Z", Ctrl: true)],
+            [KeyboardAction.RedoRecording] = [new KeyboardGesture("Z", Ctrl: true, Shift: true), new KeyboardGesture("Y", Ctrl: true)],
+            [KeyboardAction.GlobalMute] = [new KeyboardGesture("M")],
+            [KeyboardAction.GlobalSolo] = [new KeyboardGesture("M", Shift: true)],
+            [KeyboardAction.TrackSelectPrevious] = [new KeyboardGesture("Up", Ctrl: true, Alt: true)],
+            [KeyboardAction.TrackSelectNext] = [new KeyboardGesture("Down", Ctrl: true, Alt: true)],
+            [KeyboardAction.TrackMute] = [new KeyboardGesture("M", Alt: true)],
+            [KeyboardAction.TrackSolo] = [new KeyboardGesture("S", Alt: true)],
+            [KeyboardAction.ToggleGlobalAndSelectedTrack] = [new KeyboardGesture("T", Alt: true)]
+        };
+
+    private static readonly IReadOnlyDictionary<KeyboardAction, IReadOnlyList<KeyboardGesture>> FreeDefaults =
+        new Dictionary<KeyboardAction, IReadOnlyList<KeyboardGesture>>
+        {
+            [KeyboardAction.OpenFile] = [new KeyboardGesture("O", Ctrl: true)],
+            [KeyboardAction.PlayPause] = [new KeyboardGesture("Space")],
+            [KeyboardAction.Stop] = [new KeyboardGesture("S")],
+            [KeyboardAction.ReturnToStart] = [new KeyboardGesture("Home")],
+            [KeyboardAction.NudgeBackSmall] = [new KeyboardGesture("Left")],
+            [KeyboardAction.NudgeForwardSmall] = [new KeyboardGesture("Right")],
+            [KeyboardAction.NudgeBackLarge] = [new KeyboardGesture("Left", Shift: true)],
+            [KeyboardAction.NudgeForwardLarge] = [new KeyboardGesture("Right", Shift: true)],
+            [KeyboardAction.SpeedDownSmall] = [new KeyboardGesture("OemMinus")],
+            [KeyboardAction.SpeedUpSmall] = [new KeyboardGesture("OemPlus")],
+            [KeyboardAction.SpeedDownLarge] = [new KeyboardGesture("OemMinus", Shift: true)],
+            [KeyboardAction.SpeedUpLarge] = [new KeyboardGesture("OemPlus", Shift: true)],
+            [KeyboardAction.PitchDown] = [new KeyboardGesture("Down")],
+            [KeyboardAction.PitchUp] = [new KeyboardGesture("Up")],
+            [KeyboardAction.ResetSpeed] = [new KeyboardGesture("S", Shift: true)],
+            [KeyboardAction.ResetPitch] = [new KeyboardGesture("P", Shift: true)],
+            [KeyboardAction.SetLoopStart] = [new KeyboardGesture("I")],
+            [KeyboardAction.SetLoopEnd] = [new KeyboardGesture("O")],
+            [KeyboardAction.ToggleLoop] = [new KeyboardGesture("L")],
+            [KeyboardAction.ClearLoop] = [new KeyboardGesture("L", Shift: true)],
+            [KeyboardAction.PlayFromLoopStart] = [new KeyboardGesture("I", Shift: true)],
+            [KeyboardAction.ReturnToLoopStart] = [new KeyboardGesture("Home", Shift: true)]
+        };
+
+    private readonly Dictionary<KeyboardAction, IReadOnlyList<KeyboardGesture>> _gestures;
+    private readonly Dictionary<KeyboardGesture, KeyboardAction> _actions = [];
+
+    private KeyboardMapping(
+        IReadOnlyDictionary<KeyboardAction, IReadOnlyList<KeyboardGesture>> defaults,
+        IReadOnlyDictionary<KeyboardAction, IReadOnlyList<KeyboardGesture>> overrides)
+    {
+        _gestures = defaults.ToDictionary(pair => pair.Key, pair => pair.Value);
+        foreach (var pair in overrides)
+        {
+            _gestures[pair.Key] = pair.Value?.ToArray() ?? [];
+        }
+        foreach (var pair in _gestures)
+        {
+            foreach (var gesture in pair.Value)
+            {
+                if (string.IsNullOrWhiteSpace(gesture.Key))
+                    throw new ArgumentException($"{pair.Key} has a shortcut without a key.", nameof(overrides));
+                if (_actions.TryGetValue(gesture, out var other) && other != pair.Key)
+                    throw new ArgumentException($"{gesture.Key} is assigned to both {other} and {pair.Key}.", nameof(overrides));
+                _actions[gesture] = pair.Key;
+            }
+        }
+    }
+
+    /// <summary>The MelbeFenoratory Pro default shortcuts.</summary>
+    public static KeyboardMapping Defaults { get; } = new(ProDefaults, new Dictionary<KeyboardAction, IReadOnlyList<KeyboardGesture>>());
+
+    private static KeyboardMapping FreeMapping { get; } = new(FreeDefaults, new Dictionary<KeyboardAction, IReadOnlyList<KeyboardGesture>>());
+
+    public static KeyboardMapping DefaultsFor(ProductEdition edition) =>
+        edition == ProductEdition.Free ? FreeMapping : Defaults;
+
+    /// <summary>Pro defaults with the given actions replaced; an empty list clears an action. Throws <see cref="ArgumentException"/> when one gesture would serve two actions.</summary>
+    public static KeyboardMapping WithOverrides(IReadOnlyDictionary<KeyboardAction, IReadOnlyList<KeyboardGesture>> overrides)
+    {
+        ArgumentNullException.ThrowIfNull(overrides);
+        return new(ProDefaults, overrides);
+    }
+
+    public IReadOnlyList<KeyboardGesture> GesturesFor(KeyboardAction action) =>
+        _gestures.TryGetValue(action, out var gestures) ? gestures : [];
+
+    public bool TryResolve(KeyboardGesture gesture, out KeyboardAction action) =>
+        _actions.TryGetValue(gesture, out action);
+}

@@ -1,0 +1,3 @@
+namespace MelbeFen.Core;
+public enum ProductEdition{Free,Pro}
+public enum FeatureId{SingleTrackPlayback,Looping,Speed,Pitch,Volume}
