@@ -8,6 +8,9 @@ namespace MelbeFen.StemSeparation.Spike;
 
 public sealed record StemAudio(string Name, float[] Left, float[] Right);
 public sealed record ReferenceStatistics(float Mean, float StandardDeviation);
+public sealed record AudioBuffer(int SampleRate, float[] Left, float[] Right) { public int FrameCount => Left.Length; }
+public sealed record SeparationProgress(string Phase, int Completed, int Total, double ElapsedSeconds);
+public sealed record SeparationResult(IReadOnlyList<string> Paths, double InitializationSeconds, double InferenceSeconds, double WriteSeconds);
 
 public static class StemSeparator
 {
@@ -18,7 +21,8 @@ public static class StemSeparator
     public static async Task<SeparationResult> SeparateToDirectoryAsync(
         string modelPath, AudioBuffer audio, string outputDirectory, IProgress<SeparationProgress>? progress,
         CancellationToken cancellationToken, StemFileFormat format = StemFileFormat.Flac, string? ffmpegPath = null,
-        string? privateDirectory = null, StemDestinationPolicy destinationPolicy = StemDestinationPolicy.OverwriteVerified)
+        string? privateDirectory = null, StemDestinationPolicy destinationPolicy = StemDestinationPolicy.OverwriteVerified,
+        string expectedModelSha256 = ExpectedModelSha256)
     {
         if (!Enum.IsDefined(destinationPolicy)) throw new ArgumentOutOfRangeException(nameof(destinationPolicy));
         cancellationToken.ThrowIfCancellationRequested();
@@ -43,8 +47,8 @@ public static class StemSeparator
             string hash;
             using (var stream = File.OpenRead(modelPath))
                 hash = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
-            if (!string.Equals(hash, ExpectedModelSha256, StringComparison.Ordinal))
-                throw new InvalidDataException($"Model SHA-256 mismatch. Expected {ExpectedModelSha256}; got {hash}.");
+            if (!string.Equals(hash, expectedModelSha256, StringComparison.Ordinal))
+                throw new InvalidDataException($"Model SHA-256 mismatch. Expected {expectedModelSha256}; got {hash}.");
 
             var total = Stopwatch.StartNew();
             var phase = Stopwatch.StartNew();
