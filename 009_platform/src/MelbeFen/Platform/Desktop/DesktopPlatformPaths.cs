@@ -11,7 +11,7 @@ public sealed class DesktopPlatformPaths : IPlatformPaths
 
     public string TemporaryDirectory => Ensure(Path.Combine(Path.GetTempPath(), "MelbeFen"));
 
-    internal static string GetApplicationDataDirectory()
+    public static string GetApplicationDataDirectory()
     {
         if (OperatingSystem.IsMacOS())
         {
