@@ -19,7 +19,7 @@ public sealed class SoundTouchAudioProcessor : IAudioProcessor
         MaximumSemitones: 12,
         MinimumCents: -100,
         MaximumCents: 100,
-        RecommendedLatencyBlocks: 1);
+        CentStep: 1);
 
     public AudioProcessingParameters Parameters
     {

@@ -2,11 +2,9 @@ using NAudio.Wave;
 
 namespace MelbeFen.Audio.SoundTouch;
 
-public enum AudioBackendKind { WasapiShared, Asio, CoreAudio }
 public enum AudioOutputState { Stopped, Playing, Paused }
-public enum AudioSourceKind { CaptureEndpoint, OutputLoopback }
 public enum RecordingChannelMode { Mono = 1, Stereo = 2 }
-public enum PcmBitDepth { Sixteen = 16, TwentyFour = 24 }
+public enum PcmBitDepth { Sixteen = 16, TwentyFour = 24, Int16 = Sixteen, Int24 = TwentyFour, Bits24 = TwentyFour, Pcm24 = TwentyFour }
 
 public interface IAudioPlaybackPreparation
 {

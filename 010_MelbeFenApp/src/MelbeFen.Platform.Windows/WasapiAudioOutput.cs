@@ -27,7 +27,7 @@ public sealed class WasapiAudioOutput(AudioDeviceConfiguration configuration) : 
     private VolumeSampleProvider? _monitorVolume;
 
     public WasapiAudioOutput(int latencyMilliseconds) : this(new AudioDeviceConfiguration(
-        latencyMilliseconds: latencyMilliseconds))
+        BufferMilliseconds: latencyMilliseconds))
     {
     }
 

@@ -33,6 +33,11 @@ public enum AudioBackendKind
     WasapiExclusive,
     Asio,
     WindowsInput,
+    CoreAudio,
+    Wasapi = WasapiShared,
+    Windows = WasapiShared,
+    WindowsLoopback = WasapiShared,
+    OutputDevice = WasapiShared,
 }
 
 /// <summary>Which physical capture endpoint feeds the source meter.</summary>
@@ -42,6 +47,15 @@ public enum AudioSourceKind
     CaptureEndpoint,
     /// <summary>Render (output) endpoint captured via WASAPI loopback — the true system mix.</summary>
     RenderLoopback,
+    CaptureInput = CaptureEndpoint,
+    Input = CaptureEndpoint,
+    Microphone = CaptureEndpoint,
+    OutputLoopback = RenderLoopback,
+    CaptureOutputLoopback = RenderLoopback,
+    CapturedOutput = RenderLoopback,
+    SystemLoopback = RenderLoopback,
+    SystemPlayback = RenderLoopback,
+    PlaybackMonitor = RenderLoopback,
 }
 
 public sealed record AudioDeviceConfiguration(
@@ -124,4 +138,16 @@ public sealed record AsioDriverDescriptor(
     IReadOnlyList<string> OutputChannels,
     IReadOnlyList<int> SupportedSampleRates,
     int BufferFrames,
-    string? AvailabilityError = null);
+    string? AvailabilityError = null) : IDisposable
+{
+    /// <summary>Ids of the device endpoints that belong to this driver's hardware.</summary>
+    public IReadOnlyList<string> InputIds { get; init; } = [];
+    public IReadOnlyList<string> OutputIds { get; init; } = [];
+    public string? PreferredInputId => InputIds.Count > 0 ? InputIds[0] : null;
+    public string? PreferredOutputId => OutputIds.Count > 0 ? OutputIds[0] : null;
+
+    /// <summary>The descriptor holds no driver handle; the driver is closed when its details are read.</summary>
+    public void Dispose()
+    {
+    }
+}

@@ -167,6 +167,9 @@ public sealed class WindowsAudioDeviceCatalog : IAudioDeviceCatalog
                 return null;
             }
 
+            using var devices = new MMDeviceEnumerator();
+            var connected = DescribeConnectedAsioDriver(
+                driverName, Enumerate(devices, DataFlow.Render), Enumerate(devices, DataFlow.Capture));
             // NAudio's GetDriverCapabilities does not open ASIO4ALL's hidden routing page.
             driver.Init(new SilenceProvider(WaveFormat.CreateIeeeFloatWaveFormat(selectedRate, 2)));
             if (driver.DriverInputChannelCount <= 0 || driver.DriverOutputChannelCount <= 0)
@@ -181,7 +184,11 @@ public sealed class WindowsAudioDeviceCatalog : IAudioDeviceCatalog
                 Enumerable.Range(0, driver.DriverOutputChannelCount)
                     .Select(index => $"Output {index + 1}").ToArray(),
                 supported,
-                driver.FramesPerBuffer);
+                driver.FramesPerBuffer)
+            {
+                InputIds = connected?.InputIds ?? [],
+                OutputIds = connected?.OutputIds ?? []
+            };
         }
         catch (Exception)
         {
@@ -257,7 +264,11 @@ public sealed class WindowsAudioDeviceCatalog : IAudioDeviceCatalog
             Enumerable.Range(0, inputChannels).Select(index => $"Input {index + 1}").ToArray(),
             Enumerable.Range(0, outputChannels).Select(index => $"Output {index + 1}").ToArray(),
             CandidateSampleRates,
-            0);
+            0)
+        {
+            InputIds = matchingInputs.Select(static device => device.Id).ToArray(),
+            OutputIds = matchingOutputs.Select(static device => device.Id).ToArray()
+        };
     }
 
     internal static bool NamesIdentifySameHardware(
