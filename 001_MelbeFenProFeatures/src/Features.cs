@@ -48,7 +48,7 @@ public static class StemCacheAssociation
 
 public sealed class StemStorageMoveCanceledException(
     int retained,
-    StemStorageException? inner = null) :
+    OperationCanceledException? inner = null) :
     OperationCanceledException("Stem storage move was canceled. Last published stems were retained.", inner,
         inner?.CancellationToken ?? CancellationToken.None)
 {

@@ -5,6 +5,18 @@ using MelbeFen.Core;
 
 namespace MelbeFen.Pro.Features;
 
+/// <summary>What playback does when a track ends (the number is persisted; later names share earlier roles).</summary>
+public enum TrackEndBehavior
+{
+    Replay = 0,
+    PlayNextInPlaylist = 1,
+    Stop = 2,
+    LoopTrack = Replay,
+    PlaySelectedSong = Replay,
+    PlayNext = PlayNextInPlaylist,
+    FollowSelection = PlayNextInPlaylist
+}
+
 /// <summary>A latency calibration result for one audio device configuration.</summary>
 public sealed record AudioLatencyCalibration(
     string ConfigurationKey,

@@ -2,6 +2,31 @@ using MelbeFen.Core;
 
 namespace MelbeFen.Pro.Features;
 
+public enum Cs18AiMcuPort
+{
+    None,
+    Main,
+    Extender,
+    ChannelExtender = Extender
+}
+
+public enum Cs18AiControlKind
+{
+    None,
+    LaneVolume,
+    SelectLane,
+    ToggleLaneMute,
+    ToggleLaneSolo,
+    GlobalVolume,
+    SelectedTargetPanDelta,
+    Volume = LaneVolume,
+    Select = SelectLane,
+    Mute = ToggleLaneMute,
+    Solo = ToggleLaneSolo,
+    Pan = SelectedTargetPanDelta,
+    MasterVolume = GlobalVolume
+}
+
 public readonly record struct Cs18AiControlEvent(
     Cs18AiControlKind Kind,
     int Lane = -1,

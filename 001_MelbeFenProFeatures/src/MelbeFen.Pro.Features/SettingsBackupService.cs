@@ -85,7 +85,7 @@ public sealed class SettingsBackupService
 
         new SettingsRestoreTransaction(
                 Path.GetDirectoryName(Path.GetFullPath(settingsPath))!)
-            .WithRecoveredSettings(action, writeSentinel: true);
+            .WithRecoveredSettings(action, storeAccess: true);
     }
 
     public static T WithSettingsAccess<T>(string settingsPath, Func<T> action)

@@ -80,8 +80,8 @@ public sealed class ExternalControlProcessor
                     LaneControl: new ExternalLaneControl(
                         laneBinding.Lane,
                         ContinuousTarget: laneBinding.Target),
-                    ContinuousValue: routedLaneValue,
-                    ContinuousRelative: laneBinding.Relative);
+                    Value: routedLaneValue,
+                    IsRelative: laneBinding.Relative);
             }
         }
 
@@ -95,8 +95,8 @@ public sealed class ExternalControlProcessor
                 return new ExternalControlResult(
                     Action: null,
                     ContinuousTarget: continuousBinding.Target,
-                    ContinuousValue: routedValue,
-                    ContinuousRelative: continuousBinding.Relative);
+                    Value: routedValue,
+                    IsRelative: continuousBinding.Relative);
             }
         }
 
