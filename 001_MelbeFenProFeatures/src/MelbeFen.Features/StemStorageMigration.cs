@@ -226,6 +226,13 @@ public static class StemStorageMigration
         catch { prepared.Dispose(); throw; }
     }
 
+    /// <summary>Inspects <paramref name="source"/> and prepares the copy of its track folders into <paramref name="destination"/>.</summary>
+    public static async Task<PreparedStemStorageMove> MoveAsync(string source, string destination, CancellationToken cancellationToken = default)
+    {
+        StemStorageMovePlan plan = await Task.Run(() => Inspect(source, destination, cancellationToken), cancellationToken).ConfigureAwait(false);
+        return await PrepareAsync(plan, null, cancellationToken).ConfigureAwait(false);
+    }
+
     // Matches migratable track folders, including old short ids and current full fingerprints,
     // while excluding storage root names, support folders, non-track folders and file destinations.
     static readonly Regex TrackFolder = new("^.+-(?:[A-F0-9]{12}|[A-F0-9]{64})$", RegexOptions.CultureInvariant | RegexOptions.NonBacktracking);

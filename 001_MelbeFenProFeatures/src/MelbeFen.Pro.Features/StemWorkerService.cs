@@ -16,11 +16,13 @@ public sealed class StemWorkerService : IDisposable
     private readonly Func<string, long?> _availableSpace = AudioStorage.AvailableBytes;
     private readonly Func<string, StemJobWorkspace> _workspaceFactory = StemJobWorkspace.Create;
     private (Process Process, Core.ApprovedFfmpegLease Runtime, StemJobWorkspace Workspace)? _activeJob;
+    private readonly string? _modelSha256;
 
-    public StemWorkerService(string? root = null, string? workerPath = null)
+    public StemWorkerService(string? root = null, string? workerPath = null, string? modelSha256 = null)
     {
         _root = root ?? Path.Combine(AppContext.BaseDirectory, "stem-separation");
         _workerPath = workerPath ?? Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "MelbeFenoratory Pro.exe");
+        _modelSha256 = modelSha256;
     }
 
     internal StemWorkerService(
@@ -40,6 +42,11 @@ public sealed class StemWorkerService : IDisposable
     }
 
     internal const int MaximumErrorCharacters = 16 * 1024;
+    // The worker protocol of MelbeFen.StemSeparation.Spike.StemWorkerProgram: its exit codes, its 44.1 kHz model rate
+    // and the whole-track memory of its StemMemoryPolicy (bytes per frame, session reserve).
+    private const int WorkerNativeExitUnconfirmed = 3, WorkerDiskFull = 4, WorkerSampleRate = 44_100;
+    private const long WorkerBytesPerFrame = 60, WorkerSessionBytes = 1536L * 1024 * 1024;
+    private static readonly TimeSpan ExitConfirmation = TimeSpan.FromSeconds(10);
 
     public string? RetainedWorkspaceId { get; private set; }
     public bool CleanupIncomplete { get; private set; }
@@ -51,6 +58,137 @@ public sealed class StemWorkerService : IDisposable
         AppContext.BaseDirectory,
         "ffmpeg",
         OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg");
+
+    /// <summary>
+    /// Separates <paramref name="sourcePath"/> into six stems published in <paramref name="outputDirectory"/> by running
+    /// this program again with <c>--stem-worker</c>. Cancellation ends the worker's process tree.
+    /// </summary>
+    public async Task CreateAsync(string sourcePath, string outputDirectory, IProgress<StemCreationProgress>? progress,
+        CancellationToken cancellationToken, TimeSpan duration, StemFileFormat format, StemDestinationPolicy destinationPolicy)
+    {
+        if (!IsAvailable) throw new InvalidOperationException("Stem-separation components are not installed in this build.");
+        if (!Enum.IsDefined(format)) throw new ArgumentOutOfRangeException(nameof(format));
+        if (!Enum.IsDefined(destinationPolicy)) throw new ArgumentOutOfRangeException(nameof(destinationPolicy));
+        cancellationToken.ThrowIfCancellationRequested();
+        RetainedWorkspaceId = null;
+        CleanupIncomplete = false;
+        long frames = checked((long)Math.Ceiling(duration.TotalSeconds * WorkerSampleRate));
+        if (checked(frames * WorkerBytesPerFrame + WorkerSessionBytes) > _reportedMemory())
+            throw new InsufficientMemoryException("This track is too long to separate into stems with the memory available.");
+        Directory.CreateDirectory(outputDirectory);
+        AudioStorage.EnsureAvailable(outputDirectory,
+            checked(frames * (format == StemFileFormat.Flac ? 64L : 56L) + 128L * 1024 * 1024), "stem storage", _availableSpace);
+
+        var runtime = _runtimeFactory?.Invoke() ?? ApprovedFfmpegRuntime.OpenForExecution(FfmpegPath);
+        StemJobWorkspace workspace;
+        Process process;
+        try
+        {
+            workspace = _workspaceFactory(outputDirectory);
+            try
+            {
+                var start = new ProcessStartInfo(_workerPath)
+                {
+                    UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                    StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8
+                };
+                foreach (var argument in (string[])["--stem-worker", "--source", Path.GetFullPath(sourcePath),
+                    "--output", Path.GetFullPath(outputDirectory), "--private", workspace.DirectoryPath, "--model", ModelPath,
+                    "--ffmpeg", runtime.ExecutablePath, "--format", format.ToString(), "--policy", destinationPolicy.ToString(),
+                    .. _modelSha256 is null ? Array.Empty<string>() : ["--model-sha256", _modelSha256]])
+                    start.ArgumentList.Add(argument);
+                lock (_gate)
+                {
+                    if (_activeJob is not null) throw new InvalidOperationException("Stem creation is already running.");
+                    process = _processFactory?.Invoke(start) ?? Process.Start(start)
+                        ?? throw new InvalidOperationException("The stem worker could not be started.");
+                    _activeJob = (process, runtime, workspace);
+                }
+            }
+            catch
+            {
+                workspace.Dispose();
+                throw;
+            }
+        }
+        catch
+        {
+            runtime.Dispose();
+            throw;
+        }
+
+        bool retain = false;
+        try
+        {
+            try { process.PriorityClass = ProcessPriorityClass.BelowNormal; }
+            catch (InvalidOperationException) { }
+            catch (System.ComponentModel.Win32Exception) { }
+            var errors = ReadWorkerErrorAsync(process.StandardError, CancellationToken.None);
+            using (cancellationToken.Register(() => Stop(process)))
+            {
+                string? line;
+                while ((line = await process.StandardOutput.ReadLineAsync(CancellationToken.None).ConfigureAwait(false)) is not null)
+                {
+                    if (ParseProgress(line) is { } item) progress?.Report(item);
+                }
+            }
+            if (cancellationToken.IsCancellationRequested)
+            {
+                Stop(process);
+                using var confirmation = new CancellationTokenSource(ExitConfirmation);
+                try { await process.WaitForExitAsync(confirmation.Token).ConfigureAwait(false); }
+                catch (OperationCanceledException) { retain = true; }
+                throw new OperationCanceledException("Stem creation was cancelled.", cancellationToken);
+            }
+            await process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
+            var error = (await errors.ConfigureAwait(false)).Trim();
+            if (error.Length == 0) error = $"The stem worker ended with exit code {process.ExitCode}.";
+            switch (process.ExitCode)
+            {
+                case 0: return;
+                case WorkerNativeExitUnconfirmed: retain = true; throw new IOException(error);
+                // ENOSPC / ERROR_DISK_FULL, as AudioStorage.IsDiskFull recognises them.
+                case WorkerDiskFull: throw new IOException(error, OperatingSystem.IsWindows() ? unchecked((int)0x80070070) : 28);
+                default: throw new InvalidOperationException(error);
+            }
+        }
+        finally
+        {
+            lock (_gate)
+            {
+                _activeJob = null;
+                if (retain) workspace.RetainForPossiblyLiveProcess();
+            }
+            if (retain) RetainedWorkspaceId = Path.GetFileName(workspace.DirectoryPath);
+            workspace.Dispose();
+            CleanupIncomplete = !retain && Directory.Exists(workspace.DirectoryPath);
+            runtime.Dispose();
+            process.Dispose();
+        }
+    }
+
+    // "progress <phase> <completed> <total>" lines of the worker's standard output.
+    private static StemCreationProgress? ParseProgress(string line)
+    {
+        if (line.Split(' ') is not ["progress", var phase, var completed, var total]
+            || !int.TryParse(completed, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var done)
+            || !int.TryParse(total, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var count))
+            return null;
+        return new(phase switch
+        {
+            "decode" => "Decoding audio",
+            "inference" => "Separating stems",
+            "write" => "Writing stems",
+            _ => phase
+        }, done, count);
+    }
+
+    private static void Stop(Process process)
+    {
+        try { if (!process.HasExited) process.Kill(true); }
+        catch (InvalidOperationException) { }
+        catch (System.ComponentModel.Win32Exception) { }
+    }
 
     public void Dispose()
     {
