@@ -50,8 +50,7 @@ internal static class Program
 
     public static AppBuilder BuildDesktopApp()
         => AppBuilder.Configure<App>()
-            .UseWin32()
-            .UseSkia();
+            .UsePlatformDetect();
 
     /// <summary>
     /// Product version is the user-facing prefix of the informational version only.
