@@ -9,7 +9,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using MelbeFen.Core;
-using MelbeFen.Desktop.Controls;
 using MelbeFen.Pro.Features;
 using MediaBrushes = Avalonia.Media.Brushes;
 
@@ -25,7 +24,7 @@ public sealed partial class MainWindow : Window
 			if (paths.Length == 1 && IsPlaylist(paths[0]))
 			{
 				if (!ReplacePlaylist(ReadPlaylistTracks(paths[0]), paths[0], false)) return;
-				RememberRecent(paths[0]);
+				RememberRecent(paths[0], true);
 			}
 			else if (!ReplacePlaylist(paths)) return;
 			_status.Text = $"Loaded {paths.Length} startup item(s); playback not started";

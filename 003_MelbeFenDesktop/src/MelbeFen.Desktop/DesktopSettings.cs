@@ -14,7 +14,7 @@ public sealed record DesktopSettings(
     bool EqualizerEnabled = false,
     string EqualizerPreset = "Flat",
     double[]? EqualizerGains = null,
-    Dictionary<string, DesktopTrackSettings>? TrackSettings = null,
+    Dictionary<string, MelbeFen.Pro.Features.DesktopTrackState>? TrackSettings = null,
     string? StemStorageRoot = null,
     bool DefaultEqualizerEnabled = false,
     string DefaultEqualizerPreset = "Flat",

@@ -47,7 +47,7 @@ public sealed partial class MainWindow : Window
         RegisterExternalLearnTarget(playButton, new DesktopExternalLearnTarget("Play pause", KeyboardAction.PlayPause));
         RegisterExternalLearnTarget(stopButton, new DesktopExternalLearnTarget("Stop", KeyboardAction.Stop));
         RegisterExternalLearnTarget(nextButton, new DesktopExternalLearnTarget("Next track", KeyboardAction.NextTrack));
-        RegisterExternalLearnTarget(_compactWaveform, new DesktopExternalLearnTarget("Scrub absolute", ContinuousControlTarget: ContinuousControlTarget.Scrub));
+        RegisterExternalLearnTarget(_compactWaveform, new DesktopExternalLearnTarget("Scrub absolute", ContinuousTarget: ContinuousControlTarget.Scrub));
         var transportBar = new StackPanel { Orientation = Orientation.Horizontal };
         foreach (var button in new[] { previousButton, backButton, playButton, stopButton, nextButton }) { button.Width = button == playButton ? 58 : 36; button.Height = 32; button.Padding = new Thickness(0); transportBar.Children.Add(button); }
         var transportRow = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,74,74,62") };
@@ -71,9 +71,9 @@ public sealed partial class MainWindow : Window
         var pitchSlider = CompactSliderPopup(pitchReset, -12, 12, _pitch.Value, 0, value => _pitch.Value = value, _compactPitch);
         ToolTip.SetTip(_compactVolumeButton, "Master volume; hover to adjust, right-click to reset");
         var volumeSlider = CompactSliderPopup(_compactVolumeButton, 0, 100, _volume.Value, 100, value => _volume.Value = value, _compactVolume);
-        RegisterExternalLearnTarget(speedReset, new DesktopExternalLearnTarget("Speed", ContinuousControlTarget: ContinuousControlTarget.Speed));
-        RegisterExternalLearnTarget(pitchReset, new DesktopExternalLearnTarget("Pitch semitones", ContinuousControlTarget: ContinuousControlTarget.Pitch));
-        RegisterExternalLearnTarget(_compactVolumeButton, new DesktopExternalLearnTarget("Global volume", ContinuousControlTarget: ContinuousControlTarget.GlobalVolume));
+        RegisterExternalLearnTarget(speedReset, new DesktopExternalLearnTarget("Speed", ContinuousTarget: ContinuousControlTarget.Speed));
+        RegisterExternalLearnTarget(pitchReset, new DesktopExternalLearnTarget("Pitch semitones", ContinuousTarget: ContinuousControlTarget.Pitch));
+        RegisterExternalLearnTarget(_compactVolumeButton, new DesktopExternalLearnTarget("Global volume", ContinuousTarget: ContinuousControlTarget.GlobalVolume));
 
         var bottomRow = new Grid { Margin = new Thickness(4, 2, 4, 0), ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), RowDefinitions = new RowDefinitions("Auto,Auto") };
         bottomRow.Children.Add(new TextBlock { Text = "48 kHz  •  Stereo", Foreground = Brush.Parse("#6ECF78"), FontSize = 9 });

@@ -20,13 +20,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using MelbeFen.Core;
 using MelbeFen.Audio.SoundTouch;
-using MelbeFen.Desktop.Controls;
-using MelbeFen.Desktop.Audio;
-using MelbeFen.Desktop.Playlist;
-using MelbeFen.Desktop.Session;
-using MelbeFen.Desktop.State;
-using MelbeFen.Desktop.Stems;
-using MelbeFen.Desktop.Updates;
 using MelbeFen.Licensing;
 using MelbeFen.Platform;
 using MelbeFen.Pro.Features;
@@ -170,12 +163,12 @@ public sealed partial class MainWindow : Window
         };
         _waveform.LoopSelectionChanged += (_, loop) =>
         {
-            _playback.SetLoop(loop.StartMilliseconds, loop.EndMilliseconds, startEnabled: true);
+            _playback.SetLoop(loop.StartMilliseconds, loop.EndMilliseconds, enabled: true);
             RefreshLoop();
         };
         _compactWaveform.LoopSelectionChanged += (_, loop) =>
         {
-            _playback.SetLoop(loop.StartMilliseconds, loop.EndMilliseconds, startEnabled: true);
+            _playback.SetLoop(loop.StartMilliseconds, loop.EndMilliseconds, enabled: true);
             RefreshLoop();
         };
         _compactLoopEnabled.IsCheckedChanged += (_, _) =>
@@ -428,7 +421,7 @@ public sealed partial class MainWindow : Window
         {
             Title = "Add audio",
             AllowMultiple = true,
-            FileTypeFilter = AudioFiles
+            FileTypeFilter = [AudioFiles]
         });
         AddPaths(files.Select(file => file.TryGetLocalPath()).Where(path => path is not null)!);
     }
@@ -480,7 +473,7 @@ public sealed partial class MainWindow : Window
         var path = file?.TryGetLocalPath();
         if (path is not null)
         {
-            await OpenPlaylistPathAsync(path, add: true);
+            await OpenPlaylistPathAsync(path, addToCurrent: true);
         }
     }
 
@@ -513,7 +506,7 @@ public sealed partial class MainWindow : Window
                 _playback.StopStandaloneCapture();
                 if (restoreInputMeter)
                 {
-                    ApplyVolumeModePresentation(volumeMode: false);
+                    ApplyVolumeModePresentation(inputMode: false);
                 }
             },
             () => _playback.DetectLatencyAsync(configuration),
@@ -523,7 +516,7 @@ public sealed partial class MainWindow : Window
                 {
                     return;
                 }
-                ApplyVolumeModePresentation(volumeMode: true);
+                ApplyVolumeModePresentation(inputMode: true);
                 await StartInputMeterAsync();
             });
     }

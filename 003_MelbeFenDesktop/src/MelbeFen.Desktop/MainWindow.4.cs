@@ -14,7 +14,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using MelbeFen.Desktop;
-using MelbeFen.Desktop.Controls;
 using System.Net.Mail;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -40,7 +39,7 @@ namespace MelbeFen.Desktop;
         {
             if (_recordingTake is not null)
             {
-                ReportError("Stop the current recording before creating a new song.", severity: "ui.warning");
+                ReportError("Stop the current recording before creating a new song.", eventName: "ui.warning");
                 return;
             }
             RestoreOutputVolumeAfterSongEditor();
@@ -93,12 +92,12 @@ namespace MelbeFen.Desktop;
         {
             if (sourcePath is null)
             {
-                ReportError("Select a track before opening Song Editor.", severity: "ui.warning");
+                ReportError("Select a track before opening Song Editor.", eventName: "ui.warning");
                 return;
             }
             if (_recordingTake is not null)
             {
-                ReportError("Stop the current recording before editing the track.", severity: "ui.warning");
+                ReportError("Stop the current recording before editing the track.", eventName: "ui.warning");
                 return;
             }
             if (!RequireProAuthorization())
@@ -170,7 +169,7 @@ namespace MelbeFen.Desktop;
             var newPaths = paths.Where(File.Exists).ToArray();
             if (newPaths.Length == 0)
             {
-                ReportError("No existing audio files found.", severity: "ui.warning");
+                ReportError("No existing audio files found.", eventName: "ui.warning");
                 return false;
             }
             var previous = _playlist.Paths.ToArray();
@@ -459,8 +458,8 @@ namespace MelbeFen.Desktop;
                 SaveSession();
                 _status.Text = $"Loaded {Path.GetFileName(selected)}";
                 if (rememberRecent)
-                    RememberRecent(selected);
-                _ = LoadCachedStemsAsync(selected, keepSpeed: false);
+                    RememberRecent(selected, false);
+                _ = LoadCachedStemsAsync(selected, activateAfterCreation: false);
                 _ = LoadRecordingTakeAsync(selected);
                 UpdateLoopExportAvailability();
                 return true;
@@ -617,11 +616,11 @@ namespace MelbeFen.Desktop;
             }
             catch (IOException)
             {
-                ReportError("Could not save master volume.", severity: "ui.warning");
+                ReportError("Could not save master volume.", eventName: "ui.warning");
             }
             catch (UnauthorizedAccessException)
             {
-                ReportError("Could not save master volume.", severity: "ui.warning");
+                ReportError("Could not save master volume.", eventName: "ui.warning");
             }
         }
     }

@@ -8,7 +8,6 @@ using MelbeFen.Platform;
 using MelbeFen.Pro.Features;
 using MelbeFen.Audio.SoundTouch;
 using MelbeFen.Core;
-using MelbeFen.Desktop.Controls;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Collections;
@@ -407,7 +406,7 @@ public sealed partial class MainWindow : Window
         {
             if (playbackError is not null)
             {
-                ReportError(playbackError, code: "audio.output-unavailable");
+                ReportError(playbackError, eventName: "audio.output-unavailable");
                 _ = ShowOutputUnavailableNoticeAsync(playbackError);
             }
             else if (_status.Text == _lastPlaybackError)
@@ -528,7 +527,7 @@ public sealed partial class MainWindow : Window
                     SaveCurrentTrackState();
                     RefreshPlaylist();
                     SaveSession();
-                    OpenSelectedTrack(playWhenReady: true);
+                    OpenSelectedTrack();
                     _trackEndHandled = true;
                     if (await TryStartPlaybackAsync())
                         _status.Text = "Playing next track";

@@ -1,8 +1,6 @@
 using MelbeFen.Audio;
 using MelbeFen.Audio.SoundTouch;
 using MelbeFen.Core;
-using MelbeFen.Core.Music;
-using MelbeFen.Desktop.Controls;
 using MelbeFen.Licensing;
 using MelbeFen.Pro.Features;
 using Avalonia;
@@ -28,7 +26,7 @@ public sealed partial class MainWindow : Window
 
     private static readonly IReadOnlyList<FilePickerFileType> PlaylistFileTypes =
     [
-        new("M3U playlist") { Patterns = [string.Empty] },
+        new("M3U playlist") { Patterns = ["*.m3u"] },
         new("M3U8 playlist") { Patterns = ["*.m3u8"] },
         new("XSPF playlist") { Patterns = ["*.xspf"] }
     ];

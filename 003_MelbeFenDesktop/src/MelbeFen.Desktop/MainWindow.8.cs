@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using MelbeFen.Core;
 using MelbeFen.Pro.Features;
-using MelbeFen.Desktop.Controls;
 
 namespace MelbeFen.Desktop;
 

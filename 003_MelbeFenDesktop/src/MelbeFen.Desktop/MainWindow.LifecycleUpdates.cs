@@ -15,7 +15,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using MelbeFen.Audio.SoundTouch;
 using MelbeFen.Core;
-using MelbeFen.Desktop.Controls;
 using MelbeFen.Platform;
 using MelbeFen.Platform.Mac;
 using MelbeFen.Pro.Features;
@@ -74,7 +73,7 @@ public sealed partial class MainWindow : Window
                 Title = "Create MelbeFenoratory support log",
                 SuggestedFileName = $"MelbeFenoratory-Pro-support-{DateTime.Now:yyyyMMdd-HHmmss}.zip",
                 DefaultExtension = "zip",
-                FileTypeChoices = [.. SupportLogFiles]
+                FileTypeChoices = [SupportLogFiles]
             });
             if (file?.TryGetLocalPath() is not { } path)
                 return;
@@ -152,7 +151,7 @@ public sealed partial class MainWindow : Window
         }
         TrySavePreferences(choice == UpdateChoice.IgnoreUpdate
             ? _preferences with { IgnoredUpdateVersion = version.Split('+')[0], IgnoredUpdateRevision = revision }
-            : _preferences with { IgnoredUpdateVersion = null, IgnoredUpdateRevision = null });
+            : _preferences with { IgnoredUpdateVersion = null, IgnoredUpdateRevision = 0 });
     }
 
     internal void PrepareUpdateExit()

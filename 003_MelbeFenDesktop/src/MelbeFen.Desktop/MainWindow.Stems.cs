@@ -1,5 +1,5 @@
 using Avalonia.Controls; using Avalonia.Controls.Primitives; using Avalonia.Layout; using Avalonia.Media;
-using MelbeFen.Core; using MelbeFen.Desktop.Controls; using MelbeFen.Pro.Features;
+using MelbeFen.Core; using MelbeFen.Pro.Features;
 namespace MelbeFen.Desktop;
 public sealed partial class MainWindow : Window
 {
@@ -70,12 +70,12 @@ public sealed partial class MainWindow : Window
         label.DoubleTapped += (_, _) => ShowStemInMainWaveform(controls);
         RegisterExternalLearnTarget(volume, new(
             "Multitrack: selected lane volume",
-            ContinuousControlTarget: ContinuousControlTarget.LaneVolume));
+            ContinuousTarget: ContinuousControlTarget.LaneVolume));
         RegisterExternalLearnTarget(pan, new(
             "Multitrack: selected lane pan",
-            ContinuousControlTarget: ContinuousControlTarget.LanePan));
-        RegisterExternalLearnTarget(mute, new("Multitrack: selected lane mute", KeyboardAction: KeyboardAction.LaneMute));
-        RegisterExternalLearnTarget(solo, new("Multitrack: selected lane solo", KeyboardAction: KeyboardAction.LaneSolo));
+            ContinuousTarget: ContinuousControlTarget.LanePan));
+        RegisterExternalLearnTarget(mute, new("Multitrack: selected lane mute", Action: KeyboardAction.LaneMute));
+        RegisterExternalLearnTarget(solo, new("Multitrack: selected lane solo", Action: KeyboardAction.LaneSolo));
         volume.PropertyChanged += (_, e) => { if (e.Property == RangeBase.ValueProperty && !_applyingMultitrackPreset) { ApplyStemMix(); } };
         pan.PropertyChanged += (_, e) => { if (e.Property == RangeBase.ValueProperty && !_applyingMultitrackPreset) { ApplyStemMix(); } };
         mute.Click += (_, _) => ToggleLaneMute(controls);

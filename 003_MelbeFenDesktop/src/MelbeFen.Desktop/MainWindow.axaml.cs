@@ -48,7 +48,7 @@ public sealed partial class MainWindow
             _recordingControls.Waveform.LoopEndMilliseconds = _playback.LoopEndMilliseconds;
             _recordingControls.Waveform.LoopEnabled = _playback.LoopEnabled;
         }
-        SaveCurrentTrackState(immediateRecordingAutoSave: true);
+        SaveCurrentTrackState(persist: true);
         UpdateLoopExportAvailability();
     }
 

@@ -8,7 +8,6 @@ using MelbeFen.Licensing;
 using MelbeFen.Pro.Features;
 using MelbeFen.Platform;
 using MelbeFen.Platform.Mac;
-using MelbeFen.Desktop.Controls;
 
 namespace MelbeFen.Desktop;
 

@@ -8,14 +8,14 @@ internal static class PlatformComposition
 {
     public static IPlatformPaths CreatePaths()
     {
-        if (OperatingSystem.IsMacOS())
+        if (OperatingSystem.IsMacOS() || OperatingSystem.IsLinux())
             return new MacPlatformPaths();
         throw new PlatformNotSupportedException("CytaZa Pro currently supports Windows and macOS.");
     }
 
     public static IAudioOutputFactory CreateAudioOutputFactory()
     {
-        if (OperatingSystem.IsMacOS())
+        if (OperatingSystem.IsMacOS() || OperatingSystem.IsLinux())
             return new MiniAudioOutputFactory();
         throw new PlatformNotSupportedException("CytaZa Pro currently supports Windows and macOS.");
     }

@@ -1,3 +1,5 @@
+using MelbeFen.Licensing;
+
 namespace MelbeFen.Desktop;
 
 internal static class PrereleaseUpdateCheck

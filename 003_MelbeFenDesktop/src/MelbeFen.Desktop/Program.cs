@@ -7,7 +7,6 @@ using MelbeFen.Audio;
 using MelbeFen.StemSeparation.Spike;
 using MelbeFen.Audio.SoundTouch;
 using MelbeFen.Core;
-using MelbeFen.Desktop.Controls;
 using MelbeFen.Licensing;
 using MelbeFen.Platform;
 using MelbeFen.Platform.Mac;

@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.Platform;
 using MelbeFen.Core;
-using MelbeFen.Desktop.Controls;
 using MelbeFen.Pro.Features;
 
 namespace MelbeFen.Desktop;

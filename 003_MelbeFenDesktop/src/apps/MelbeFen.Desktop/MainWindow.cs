@@ -99,8 +99,8 @@ public sealed partial class MainWindow : Window
     private readonly List<RecordingRevision> _recordingHistory = new();
     private int _recordingHistoryIndex = -1;
     private readonly Dictionary<string, Guid> _recordingHistoryCursors = new(FileSystemPathComparer.Instance);
-    private readonly MelbeFen.Pro.Features.StemWorkerService _stemWorker = new(null, null);
-    private string[] _stemFolderFiles = Array.Empty<string>();
+    private readonly MelbeFen.Pro.Features.StemWorkerService _stemWorker = new();
+    private IReadOnlyList<string>? _stemFolderFiles = Array.Empty<string>();
     private readonly ComboBox _nudge = new() { ItemsSource = new[] { "10 ms", "100 ms", "500 ms", "1 sec" }, SelectedIndex = 0, Width = 82 };
     private readonly WaveformView _waveform = new();
     private readonly WaveformView _compactWaveform = new();

@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Security.Cryptography;
 using MelbeFen.Licensing;
+using Trust = MelbeFen.Desktop.PublicProReleaseTrust;
 
 namespace MelbeFen.Desktop;
 
@@ -22,6 +23,11 @@ internal sealed class PublicProUpdateDiscovery : IDisposable
     private readonly HttpClient _http;
     private readonly Func<DateTimeOffset> _now;
     private readonly TimeSpan _timeout;
+
+    public PublicProUpdateDiscovery()
+        : this(new HttpClient { BaseAddress = UpdateService.ServerAddress() })
+    {
+    }
 
     internal PublicProUpdateDiscovery(HttpClient http, Func<DateTimeOffset>? now = null, TimeSpan? timeout = null)
     {

@@ -18,7 +18,6 @@ using System.IO.Compression;
 using System.Security.Principal;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
-using MelbeFen.Desktop.Controls;
 
 namespace MelbeFen.Desktop;
 
@@ -199,7 +198,7 @@ public sealed partial class MainWindow : Window
 
     internal Task OpenExternalAudioFilesAsync(IEnumerable<string> requestedPaths, CancellationToken cancellationToken = default)
     {
-        return OpenExternalAudioRequestAsync(requestedPaths, cancellationToken);
+        return HandleExternalAudioRequestsAsync(requestedPaths, cancellationToken);
     }
 
     internal static FilePickerOpenOptions PlaylistPickerOptions(string title)

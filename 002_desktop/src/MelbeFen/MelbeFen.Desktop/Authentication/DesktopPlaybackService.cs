@@ -18,6 +18,16 @@ public sealed class DesktopPlaybackService : IDisposable
     private float _inputPeakLeft;
     private float _inputPeakRight;
 
+    private readonly CancellationTokenSource _disposal = new();
+
+    public DesktopPlaybackService()
+        : this(CreateDefaultSession)
+    {
+    }
+
+    /// <summary>Cancelled when the service is disposed.</summary>
+    public CancellationToken CancellationToken => _disposal.Token;
+
     internal DesktopPlaybackService(PlaybackSession session)
         : this(() => session, null) { }
 
@@ -497,6 +507,7 @@ public sealed class DesktopPlaybackService : IDisposable
 
     public void Dispose()
     {
+        _disposal.Cancel();
         _authorization?.Dispose();
         StopStandaloneCapture();
         _session?.Dispose();

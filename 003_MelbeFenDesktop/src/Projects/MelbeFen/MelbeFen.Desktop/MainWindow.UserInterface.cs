@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
-using MelbeFen.Desktop.Controls;
 
 namespace MelbeFen.Desktop;
 
@@ -13,7 +12,7 @@ public sealed partial class MainWindow
 		Control value,
 		Control control,
 		string[]? scale,
-		Control? action
+		Control? action = null
 	)
 	{
 		var header = new Grid { ColumnDefinitions = new("*,Auto") };
@@ -190,15 +189,15 @@ public sealed partial class MainWindow
 
 		_clock.FontSize = 13;
 		_clock.VerticalAlignment = VerticalAlignment.Center;
-		RegisterExternalLearnTarget(rewind, new DesktopExternalLearnTarget("Seek backward", KeyboardAction: MelbeFen.Core.KeyboardAction.PreviousLoop));
-		RegisterExternalLearnTarget(forward, new DesktopExternalLearnTarget("Seek forward", KeyboardAction: MelbeFen.Core.KeyboardAction.NextLoop));
-		RegisterExternalLearnTarget(returnToStart, new DesktopExternalLearnTarget("Go to loop start", KeyboardAction: MelbeFen.Core.KeyboardAction.CallLoopScene));
-		RegisterExternalLearnTarget(stop, new DesktopExternalLearnTarget("Stop", KeyboardAction: MelbeFen.Core.KeyboardAction.PanicStop));
-		RegisterExternalLearnTarget(play, new DesktopExternalLearnTarget("Play pause", KeyboardAction: MelbeFen.Core.KeyboardAction.PlayPause));
-		RegisterExternalLearnTarget(_recordButton, new DesktopExternalLearnTarget("Toggle recording", KeyboardAction: MelbeFen.Core.KeyboardAction.Record));
-		RegisterExternalLearnTarget(loopStart, new DesktopExternalLearnTarget("Set loop start", KeyboardAction: MelbeFen.Core.KeyboardAction.SetLoopStart));
-		RegisterExternalLearnTarget(loopEnd, new DesktopExternalLearnTarget("Set loop end", KeyboardAction: MelbeFen.Core.KeyboardAction.SetLoopEnd));
-		RegisterExternalLearnTarget(_transportLoopButton, new DesktopExternalLearnTarget("Toggle loop", KeyboardAction: MelbeFen.Core.KeyboardAction.ToggleLoop));
+		RegisterExternalLearnTarget(rewind, new DesktopExternalLearnTarget("Seek backward", Action: MelbeFen.Core.KeyboardAction.PreviousLoop));
+		RegisterExternalLearnTarget(forward, new DesktopExternalLearnTarget("Seek forward", Action: MelbeFen.Core.KeyboardAction.NextLoop));
+		RegisterExternalLearnTarget(returnToStart, new DesktopExternalLearnTarget("Go to loop start", Action: MelbeFen.Core.KeyboardAction.CallLoopScene));
+		RegisterExternalLearnTarget(stop, new DesktopExternalLearnTarget("Stop", Action: MelbeFen.Core.KeyboardAction.PanicStop));
+		RegisterExternalLearnTarget(play, new DesktopExternalLearnTarget("Play pause", Action: MelbeFen.Core.KeyboardAction.PlayPause));
+		RegisterExternalLearnTarget(_recordButton, new DesktopExternalLearnTarget("Toggle recording", Action: MelbeFen.Core.KeyboardAction.Record));
+		RegisterExternalLearnTarget(loopStart, new DesktopExternalLearnTarget("Set loop start", Action: MelbeFen.Core.KeyboardAction.SetLoopStart));
+		RegisterExternalLearnTarget(loopEnd, new DesktopExternalLearnTarget("Set loop end", Action: MelbeFen.Core.KeyboardAction.SetLoopEnd));
+		RegisterExternalLearnTarget(_transportLoopButton, new DesktopExternalLearnTarget("Toggle loop", Action: MelbeFen.Core.KeyboardAction.ToggleLoop));
 		var shell = new Border { Padding = new(8, 0), VerticalAlignment = VerticalAlignment.Top, Child = transportRow, Classes = { "transportBar" } };
 		return shell;
 	}
