@@ -24,6 +24,16 @@ public sealed class DesktopPlaybackService : IDisposable
     private IAudioOutput? _standaloneOutput;
     private float _inputPeakLeft;
     private float _inputPeakRight;
+    private readonly CancellationTokenSource _disposal = new();
+
+    public DesktopPlaybackService()
+        : this(CreateDefaultSession)
+    {
+    }
+
+    /// <summary>Cancelled when the service is disposed.</summary>
+    public CancellationToken CancellationToken => _disposal.Token;
+
     internal DesktopPlaybackService(
         PlaybackSession session)
         : this(() => session, null)
@@ -54,7 +64,7 @@ public sealed class DesktopPlaybackService : IDisposable
             AudioSourceKind.SystemLoopback,
             RecordingChannelMode.Stereo,
             48_000,
-            Audio.SoundTouch.PcmBitDepth.Pcm24,
+            MelbeFen.Audio.SoundTouch.PcmBitDepth.Pcm24,
             100);
     private double _inputTrimGain = 1;
 
@@ -274,7 +284,7 @@ public sealed class DesktopPlaybackService : IDisposable
         bool monitoringEnabled,
         double monitorLevelDecibels)
     {
-        if (_standaloneOutputFactory is null && !OperatingSystem.IsMacOS())
+        if (_standaloneOutputFactory is null && !(OperatingSystem.IsMacOS() || OperatingSystem.IsLinux()))
         {
             throw new PlatformNotSupportedException(
                 "Recording is available only on Windows and macOS.");
@@ -381,7 +391,7 @@ public sealed class DesktopPlaybackService : IDisposable
         AudioDeviceConfiguration configuration,
         CancellationToken cancellationToken = default)
     {
-        if (!OperatingSystem.IsMacOS())
+        if (!(OperatingSystem.IsMacOS() || OperatingSystem.IsLinux()))
         {
             return AudioLatencyCalibrationResult.Failure(
                 "Automatic latency detection is available only on Windows and macOS.");
@@ -481,7 +491,7 @@ public sealed class DesktopPlaybackService : IDisposable
                     captured,
                     configuration.SampleRate,
                     maximumLatencyMilliseconds: 1000,
-                    expectedTimelineOffsetMilliseconds: timelineOffset),
+                    captureStartFromReferenceMilliseconds: timelineOffset),
                 configuration);
         }
         catch (TimeoutException)
@@ -513,7 +523,7 @@ public sealed class DesktopPlaybackService : IDisposable
 
     public AudioDeviceCatalogSnapshot RefreshAudioDevices()
     {
-        if (!OperatingSystem.IsMacOS())
+        if (!(OperatingSystem.IsMacOS() || OperatingSystem.IsLinux()))
             return AudioDeviceCatalogSnapshot.Empty;
 
         return new Platform.Mac.MacAudioDeviceCatalog().Refresh();
@@ -610,6 +620,7 @@ public sealed class DesktopPlaybackService : IDisposable
 
     public void Dispose()
     {
+        _disposal.Cancel();
         _authorization?.Dispose();
         StopStandaloneCapture();
         _session?.Dispose();
@@ -644,7 +655,7 @@ public sealed class DesktopPlaybackService : IDisposable
     }
 
     private static PlaybackSession CreateDefaultSession() =>
-        OperatingSystem.IsMacOS()
+        OperatingSystem.IsMacOS() || OperatingSystem.IsLinux()
             ? new PlaybackSession(
                 new NormalizedAudioImporter(),
                 new Platform.Mac.MiniAudioOutputFactory(
