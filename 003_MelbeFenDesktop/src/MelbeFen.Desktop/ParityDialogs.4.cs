@@ -394,5 +394,5 @@ internal static partial class ParityDialogs
         return control;
     }
 
-    private static T At<T>(T control, int column = 0, int row = 0) where T : Control { Grid.SetColumn(control, column); Grid.SetRow(control, row); return control; }
+    private static T At<T>(this T control, int column = 0, int row = 0) where T : Control { Grid.SetColumn(control, column); Grid.SetRow(control, row); return control; }
 }
