@@ -3,7 +3,7 @@ namespace MelbeFen.Licensing;
 /// <summary>Storage for the offline commercial context.</summary>
 public interface ICommercialOfflineStore
 {
-    CommercialOfflineContext ReadOffline();
+    CommercialOfflineContext? ReadOffline();
 
-    void WriteOffline(CommercialOfflineContext context);
+    void WriteOffline(CommercialOfflineContext? context);
 }

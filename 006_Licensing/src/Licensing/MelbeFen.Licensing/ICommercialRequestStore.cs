@@ -3,9 +3,9 @@ namespace MelbeFen.Licensing;
 /// <summary>Persistent recovery state for one in-flight commercial request.</summary>
 public interface ICommercialRequestStore
 {
-    CommercialRequestIntent ReadIntent();
+    CommercialRequestIntent? ReadIntent();
 
-    void WriteIntent(CommercialRequestIntent intent);
+    void WriteIntent(CommercialRequestIntent? intent);
 
     string? LastCommittedRequestId { get; }
 }
