@@ -92,7 +92,7 @@ public sealed class SettingsBackupService
     {
         ArgumentNullException.ThrowIfNull(action);
         var result = default(T);
-        WithSettingsAccess(settingsPath, () => result = action());
+        WithSettingsAccess(settingsPath, () => { result = action(); });
         return result!;
     }
 

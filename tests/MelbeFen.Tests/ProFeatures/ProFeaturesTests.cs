@@ -158,6 +158,38 @@ public sealed class ProFeaturesTests : IDisposable
             12_000, wasPlaying, position, 960, 48_000, 0.5, 1_000, 531_000, 1_000_000));
     }
 
+    [Fact]
+    public void SettingsBackupRestoresTheSavedSettingsAndRefusesAnAlteredDocument()
+    {
+        var settings = Directory.CreateDirectory(Path.Combine(_root, "settings")).FullName;
+        var preferences = new DesktopPreferencesStore(settings);
+        preferences.Save(DesktopPreferences.Default with { EndBehavior = TrackEndBehavior.Stop });
+        new DesktopKeyboardMappingStore(settings).Save(new Dictionary<KeyboardAction, IReadOnlyList<KeyboardGesture>>
+            { [KeyboardAction.PlayPause] = [new KeyboardGesture("P", Ctrl: true)] });
+        new DesktopSessionStore(settings, true).Save(new DesktopSessionState([], -1, null, null, false,
+            new Dictionary<string, DesktopTrackState> { [Path.Combine(_root, "song.wav")] = new(0, 1000, true, 0.5, 2, 0, false, "Flat", null) }));
+        File.WriteAllText(Path.Combine(settings, "external-controls.json"), System.Text.Json.JsonSerializer.Serialize(
+            new ExternalControlSettings(DeviceBindings: new() { [Cs18AiMcu.MainPortName] = ExternalControlProfiles.Defaults(ExternalControlProfiles.Mcu, Cs18AiMcu.MainPortName) })));
+        var service = new SettingsBackupService(settings);
+        var backup = Path.Combine(_root, "backup.zip");
+        service.Backup(backup);
+        preferences.Delete();
+
+        service.Restore(backup);
+
+        Assert.Equal(TrackEndBehavior.Stop, preferences.Load().EndBehavior);
+        using (var archive = System.IO.Compression.ZipFile.Open(backup, System.IO.Compression.ZipArchiveMode.Update))
+        {
+            var entry = archive.GetEntry("desktop-preferences.json")!;
+            string json;
+            using (var reader = new StreamReader(entry.Open())) json = reader.ReadToEnd();
+            entry.Delete();
+            using var writer = new StreamWriter(archive.CreateEntry("desktop-preferences.json").Open());
+            writer.Write(json.Insert(json.IndexOf('{') + 1, "\"Unknown\": 1,"));
+        }
+        Assert.Throws<InvalidDataException>(() => service.Restore(backup));
+    }
+
     static void WriteFloatWave(string path, int frames, float value)
     {
         var bytes = new byte[44 + frames * 8];
