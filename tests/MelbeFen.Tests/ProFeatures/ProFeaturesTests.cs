@@ -33,6 +33,8 @@ public sealed class ProFeaturesTests : IDisposable
 
         Assert.Equal([KeyboardAction.PlayPause, KeyboardAction.StopToTop], results.Select(result => result.Action));
         Assert.Equal(ExternalModifiers.None, processor.Modifiers);
+        Assert.Equal(new ExternalBindingDescription("HUI:0E:04", "Control + Shift"), ExternalControlBindingKey.Describe(
+            ExternalControlProcessor.ComposeBindingKey(["HUI:0E:04"], ExternalModifiers.Ctrl | ExternalModifiers.Shift)));
     }
 
     [Fact]

@@ -27,7 +27,7 @@ public static class ExternalControlBindingKey
     }
 
     public static string FormatModifiers(ExternalModifiers modifiers)
-        => FormatModifiers(Enum.GetValues<ExternalModifiers>().Where(value => value != ExternalModifiers.None && modifiers.HasFlag(value))
+        => FormatModifiers(Enum.GetValues<ExternalModifiers>().Distinct().Where(value => value != ExternalModifiers.None && modifiers.HasFlag(value))
             .Select(ModifierName));
 
     private static string FormatModifiers(IEnumerable<string> modifiers)
