@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
@@ -71,6 +72,116 @@ internal sealed class DesktopExternalControlWindow : Window
     public ExternalControlSettings Settings { get; private set; }
     public event Action<bool> InterfaceLearnModeChanged;
     public bool InterfaceLearnModeActive { get; private set; }
+
+    public DesktopExternalControlWindow(ExternalControlSettings settings, Func<ExternalControlSettings, bool> apply,
+        string placementPath, Action devicesRefreshed)
+    {
+        _baseSettings = settings ?? new ExternalControlSettings();
+        Settings = _baseSettings;
+        _applySettings = apply;
+        _devicesRefreshed = devicesRefreshed;
+        _getDevices = GetDevices;
+        _devices = [];
+        _bindings = new(StringComparer.OrdinalIgnoreCase); _profiles = new(StringComparer.OrdinalIgnoreCase);
+        _enabled = new(StringComparer.OrdinalIgnoreCase); _continuous = new(StringComparer.OrdinalIgnoreCase);
+        _ignored = new(StringComparer.OrdinalIgnoreCase); _interpretations = new(StringComparer.OrdinalIgnoreCase);
+        _defaultsVersions = new(StringComparer.OrdinalIgnoreCase); _modifiers = new(StringComparer.OrdinalIgnoreCase);
+        _laneButtons = new(StringComparer.OrdinalIgnoreCase); _laneContinuous = new(StringComparer.OrdinalIgnoreCase);
+        _monitorMessages = []; _huiDecoder = new HuiDecoder(); _continuousCandidates = new(StringComparer.OrdinalIgnoreCase);
+        _expandedChannels = []; _stagedDefaultDevices = new(StringComparer.OrdinalIgnoreCase);
+        _placementStore = new DesktopWindowPlacementStore(placementPath);
+
+        Title = "External control";
+        Width = 980; Height = 720; MinWidth = 760; MinHeight = 520;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        _device = new ComboBox { MinWidth = 260 };
+        _deviceEnabled = new CheckBox { Content = "Enabled", Margin = new Thickness(12, 0) };
+        _profile = new ComboBox { ItemsSource = ExternalControlProfiles.Names, MinWidth = 260 };
+        _buttonMatrix = new ContentControl(); _modifierMatrix = new ContentControl();
+        _continuousMatrix = new ContentControl(); _channelMatrix = new ContentControl();
+        _monitorList = new ListBox { FontFamily = new FontFamily("monospace"), MinHeight = 220 };
+        _hideNoise = new CheckBox { Content = "Hide clock and active-sensing noise", IsChecked = true };
+        _monitorButton = new Button { Content = "Start monitor" };
+        _interfaceLearnButton = new Button { Content = "Start interface Learn mode" };
+        _applyButton = new Button { Content = "Apply", MinWidth = 90, IsEnabled = false };
+        _revertButton = new Button { Content = "Revert", MinWidth = 90, IsEnabled = false };
+        _dirtyWarning = new TextBlock { Text = "Unapplied changes", Foreground = Brush.Parse("#FFB74D"), IsVisible = false,
+            VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
+        _status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8) };
+
+        Button ActionButton(string label, EventHandler<RoutedEventArgs> click)
+        {
+            var button = new Button { Content = label, Margin = new Thickness(0, 0, 6, 6) };
+            button.Click += click;
+            return button;
+        }
+        var addModifier = ActionButton("Add modifier", OnAddModifierClick);
+        var clearMonitor = ActionButton("Clear", OnClearMonitorClick);
+        var close = ActionButton("Close", OnCloseClick); close.MinWidth = 90;
+        _device.SelectionChanged += OnDeviceSelectionChanged;
+        _deviceEnabled.IsCheckedChanged += OnDeviceEnabledChanged;
+        _profile.SelectionChanged += OnProfileSelectionChanged;
+        _hideNoise.IsCheckedChanged += OnHideNoiseChanged;
+        _monitorButton.Click += OnMonitorClick;
+        _interfaceLearnButton.Click += OnInterfaceLearnClick;
+        _applyButton.Click += OnApplyClick;
+        _revertButton.Click += OnRevertClick;
+        Closing += OnClosing;
+        Closed += OnWindowClosed;
+        PositionChanged += OnWindowPositionChanged;
+        SizeChanged += OnWindowSizeChanged;
+
+        static ScrollViewer Scroll(Control content) => new() { Content = content, Padding = new Thickness(0, 6) };
+        var surfaces = new WrapPanel { Orientation = Orientation.Horizontal, Children =
+        {
+            new TextBlock { Text = "Control surface", VerticalAlignment = VerticalAlignment.Center }, _device, _deviceEnabled,
+            new TextBlock { Text = "Protocol", VerticalAlignment = VerticalAlignment.Center }, _profile,
+            ActionButton("Detect / refresh", OnRefreshDevicesClick), ActionButton("Add custom surface...", OnAddSurfaceClick),
+            ActionButton("Remove surface...", OnRemoveSurfaceClick)
+        } };
+        var tools = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8), Children =
+        {
+            _interfaceLearnButton, ActionButton("Restore MCU defaults", OnRestoreMcuDefaultsClick),
+            ActionButton("Import profile...", OnImportProfileClick), ActionButton("Export profile...", OnExportProfileClick)
+        } };
+        var tabs = new TabControl { ItemsSource = new[]
+        {
+            new TabItem { Header = "Buttons", Content = Scroll(_buttonMatrix) },
+            new TabItem { Header = "Modifiers", Content = Scroll(new StackPanel { Spacing = 6, Children = { _modifierMatrix, addModifier } }) },
+            new TabItem { Header = "Faders and knobs", Content = Scroll(_continuousMatrix) },
+            new TabItem { Header = "Channels", Content = Scroll(_channelMatrix) },
+            new TabItem { Header = "Monitor", Content = new DockPanel { Children =
+            {
+                Docked(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(0, 6), Children = { _monitorButton, clearMonitor, _hideNoise } }, Avalonia.Controls.Dock.Top),
+                _monitorList
+            } } }
+        } };
+        var footer = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 6,
+            Children = { _dirtyWarning, _revertButton, _applyButton, close } };
+        Content = new DockPanel { Margin = new Thickness(16), Children =
+        {
+            Docked(surfaces, Avalonia.Controls.Dock.Top), Docked(tools, Avalonia.Controls.Dock.Top),
+            Docked(footer, Avalonia.Controls.Dock.Bottom), Docked(_status, Avalonia.Controls.Dock.Bottom), tabs
+        } };
+
+        RestoreDraft(_baseSettings);
+        _savedSignature = StateSignature();
+        StageNewProfileDefaults();
+        RefreshSurfaceList(string.IsNullOrWhiteSpace(_baseSettings.DeviceName) ? null : _baseSettings.DeviceName, false);
+        UpdateDirtyState();
+        if (_placementStore.Load() is { } placement)
+        {
+            _lastNormalPlacement = placement;
+            Width = Math.Max(MinWidth, placement.Width); Height = Math.Max(MinHeight, placement.Height);
+            Opened += (_, _) => RestorePlacement(placement);
+        }
+    }
+
+    private static T Docked<T>(T control, Dock dock) where T : Control
+    {
+        DockPanel.SetDock(control, dock);
+        return control;
+    }
 
     public void SelectInterfaceTarget(DesktopExternalLearnTarget target)
     {

@@ -104,7 +104,8 @@ public sealed partial class MainWindow
             e.KeyModifiers.HasFlag(KeyModifiers.Alt));
         if (_keyboardMapping.TryResolve(gesture, out var action))
         {
-            if (_recordingTake is not null && action is KeyboardAction.Up13 or KeyboardAction.Down13 or KeyboardAction.CentsUp or KeyboardAction.CentsDown or KeyboardAction.SpeedDown or KeyboardAction.SpeedUp or KeyboardAction.SpeedCoarseDown or KeyboardAction.SpeedCoarseUp or KeyboardAction.ResetSpeed or KeyboardAction.ResetDsp)
+            if (_recordingTake is not null && action is KeyboardAction.Up13 or KeyboardAction.Down13 or KeyboardAction.CentsUp or KeyboardAction.CentsDown or KeyboardAction.SpeedDown or KeyboardAction.SpeedUp or KeyboardAction.SpeedCoarseDown or KeyboardAction.SpeedCoarseUp or KeyboardAction.ResetSpeed or KeyboardAction.ResetDsp
+                or KeyboardAction.IncreasePitch or KeyboardAction.DecreasePitch or KeyboardAction.IncreaseCents or KeyboardAction.DecreaseCents or KeyboardAction.IncreaseSpeed or KeyboardAction.DecreaseSpeed or KeyboardAction.IncreaseSpeedFast or KeyboardAction.DecreaseSpeedFast or KeyboardAction.ResetPitch)
             {
                 _status.Text = "Stop recording before changing speed or pitch";
                 e.Handled = true;
@@ -150,7 +151,8 @@ public sealed partial class MainWindow
                 case KeyboardAction.Stop: _playback.SeekMilliseconds(0); TogglePlayPause(); break;
                 case KeyboardAction.LoopStart: _playback.SeekMilliseconds(_playback.LoopStartMilliseconds); break;
                 case KeyboardAction.Record: _ = ToggleRecordingAsync(); break;
-                default: return;
+                // The keyboard mapping names its actions as the external-control handler does.
+                default: DispatchExternalAction(ExternalActionNames.GetValueOrDefault(action, action)); break;
             }
             e.Handled = true;
         }

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 using MelbeFen.Audio.SoundTouch;
 using MelbeFen.Core;
 using MelbeFen.Platform;
@@ -33,7 +34,7 @@ internal static partial class ParityDialogs
             string text = inventory.ClearRestrictionReason is null
                 ? $"{inventory.Files} files in {Mb(inventory.TotalBytes)}. Recording stems and mixer snapshots are not included."
                 : inventory.ClearRestrictionReason;
-            try { await MainThread.InvokeOnMainThreadAsync(() => summary.Text = text); }
+            try { await Dispatcher.UIThread.InvokeAsync(() => summary.Text = text); }
             catch { summary.Text = text; }
         }
         _ = Refresh();
@@ -49,7 +50,7 @@ internal static partial class ParityDialogs
                 At<Button>(PreferenceButton("Browse...", () => _ = PickStemFolderAsync(owner, path, recoverDefaultStorage)), 1, 0),
                 At<Button>(PreferenceButton("Use default", () =>
                 {
-                    path.Text = DefaultStemStoragePathValidator.WindowsDefault;
+                    path.Text = PreferenceDefaults.StemStoragePath;
                     _ = PickStemFolderAsync(owner, path, recoverDefaultStorage);
                 }), 2, 0)
             }
@@ -68,7 +69,7 @@ internal static partial class ParityDialogs
             ModelCacheInventory before = measureCache();
             if (before.TotalBytes == 0 || before.ClearRestrictionReason is not null)
             {
-                await MainThread.InvokeOnMainThreadAsync(() => _ = new Window
+                await Dispatcher.UIThread.InvokeAsync(() => _ = new Window
                 {
                     Title = "Model Cache",
                     MinWidth = 360,
@@ -83,7 +84,7 @@ internal static partial class ParityDialogs
                             DialogFooter(null!, null, "OK")
                         }
                     }
-                }.ShowDialogAsync(owner));
+                }.ShowDialog(owner));
                 return;
             }
             Window dialog = new() { Title = "Clear Model Cache", MinWidth = 410, MaxWidth = 480, CanResize = false };
@@ -97,7 +98,7 @@ internal static partial class ParityDialogs
                     DialogFooter(dialog, null, "Clear Cache")
                 }
             };
-            if (!(await (MainThread.InvokeOnMainThreadAsync(() => dialog.ShowDialogAsync<bool>(owner))))) return;
+            if (!(await (Dispatcher.UIThread.InvokeAsync(() => dialog.ShowDialog<bool>(owner))))) return;
             CacheClearResult result = clearCache();
             int verifiedFiles = Math.Min(result.FilesRemoved, int.MaxValue);
             long reachableBytes = Math.Max(result.BytesVerified, 0);
@@ -116,14 +117,14 @@ internal static partial class ParityDialogs
             {
                 message = $"Cleared {verifiedFiles} optimized model files ({Mb(reachableBytes)}). {result.BytesRetained / 1048576d:0.#} MiB remain for other versions or uninspected roots.";
             }
-            await MainThread.InvokeOnMainThreadAsync(() => _ = new Window
+            await Dispatcher.UIThread.InvokeAsync(() => _ = new Window
             {
                 Title = "Model Cache",
                 MinWidth = 360,
                 MinHeight = 150,
                 MaxWidth = 500,
                 Content = new StackPanel { Margin = new Thickness(20), Children = { Note(message), DialogFooter(null!, null, "OK") } }
-            }.ShowDialogAsync(owner));
+            }.ShowDialog(owner));
             await Refresh();
         }));
         return panel;

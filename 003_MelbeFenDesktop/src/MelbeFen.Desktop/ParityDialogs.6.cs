@@ -122,7 +122,7 @@ internal static partial class ParityDialogs
                 StemStoragePath = string.IsNullOrWhiteSpace(stemPath.Text)
                     ? PreferenceDefaults.StemStoragePath
                     : stemPath.Text,
-                StemFileFormat = stemFormat.SelectedIndex == 1 ? StemFileFormat.Mp3 : StemFileFormat.Wav,
+                StemFileFormat = stemFormat.SelectedIndex == 1 ? StemFileFormat.Wav : StemFileFormat.Flac,
                 ColorScheme = scheme.SelectedItem as string ?? "Dark",
                 StemColors = updated,
                 DefaultEqualizerEnabled = equalizerEnabled.IsChecked == true,
@@ -133,9 +133,9 @@ internal static partial class ParityDialogs
                 PreferencesY = window?.Position.Y ?? initial.PreferencesY,
                 EndBehavior = trackEnd.SelectedIndex switch
                 {
-                    1 => TrackEndBehavior.FollowSelection,
-                    2 => TrackEndBehavior.PlaySelectedSong,
-                    _ => TrackEndBehavior.Stop
+                    1 => TrackEndBehavior.Stop,
+                    2 => TrackEndBehavior.PlayNext,
+                    _ => TrackEndBehavior.Replay
                 },
                 AudioDevices = audio,
                 AudioLatencyCalibrations = calibrations

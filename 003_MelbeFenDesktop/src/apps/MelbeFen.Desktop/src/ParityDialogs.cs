@@ -75,6 +75,16 @@ internal static partial class ParityDialogs
             IsChecked = false
         };
         compensation.IsEnabled = false;
+        var draft = new PreferencesDraft { Owner = owner, Initial = initial, SavePreferences = savePreferences, ResetSettings = resetSettings,
+            BeforeBackup = beforeBackup, AfterRestore = afterRestore, RefreshAudioDevices = refreshAudioDevices, GetAsioDriverDetails = getAsioDriverDetails,
+            ShowAsioControlPanel = showAsioControlPanel, DetectLatency = detectLatency, SaveWithStorageMove = saveWithStorageMove,
+            RecoverDefaultStorage = recoverDefaultStorage, SettingsBackupService = settingsBackupService, StemPath = stemPath, StemFormat = stemFormat,
+            Scheme = scheme, EqualizerEnabled = equalizerEnabled, EqualizerPreset = equalizerPreset, TrackEnd = trackEnd, Audio = audio,
+            Catalog = catalog, IsMac = isMac, Backend = backend, Output = output, SourceKind = sourceKind, Input = input, InputChannel = inputChannel,
+            InputChannelOffsets = inputChannelOffsets, InputRouteStatus = inputRouteStatus, ChannelMode = channelMode, SampleRate = sampleRate,
+            BitDepth = bitDepth, Buffer = buffer, AsioDriver = asioDriver, AsioInput = asioInput, AsioOutput = asioOutput,
+            Compensation = compensation, ManualCompensation = manualCompensation };
+        var controller = new PreferencesController(draft);
         manualCompensation.IsCheckedChanged += ManualChanged;
         var calibrationStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
         calibrationStatus.Classes.Add("subtle");
@@ -83,12 +93,15 @@ internal static partial class ParityDialogs
         var monitorLevel = new NumericUpDown
         {
             Minimum = -60, Maximum = 0, Increment = 1,
-            Value = audio.MonitorLevelDecibels
+            Value = (decimal)audio.MonitorLevelDecibels
         };
         var effectiveBuffer = new TextBlock { Classes = { "subtle" } };
         var sourceSelection = new AudioSourceSelectionState(audio);
         var populatingAudioDevices = false;
         var populatingAsio = false;
+        draft.CalibrationStatus = calibrationStatus; draft.Calibrations = calibrations; draft.MonitorLevel = monitorLevel;
+        draft.EffectiveBuffer = effectiveBuffer; draft.SourceSelection = sourceSelection;
+        manualCompensation.IsChecked = audio.LatencyCompensationMilliseconds != 0;
         sourceKind.SelectionChanged += (_, _) =>
         {
             if (populatingAudioDevices) return;
@@ -115,6 +128,7 @@ internal static partial class ParityDialogs
             if (populatingAudioDevices) return;
             try { sourceSelection.SwitchChannelMode(mono: channelMode.SelectedIndex == 0, isMac); }
             catch (ArgumentException) { }
+            RefreshInputChoices();
         };
         asioDriver.SelectionChanged += (_, _) => { if (populatingAsio) return;
             try { using var d = getAsioDriverDetails(asioDriver.SelectedItem?.ToString() ?? "Default ASIO Driver");
@@ -154,6 +168,7 @@ internal static partial class ParityDialogs
         UpdateAudioDependentControls();
         BackendChanged();
         var colorBoxes = new Dictionary<string, TextBox>(StringComparer.OrdinalIgnoreCase);
+        draft.ColorBoxes = colorBoxes;
         var colorPanel = BuildColorPreferences(initial, colorBoxes, owner, scheme);
         Window? window = null;
         var detectingLatency = false;
@@ -174,12 +189,13 @@ internal static partial class ParityDialogs
                 var result = await detectLatency(CommittedAudioConfiguration(
                     SelectedBackend(), sourceKind.SelectedIndex == 1 && !isMac ? AudioSourceKind.CapturedOutput : AudioSourceKind.Input,
                     input.SelectedIndex < inputChannelOffsets.Length ? inputChannelOffsets[input.SelectedIndex] : 0m, m));
-                if (!CalibrationTargetsCurrentOrOriginalRoute(result.Calibration, SelectedBackend(), sourceSelection.Configuration, initial))
+                if (!result.Succeeded) { calibrationStatus.Text = result.Message; return; }
+                if (!CalibrationTargetsCurrentOrOriginalRoute(calibrationKey, SelectedBackend(), sourceSelection.Configuration, initial))
                 { calibrationStatus.Text = "Latency calibration ignored because the selected route changed."; return; }
-                compensation.Value = result.Calibration.LatencyCompensationMilliseconds;
+                calibrations[calibrationKey] = new AudioLatencyCalibration(calibrationKey, result.CompensationMilliseconds, result.Confidence, DateTimeOffset.UtcNow);
+                compensation.Value = result.CompensationMilliseconds;
                 manualCompensation.IsChecked = false;
-                calibrations[CalibrationKey(result.Calibration.Backend, result.Calibration.Configuration) ?? calibrationKey] = result.Calibration;
-                calibrationStatus.Text = $"Measured latency: {result.Calibration.MeasuredLatencyMilliseconds:0.##} ms; compensation: {result.Calibration.LatencyCompensationMilliseconds} ms.";
+                calibrationStatus.Text = result.Message;
             }
             catch (Exception error) when (error is not OperationCanceledException)
             { calibrationStatus.Text = error.Message; }
@@ -230,7 +246,7 @@ internal static partial class ParityDialogs
                 clearModelCache,
                 stemFormat, recoverDefaultStorage is null ? null : () => RecoverStorage(owner, recoverDefaultStorage)))
             , ("Appearance", colorPanel),
-            ("Audio", BuildAudioPreferences(isMac, equalizerEnabled, equalizerPreset, trackEnd, backend, output, sourceKind, input, inputChannel, channelMode, sampleRate, bitDepth, buffer, asioDriver, asioInput, asioOutput, compensation, manualCompensation, calibrationStatus, monitorLevel, effectiveBuffer, inputRouteStatus, () => _ = AutomaticLatency(), () => _ = ConfirmAudioReset(), OpenAsioControlPanel))
+            ("Audio", BuildAudioPreferences(isMac, equalizerEnabled, equalizerPreset, trackEnd, backend, output, sourceKind, input, inputChannel, channelMode, sampleRate, bitDepth, buffer, asioDriver, asioInput, asioOutput, compensation, manualCompensation, calibrationStatus, monitorLevel, effectiveBuffer, inputRouteStatus, () => _ = ConfirmAudioReset(), OpenAsioControlPanel, () => _ = AutomaticLatency()))
         })
         {
             var button = LightButton(text, () => content.Child = body);
@@ -239,17 +255,112 @@ internal static partial class ParityDialogs
         }
         window = new Window { Title = "MelbeFenoratory Pro Preferences" };
         window.Width = 665; window.Height = 572;
+        draft.Window = window; window.Closing += controller.OnWindowClosing;
         window.MinWidth = 620; window.MinHeight = 540; window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
         if (initial.PreferencesX is { } px && initial.PreferencesY is { } py) window.Position = new PixelPoint(px, py);
         var cancel = LightButton("Cancel", () => window.Close(false)); cancel.MinWidth = 90;
         window.Closing += (_, _) => { if (detectingLatency) React(audio.LatencyCompensationMilliseconds); };
         var apply = LightButton("Apply", () => Apply(window)); apply.MinWidth = 90;
-        var save = LightButton("Save", () => { Apply(window); window.Close(true); }); save.MinWidth = 90;
+        var save = LightButton("Save", async () => { if (await ApplyPreferencesAsync()) window.Close(true); }); save.MinWidth = 90;
         window.Content = new Grid { Margin = new Thickness(18), RowDefinitions = new RowDefinitions("Auto,*,Auto"), Children = {
             catalogue, At(content, 0, 1), At(new StackPanel { Orientation = Orientation.Horizontal,
                 HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0), Children = { cancel, apply, save } }, 0, 2)
         }};
         window.ShowDialog(owner);
+
+        // The dialog's state and handlers are PreferencesDraft's and PreferencesController's; these are their names here.
+        void ManualChanged(object? sender, Avalonia.Interactivity.RoutedEventArgs e) { draft.OnManualCompensationChanged(sender, e); draft.UpdateCalibrationStatus(); }
+        AudioSourceKind SelectedSourceKind() => draft.SelectedSourceKind();
+        AudioBackendKind SelectedBackend() => draft.CurrentPreferenceAudio().Backend;
+        void RefreshInputChoices()
+        {
+            populatingAudioDevices = true;
+            try { draft.PopulatePreferenceAudioDevices(); }
+            finally { populatingAudioDevices = false; }
+        }
+        void RefreshAsioDeviceSlots() => draft.PopulatePreferenceAsioChannels();
+        void BackendChanged()
+        {
+            populatingAudioDevices = populatingAsio = true;
+            try { draft.PopulatePreferenceAudioRoutes(); }
+            finally { populatingAudioDevices = populatingAsio = false; }
+            draft.ApplyPreferenceBackend();
+        }
+        void UpdateAsioSectionVisibility()
+        {
+            try { draft.ApplyPreferenceBackend(); }
+            finally { populatingAsio = false; }
+        }
+        string? SelectedDeviceId(ComboBox box)
+        {
+            var devices = box == output || SelectedSourceKind() == AudioSourceKind.CapturedOutput ? draft.Catalog.Outputs : draft.Catalog.Inputs;
+            return box.SelectedIndex > 0 && box.SelectedIndex <= devices.Count ? devices[box.SelectedIndex - 1].Id : null;
+        }
+        IReadOnlyList<AudioDeviceDescriptor> FilteredDevices(IReadOnlyList<AudioDeviceDescriptor> devices, string asio)
+        {
+            var driver = draft.Catalog.AsioDrivers.FirstOrDefault(item => item.Name == asio);
+            return SelectedBackend() != AudioBackendKind.Asio || driver is null ? devices
+                : devices.Where(device => driver.OutputIds.Contains(device.Id) || driver.InputIds.Contains(device.Id)).ToArray();
+        }
+        void Populate(ComboBox box, IReadOnlyList<AudioDeviceDescriptor> devices, AudioSourceKind kind, out string? displayed)
+        {
+            var desired = box == output ? sourceSelection.PlaybackOutputId : sourceSelection.InputId(kind);
+            var index = devices.ToList().FindIndex(device => device.Id == desired);
+            populatingAudioDevices = true;
+            try
+            {
+                box.ItemsSource = new[] { "System default" }.Concat(devices.Select(device => device.Name)).ToArray();
+                box.SelectedIndex = index + 1;
+            }
+            finally { populatingAudioDevices = false; }
+            displayed = index >= 0 ? devices[index].Id : null;
+        }
+        // The route is read from the dialog's selectors, as the draft reads it for saving.
+        AudioDeviceConfiguration CommittedAudioConfiguration(AudioBackendKind _, AudioSourceKind __, decimal ___, double ____)
+            => draft.CurrentPreferenceAudio() with { LatencyCompensationMilliseconds = 0 };
+        string? CalibrationKey(AudioBackendKind _, AudioDeviceConfiguration __)
+        {
+            try { return draft.AudioPreferencesFingerprint(draft.CurrentPreferenceAudio()); }
+            catch (ArgumentException) { return null; }
+        }
+        bool CalibrationTargetsCurrentOrOriginalRoute(string key, AudioBackendKind routeBackend, AudioDeviceConfiguration route, DesktopPreferences original)
+            => key == CalibrationKey(routeBackend, route)
+                || original.AudioDevices is { } saved && key == AudioLatencyCalibrationKey.Create(saved, null, null);
+        void UpdateCalibrationStatus() => controller.SynchronizeAudioControls();
+        void UpdateAudioDependentControls() => controller.SynchronizeAudioControls();
+        void UpdateDetectionControls() => buffer.IsEnabled = !detectingLatency && SelectedBackend() != AudioBackendKind.Asio;
+        void ShowDetectionStatus()
+        {
+            calibrationStatus.Text = "Detecting latency: a short test signal plays on the selected output.";
+            if (window is not null) window.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.AppStarting);
+        }
+        void HideDetectionStatus() { if (window is not null) window.Cursor = Avalonia.Input.Cursor.Default; }
+        string SelectedEffectiveBufferText()
+        {
+            try
+            {
+                var selected = draft.CurrentPreferenceAudio();
+                return selected.Backend == AudioBackendKind.Asio ? effectiveBuffer.Text ?? ""
+                    : selected.BufferFrames > 0 ? $"Effective buffer: {selected.BufferFrames} frames ({selected.BufferFrames * 1000d / selected.SampleRate:0.##} ms)"
+                    : $"Effective buffer: {selected.BufferMilliseconds} ms";
+            }
+            catch (ArgumentException) { return "Select valid audio settings."; }
+        }
+        void UpdatePreferredBuffer() => effectiveBuffer.Text = SelectedEffectiveBufferText();
+        void React(int milliseconds) => compensation.Value = milliseconds;
+        Task<bool> ApplyPreferencesAsync() => controller.SavePreferences();
+        void Apply(Window target) { draft.Window = target; _ = controller.SavePreferences(); }
+        void OpenAsioControlPanel() => controller.ShowAsioControlPanelClick();
+        Task RecoverStorage(Window _, Func<Window, DesktopPreferences, Task<bool>> __) => controller.RecoverDefaultClick();
+        async Task ConfirmAudioReset()
+        {
+            if (await Confirm(window ?? owner, "Refresh audio devices",
+                    "Refresh the device lists? Selected devices that are no longer connected return to the system default.", "Refresh") != true)
+                return;
+            populatingAudioDevices = populatingAsio = true;
+            try { controller.RefreshAudioDevicesClick(); catalog = draft.Catalog; }
+            finally { populatingAudioDevices = populatingAsio = false; }
+        }
     }
 
     private static async Task BackupSettings(Window owner, Func<Task<bool>> applyPreferences, Action beforeBackup, SettingsBackupService? settingsBackupService)

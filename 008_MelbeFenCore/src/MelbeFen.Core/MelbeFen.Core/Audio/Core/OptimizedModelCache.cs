@@ -4,7 +4,12 @@ using Microsoft.Win32.SafeHandles;
 
 namespace MelbeFen.Core;
 
-public sealed record ModelCacheInventory(long Bytes, int Files, bool Available = true);
+public sealed record ModelCacheInventory(long Bytes, int Files, bool Available = true)
+{
+    public long TotalBytes => Bytes;
+    public string? ClearRestrictionReason => Available ? null
+        : "Cache size unavailable. Check cache access and contents. Inspection is limited to 4,096 entries.";
+}
 public sealed record ModelCacheClearResult(long BytesDeleted, int FilesDeleted);
 internal sealed record ModelCacheLimits(
     long Bytes = 2147483648L,
