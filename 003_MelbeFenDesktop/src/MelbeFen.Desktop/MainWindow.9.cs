@@ -67,7 +67,7 @@ public sealed partial class MainWindow : Window
             if (port != Cs18AiMcuPort.None && _cs18Decoders.TryGetValue(port, out var decoder) && decoder.TryProcess(message, out var control))
             {
                 if (control.Kind != Cs18AiControlKind.None)
-                    ApplyCs18Control(control with { Kind = Cs18ControlNames.GetValueOrDefault(control.Kind, control.Kind) });
+                    ApplyCs18Control(control);
                 return;
             }
             var result = processor.Process(message);
@@ -78,7 +78,6 @@ public sealed partial class MainWindow : Window
             else if (result.ContinuousTarget is { } target)
             {
                 var routed = RouteContinuousTarget(target, ExternalControlsTargetSelectedLane);
-                routed = ContinuousControlNames.GetValueOrDefault(routed, routed);
                 if (result.IsRelative) ApplyRelativeContinuousControl(routed, result.Value);
                 else ApplyContinuousControl(routed, result.Value);
             }
@@ -99,8 +98,8 @@ public sealed partial class MainWindow : Window
         SyncCs18Feedback();
     }
 
-    // The learn targets, device profiles and the CS18AI decoder name some controls differently from the handlers
-    // (DispatchExternalAction, ApplyContinuousControl, ApplyCs18Control); these tables join each name to the handled one.
+    // The learn targets, device profiles and keyboard names call some actions differently from DispatchExternalAction,
+    // which handles each action under one name; this table joins the other names to the handled one.
     private static readonly Dictionary<KeyboardAction, KeyboardAction> ExternalActionNames = new()
     {
         [KeyboardAction.SeekBackward] = KeyboardAction.SeekBackLarge,
@@ -147,37 +146,6 @@ public sealed partial class MainWindow : Window
         [KeyboardAction.SpeedCoarseDown] = KeyboardAction.DecreaseSpeedFast,
         [KeyboardAction.ResetDsp] = KeyboardAction.ResetPitch,
         [KeyboardAction.LoopToggle] = KeyboardAction.ToggleLoop
-    };
-
-    private static readonly Dictionary<ContinuousControlTarget, ContinuousControlTarget> ContinuousControlNames = new()
-    {
-        [ContinuousControlTarget.MasterVolume] = ContinuousControlTarget.Volume,
-        [ContinuousControlTarget.GlobalVolume] = ContinuousControlTarget.Volume,
-        [ContinuousControlTarget.Pan] = ContinuousControlTarget.MasterPan,
-        [ContinuousControlTarget.PanMaster] = ContinuousControlTarget.MasterPan,
-        [ContinuousControlTarget.SpeedControl] = ContinuousControlTarget.Speed,
-        [ContinuousControlTarget.Pitch] = ContinuousControlTarget.Semitone,
-        [ContinuousControlTarget.PitchSemitone] = ContinuousControlTarget.Semitone,
-        [ContinuousControlTarget.PitchSemitones] = ContinuousControlTarget.Semitone,
-        [ContinuousControlTarget.PitchCent] = ContinuousControlTarget.Cent,
-        [ContinuousControlTarget.PitchCents] = ContinuousControlTarget.Cent,
-        [ContinuousControlTarget.ScrubAbsolute] = ContinuousControlTarget.Scrub,
-        [ContinuousControlTarget.TrackVolume] = ContinuousControlTarget.SelectedLaneVolume,
-        [ContinuousControlTarget.LaneVolume] = ContinuousControlTarget.SelectedLaneVolume,
-        [ContinuousControlTarget.VolumeLane] = ContinuousControlTarget.SelectedLaneVolume,
-        [ContinuousControlTarget.TrackPan] = ContinuousControlTarget.SelectedLanePan,
-        [ContinuousControlTarget.LanePan] = ContinuousControlTarget.SelectedLanePan,
-        [ContinuousControlTarget.PanLane] = ContinuousControlTarget.SelectedLanePan
-    };
-
-    private static readonly Dictionary<Cs18AiControlKind, Cs18AiControlKind> Cs18ControlNames = new()
-    {
-        [Cs18AiControlKind.LaneVolume] = Cs18AiControlKind.Volume,
-        [Cs18AiControlKind.SelectLane] = Cs18AiControlKind.Select,
-        [Cs18AiControlKind.ToggleLaneMute] = Cs18AiControlKind.Mute,
-        [Cs18AiControlKind.ToggleLaneSolo] = Cs18AiControlKind.Solo,
-        [Cs18AiControlKind.SelectedTargetPanDelta] = Cs18AiControlKind.Pan,
-        [Cs18AiControlKind.GlobalVolume] = Cs18AiControlKind.MasterVolume
     };
 
     private async Task CheckForUpdatesAsync(bool manual)
