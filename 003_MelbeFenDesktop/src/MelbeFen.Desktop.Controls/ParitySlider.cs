@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 
 namespace MelbeFen.Desktop;
 
@@ -9,6 +10,18 @@ namespace MelbeFen.Desktop;
 /// </summary>
 public class ParitySlider : Slider
 {
+    public ParitySlider()
+    {
+        DoubleTapped += (_, e) => { Value = ResetValue; e.Handled = true; };
+        // The Slider template's track handles pointer events, so the right-click reset listens before it.
+        AddHandler(PointerReleasedEvent, (_, e) =>
+        {
+            if (e.InitialPressMouseButton != MouseButton.Right) return;
+            Value = ResetValue;
+            e.Handled = true;
+        }, RoutingStrategies.Tunnel, handledEventsToo: true);
+    }
+
     protected override Type StyleKeyOverride => typeof(Slider);
 
     public double ResetValue { get; set; }
@@ -31,21 +44,5 @@ public class ParitySlider : Slider
         }
         Value = Math.Clamp(Value + delta, Minimum, Maximum);
         e.Handled = true;
-    }
-
-    protected override void OnPointerReleased(PointerReleasedEventArgs e)
-    {
-        if (e.InitialPressMouseButton == MouseButton.Right)
-        {
-            Value = ResetValue;
-            e.Handled = true;
-            return;
-        }
-        base.OnPointerReleased(e);
-    }
-
-    public ParitySlider()
-    {
-        DoubleTapped += (_, e) => { Value = ResetValue; e.Handled = true; };
     }
 }

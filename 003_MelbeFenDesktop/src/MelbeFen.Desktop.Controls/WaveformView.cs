@@ -151,12 +151,13 @@ public sealed class WaveformView : Control
     {
         base.OnPointerReleased(e);
         if (_pressPoint is not { } press) return;
+        var dragged = _dragging;
         _pressPoint = null;
+        _dragging = false;
         e.Pointer.Capture(null);
         var point = e.GetPosition(this);
-        if (_dragging)
+        if (dragged)
         {
-            _dragging = false;
             var start = TimeAt(Math.Min(press.X, point.X));
             var end = TimeAt(Math.Max(press.X, point.X));
             if (end > start)
