@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
 using MelbeFen.Core;
+using MelbeFen.Pro.Features;
 using MelbeFen.StemSeparation.Spike;
 
 namespace MelbeFen.Tests.Stems;
@@ -53,13 +54,56 @@ public sealed class StemWorkerTests : IDisposable
         Assert.Empty(Directory.EnumerateFiles(Path.Combine(_root, "out"), "*.wav"));
     }
 
-    // Writes a test model and a one-second stereo sine track; without pinnedHash the worker expects the test model's hash.
-    (float[] Mix, string[] Args) Prepare(bool pinnedHash, StemFileFormat format = StemFileFormat.Wav)
+    [Fact]
+    public async Task ServiceRunsTheProProgramAsWorkerAndReportsItsProgress()
     {
-        var model = Path.Combine(_root, "model.onnx");
+        Prepare(pinnedHash: true);
+        var reports = new List<StemCreationProgress>();
+        using var service = Service();
+
+        await service.CreateAsync(Path.Combine(_root, "track.wav"), Path.Combine(_root, "out"), new Reports(reports.Add),
+            CancellationToken.None, TimeSpan.FromSeconds(1), StemFileFormat.Flac, StemDestinationPolicy.DeleteOnClose);
+
+        Assert.Equal(StemFileFormat.Flac, StemCacheSets.Discover(Path.Combine(_root, "out"))?.Format);
+        Assert.Equal(new StemCreationProgress("Decoding audio", 0, 0), reports[0]);
+        Assert.Contains(new StemCreationProgress("Separating stems", 1, 1), reports);
+        Assert.Equal(new StemCreationProgress("Writing stems", 6, 6), reports[^1]);
+        Assert.Null(service.RetainedWorkspaceId);
+        Assert.False(service.CleanupIncomplete);
+    }
+
+    [Fact]
+    public async Task CancellingEndsTheWorkerAndRemovesItsWorkspace()
+    {
+        Prepare(pinnedHash: true, frames: 30 * 44_100);
+        using var cancellation = new CancellationTokenSource();
+        using var service = Service();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.CreateAsync(Path.Combine(_root, "track.wav"),
+            Path.Combine(_root, "out"), new Reports(_ => cancellation.Cancel()), cancellation.Token, TimeSpan.FromSeconds(30),
+            StemFileFormat.Wav, StemDestinationPolicy.DeleteOnClose));
+
+        Assert.Null(StemCacheSets.Discover(Path.Combine(_root, "out")));
+        Assert.Empty(Directory.EnumerateDirectories(Path.Combine(_root, "out")));
+        Assert.Null(service.RetainedWorkspaceId);
+    }
+
+    // The Pro program beside the tests is the worker; the service expects the test model's hash.
+    StemWorkerService Service() => new(_root, Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "MelbeFen.Desktop.exe" : "MelbeFen.Desktop"),
+        Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(_root, "models", "htdemucs_6s.onnx")))).ToLowerInvariant());
+
+    sealed class Reports(Action<StemCreationProgress> report) : IProgress<StemCreationProgress>
+    {
+        public void Report(StemCreationProgress value) => report(value);
+    }
+
+    // Writes a test model where the service looks for it and a stereo sine track; without pinnedHash the worker expects the test model's hash.
+    (float[] Mix, string[] Args) Prepare(bool pinnedHash, StemFileFormat format = StemFileFormat.Wav, int frames = 44_100)
+    {
+        var model = Path.Combine(Directory.CreateDirectory(Path.Combine(_root, "models")).FullName, "htdemucs_6s.onnx");
         File.WriteAllBytes(model, TestModel(Gains));
         var track = Path.Combine(_root, "track.wav");
-        var mix = WriteSineWav(track, 44_100);
+        var mix = WriteSineWav(track, frames);
         string[] args = ["--source", track, "--output", Path.Combine(_root, "out"), "--model", model,
             "--ffmpeg", Path.Combine(AppContext.BaseDirectory, "ffmpeg", "ffmpeg"), "--format", format.ToString(), "--policy", "OverwriteVerified"];
         return pinnedHash ? (mix, args)
