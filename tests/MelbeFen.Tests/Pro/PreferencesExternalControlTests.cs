@@ -111,6 +111,44 @@ public sealed class PreferencesDialogTests
 public sealed class ExternalControlStreamTests
 {
     [AvaloniaFact]
+    public async Task Learned_fader_is_applied_and_the_window_keeps_its_placement()
+    {
+        var folder = Directory.CreateTempSubdirectory("melbefen-pro-learn-").FullName;
+        Environment.SetEnvironmentVariable("MELBEFEN_MIDI_DIRECTORY", folder);
+        Environment.SetEnvironmentVariable("MELBEFEN_MIDI_PORTS", "Test Fader");
+        try
+        {
+            ExternalControlSettings? applied = null;
+            var placement = Path.Combine(folder, "external-control-window.json");
+            var window = new DesktopExternalControlWindow(new ExternalControlSettings(DeviceEnabled: new() { ["Test Fader"] = true }),
+                settings => { applied = settings; return true; }, placement, () => { });
+            window.Show();
+            Find<TabControl>(window, _ => true).SelectedIndex = 2;
+            var label = Find<TextBlock>(window, text => text.Text == "Global volume");
+            var cell = (Border)label.Parent!;
+            var learn = ((Grid)cell.Parent!).Children.OfType<Border>().Where(border => Grid.GetRow(border) == Grid.GetRow(cell))
+                .Select(border => border.Child).OfType<Button>().Single(button => button.Content as string == "Learn");
+            PreferencesDialogTests.Click(learn);
+
+            File.AppendAllText(Path.Combine(folder, "Test Fader.in"), "B0 07 10\nB0 07 20\nB0 07 30\n");
+            await PreferencesDialogTests.WaitAsync(() => Find<Button>(window, button => button.Content as string == "Apply").IsEnabled);
+            PreferencesDialogTests.Click(Find<Button>(window, button => button.Content as string == "Apply"));
+
+            var binding = Assert.Single(applied!.DeviceContinuousBindings!["Test Fader"]);
+            Assert.Equal(("B0:07", ContinuousControlTarget.MasterVolume), (binding.MessageKey, binding.Target));
+            window.Close();
+            Assert.True(File.Exists(placement));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MELBEFEN_MIDI_DIRECTORY", null);
+            Environment.SetEnvironmentVariable("MELBEFEN_MIDI_PORTS", null);
+        }
+    }
+
+    private static T Find<T>(Window window, Func<T, bool> match) where T : Control => PreferencesDialogTests.Find(window, match);
+
+    [AvaloniaFact]
     public async Task A_fader_message_on_the_enabled_surface_moves_the_bound_volume()
     {
         var folder = Directory.CreateTempSubdirectory("melbefen-pro-midi-").FullName;
