@@ -151,7 +151,7 @@ internal static partial class ParityDialogs
             || !Directory.EnumerateFileSystemEntries(PreferenceDefaults.StemStoragePath).Any())
             return;
         if (await Confirm(dialogOwner, "Recover default stem folders",
-                "Stem folders remain in the default storage location. Move them into the selected folder?", "Recover") == true)
+                "Stem folders remain in the default storage location. Apply the selected folder and move them into it?", "Recover") == true)
             await recoverDefaultStorage();
     }
 

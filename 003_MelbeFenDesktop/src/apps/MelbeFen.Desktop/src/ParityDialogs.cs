@@ -351,7 +351,11 @@ internal static partial class ParityDialogs
         Task<bool> ApplyPreferencesAsync() => controller.SavePreferences();
         void Apply(Window target) { draft.Window = target; _ = controller.SavePreferences(); }
         void OpenAsioControlPanel() => controller.ShowAsioControlPanelClick();
-        Task RecoverStorage(Window _, Func<Window, DesktopPreferences, Task<bool>> __) => controller.RecoverDefaultClick();
+        // Recovery moves the default folders into the applied location, so the chosen one is applied first.
+        async Task RecoverStorage(Window _, Func<Window, DesktopPreferences, Task<bool>> __)
+        {
+            if (await controller.SavePreferences()) await controller.RecoverDefaultClick();
+        }
         async Task ConfirmAudioReset()
         {
             if (await Confirm(window ?? owner, "Refresh audio devices",
