@@ -243,6 +243,43 @@ public sealed class ProFileTests
         Assert.Throws<InvalidDataException>(() => OpenWithRequest.Create(Enumerable.Range(0, 257).Select(i => $"{i}.wav"), "/music"));
     }
 
+    [Theory]
+    [InlineData("linux-x64", 2, true)]
+    [InlineData("win-x64", 2, false)]
+    [InlineData("linux-x64", 1, false)]
+    public async Task Public_release_is_offered_only_for_this_build_and_a_newer_revision(string rid, int revision, bool offered)
+    {
+        var build = new Version(AppIdentity.AssemblyVersion);
+        var version = $"{build.Major}.{build.Minor}.{build.Build}";
+        var manifest = JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object?>
+        {
+            ["schema"] = 1, ["product"] = PublicProReleaseTrust.Product, ["edition"] = PublicProReleaseTrust.Edition,
+            ["channel"] = PublicProReleaseTrust.Channel, ["rid"] = rid, ["version"] = version, ["releaseRevision"] = revision,
+            ["minimumVersion"] = null, ["minimumReleaseRevision"] = null, ["releasedUtc"] = DateTimeOffset.UtcNow.ToString("O"),
+            ["assets"] = new Dictionary<string, object> { [$"MelbeFen-Pro-{rid}-{version}.zip"] = new { sha256 = new string('a', 64), size = 10 } }
+        });
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = new System.Net.HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        var serving = Task.Run(async () =>
+        {
+            var context = await server.GetContextAsync();
+            Assert.Equal("/releases/public-channel/manifest-v1.json", context.Request.Url!.AbsolutePath);
+            context.Response.ContentLength64 = manifest.Length;
+            await context.Response.OutputStream.WriteAsync(manifest);
+            context.Response.Close();
+        });
+        using var discovery = new PublicProUpdateDiscovery(new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") });
+        var result = await discovery.CheckAsync(version, 1, "linux-x64");
+        await serving;
+        Assert.Equal(offered, result.IsAvailable);
+        Assert.Equal(offered, result.Release?.ReleaseRevision == revision);
+    }
+
     [Fact]
     public void Recording_peaks_start_at_the_recorded_frame()
     {
