@@ -1,6 +1,7 @@
 // Stand-in for the Core Audio hardware behind MiniAudioOutput: one virtual output wired to one virtual input.
-// What any process renders to the output is mixed on a shared bus (a memory-mapped file, so the isolated
-// capture helper hears its parent); the input hears the bus a fixed latency later and a little quieter.
+// What is rendered to the output is mixed on a bus (a memory-mapped file named by MELBEFEN_VIRTUAL_DEVICE_BUS,
+// by default one per program run, which the processes it starts inherit, so the isolated capture helper
+// hears its parent); the input hears the bus a fixed latency later and a little quieter.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO.MemoryMappedFiles;
@@ -18,6 +19,7 @@ internal sealed class VirtualAudioDevice
     private const int Slots = BusRate * 2;
     private const int SlotBytes = 16; // bus frame number, left, right
 
+    private const string BusVariable = "MELBEFEN_VIRTUAL_DEVICE_BUS";
     private static readonly ConcurrentDictionary<string, VirtualAudioDevice> Buses = new();
     private readonly MemoryMappedViewAccessor _view;
 
@@ -29,14 +31,19 @@ internal sealed class VirtualAudioDevice
     public static string InputName =>
         Environment.GetEnvironmentVariable("MELBEFEN_VIRTUAL_INPUT_NAME") is { Length: > 0 } name ? name : "MelbeFen Virtual Input";
 
-    /// <summary>The bus named by MELBEFEN_VIRTUAL_DEVICE_BUS (or the user's default); mapped once per process.</summary>
+    /// <summary>The bus named by MELBEFEN_VIRTUAL_DEVICE_BUS (else this run's own); mapped once per process.</summary>
     public static VirtualAudioDevice Open()
     {
-        var path = Environment.GetEnvironmentVariable("MELBEFEN_VIRTUAL_DEVICE_BUS") is { Length: > 0 } configured
-            ? configured
-            : Path.Combine(Path.GetTempPath(), $"melbefen-virtual-device-{Environment.UserName}.bus");
-        return Buses.GetOrAdd(Path.GetFullPath(path), static path =>
+        var path = Environment.GetEnvironmentVariable(BusVariable);
+        var own = string.IsNullOrEmpty(path);
+        if (own)
         {
+            path = Path.Combine(Path.GetTempPath(), $"melbefen-virtual-device-{Environment.ProcessId}.bus");
+            Environment.SetEnvironmentVariable(BusVariable, path);
+        }
+        return Buses.GetOrAdd(Path.GetFullPath(path), path =>
+        {
+            if (own) AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(path);
             var stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
             if (stream.Length < (long)Slots * SlotBytes) stream.SetLength((long)Slots * SlotBytes);
             return new VirtualAudioDevice(MemoryMappedFile.CreateFromFile(
