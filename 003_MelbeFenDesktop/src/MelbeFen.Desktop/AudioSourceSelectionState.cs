@@ -45,10 +45,10 @@ internal sealed class AudioSourceSelectionState
         Configuration = Configuration with { SourceKind = kind, InputDeviceId = InputId(kind) };
     }
 
-    /// <summary>Switches between mono and stereo recording; an invalid result leaves the route unchanged.</summary>
+    /// <summary>Switches between mono and stereo recording (on macOS from an input); an invalid result leaves the route unchanged.</summary>
     public void SwitchChannelMode(bool mono, bool isMac)
     {
-        RequireSource(Configuration.SourceKind, isMac);
+        if (isMac && Configuration.SourceKind != AudioSourceKind.Input) SwitchChannelMode(AudioSourceKind.Input, isMac);
         Configuration = (Configuration with { ChannelMode = mono ? RecordingChannelMode.Mono : RecordingChannelMode.Stereo }).Validate();
     }
 
