@@ -79,12 +79,15 @@ public sealed class FreeWindowTests
     }
 
     [AvaloniaFact]
-    public async Task Free_default_shortcut_acts_on_the_window()
+    public async Task Free_default_shortcuts_and_F1_help_act_on_the_window()
     {
         var path = FreeTestAudio.WriteSine(seconds: 2);
         using var playback = new FreePlaybackService();
-        var window = new MainWindow(playback, _ => true);
+        var links = new List<Uri>();
+        var window = new MainWindow(playback, uri => { links.Add(uri); return true; });
         window.Show();
+        window.KeyPress(Key.F1, RawInputModifiers.None, PhysicalKey.F1, null);
+        Assert.Contains("<h1>MelbeFenoratory Free Help</h1>", File.ReadAllText(Assert.Single(links).LocalPath));
         await window.OpenTrackAsync(path);
         var speed = Find<ParitySlider>(window, s => AutomationProperties.GetName(s) == "Speed");
         var gesture = KeyboardMapping.DefaultsFor(ProductEdition.Free).GesturesFor(KeyboardAction.SpeedUpLarge)[0];
