@@ -16,7 +16,8 @@ internal static class XdgOpen
         try
         {
             using var process = Process.Start(new ProcessStartInfo("xdg-open") { ArgumentList = { target }, UseShellExecute = false });
-            return process is not null;
+            // xdg-open ends at once when it finds no program for the target; a program it starts may keep it running.
+            return process is not null && (!process.WaitForExit(TimeSpan.FromSeconds(2)) || process.ExitCode == 0);
         }
         catch (Win32Exception)
         {
