@@ -30,6 +30,8 @@ internal sealed class NewSongRecordingWindow : Window
     private WaveFileWriter? _writer;
     private long _frames;
     private long _recordingStartFrames;
+    private double _maximumSeconds;
+    private double? _stopAfterSecondsLimit;
     private bool _recording;
     private string? _existingSong;
 
@@ -69,6 +71,8 @@ internal sealed class NewSongRecordingWindow : Window
         };
     }
 
+    internal Func<FilePickerSaveOptions, Task<string?>>? SavePathPicker { get; set; }
+
     /// <summary>Opens an existing song in the editor; recording continues after its end.</summary>
     public async Task LoadExistingSongAsync(string path)
     {
@@ -97,7 +101,12 @@ internal sealed class NewSongRecordingWindow : Window
         _record.IsEnabled = false;
         try
         {
-            lock (_gate) _recordingStartFrames = _frames;
+            lock (_gate)
+            {
+                _recordingStartFrames = _frames;
+                _maximumSeconds = (double)(_minutes.Value ?? 5) * 60;
+                _stopAfterSecondsLimit = _stopAfter.IsChecked == true ? (double)(_stopAfterSeconds.Value ?? 300) : null;
+            }
             _playback.CaptureData += OnCaptureData;
             _recording = true;
             if (!_playback.IsCapturing) await _playback.StartCaptureReadyAsync(false, _audio.MonitorLevelDecibels);
@@ -147,8 +156,7 @@ internal sealed class NewSongRecordingWindow : Window
             if (_writer is null) return false;
             var seconds = (double)_frames / _writer.WaveFormat.SampleRate;
             var recorded = (double)(_frames - _recordingStartFrames) / _writer.WaveFormat.SampleRate;
-            return seconds >= (double)(_minutes.Value ?? 5) * 60
-                || _stopAfter.IsChecked == true && recorded >= (double)(_stopAfterSeconds.Value ?? 300);
+            return seconds >= _maximumSeconds || recorded >= _stopAfterSecondsLimit;
         }
     }
 
@@ -176,7 +184,7 @@ internal sealed class NewSongRecordingWindow : Window
             lengthMilliseconds = _frames * 1000 / _writer.WaveFormat.SampleRate;
             _writer.Flush();
         }
-        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        var options = new FilePickerSaveOptions
         {
             Title = "Save song",
             SuggestedFileName = _existingSong is null ? "New song.wav" : Path.GetFileNameWithoutExtension(_existingSong) + " (edited).wav",
@@ -185,8 +193,10 @@ internal sealed class NewSongRecordingWindow : Window
                 new("WAV audio") { Patterns = ["*.wav"] },
                 new("AIFF audio") { Patterns = ["*.aiff"] },
                 new("Ogg Vorbis") { Patterns = ["*.ogg"] }]
-        });
-        var path = file?.TryGetLocalPath();
+        };
+        var path = SavePathPicker is null
+            ? (await StorageProvider.SaveFilePickerAsync(options))?.TryGetLocalPath()
+            : await SavePathPicker(options);
         if (path is null) return;
         if (_existingSong is not null && string.Equals(Path.GetFullPath(path), _existingSong, StringComparison.OrdinalIgnoreCase))
         {

@@ -165,6 +165,33 @@ public sealed class ProMainWindowTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task Song_editor_continues_an_existing_song_and_saves_it()
+    {
+        var song = ProTestAudio.WriteSine(seconds: 1);
+        var saved = Path.Combine(Path.GetDirectoryName(song)!, "edited.ogg");
+        using var playback = new DesktopPlaybackService();
+        var owner = new Window();
+        owner.Show();
+        var editor = new NewSongRecordingWindow(playback, new MelbeFen.Audio.SoundTouch.AudioDeviceConfiguration(), 5, false, null)
+        {
+            SavePathPicker = _ => Task.FromResult<string?>(saved)
+        };
+        await editor.LoadExistingSongAsync(song);
+        var result = editor.ShowDialog<NewSongRecordingResult?>(owner);
+        var record = Find<Button>(editor, button => button.Content as string == "Record");
+        Click(record);
+        await WaitAsync(() => playback.IsCapturing);
+        await WaitAsync(() => record.Content as string == "Stop");
+        await Task.Delay(700);
+        Click(Find<Button>(editor, button => button.Content as string == "Save..."));
+        var song2 = await result.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal(saved, song2?.Path);
+        Assert.False(playback.IsCapturing);
+        using var check = new NormalizedAudioImporterCheck(saved);
+        Assert.InRange(check.Duration.TotalMilliseconds, 1500, 3000);
+    }
+
     private static MainWindow CreateWindow(string data, DesktopPlaybackService playback, Func<Avalonia.Platform.Storage.FilePickerSaveOptions, Task<string?>>? savePicker = null)
         => new(data, playback: playback, playlistSavePathPicker: savePicker,
             publicProUpdateDiscovery: new PublicProUpdateDiscovery(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }));
