@@ -77,9 +77,9 @@ public sealed class ProMainWindowTests
         await WaitAsync(() => playback.PositionMilliseconds > 300);
         Assert.Equal(MelbeFen.Audio.SoundTouch.AudioOutputState.Playing, playback.State);
 
-        Click(Find<Button>(window, button => ToolTip.GetTip(button) is "Set loop start (NumPad 1)"));
+        Click(Find<Button>(window, button => ToolTip.GetTip(button) is string tip && tip.StartsWith("Set loop start")));
         await WaitAsync(() => playback.PositionMilliseconds > playback.LoopStartMilliseconds + 600);
-        Click(Find<Button>(window, button => ToolTip.GetTip(button) is "Set loop end (NumPad 3)"));
+        Click(Find<Button>(window, button => ToolTip.GetTip(button) is string tip && tip.StartsWith("Set loop end")));
         Click(Find<Button>(window, button => ToolTip.GetTip(button) is "Enable or disable loop"));
         Assert.True(playback.LoopEnabled);
         var (loopStart, loopEnd) = (playback.LoopStartMilliseconds, playback.LoopEndMilliseconds);
@@ -87,7 +87,7 @@ public sealed class ProMainWindowTests
         await Task.Delay(1200);
         Assert.InRange(playback.PositionMilliseconds, loopStart, loopEnd + 150);
 
-        Find<ParitySlider>(window, slider => slider.Maximum == 2 && slider.Minimum == .2).Value = .5;
+        Find<ParitySlider>(window, slider => slider.Minimum == .2).Value = .5;
         Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == "50%");
 
         window.Close();
@@ -99,7 +99,7 @@ public sealed class ProMainWindowTests
         await WaitAsync(() => restoredPlayback.LengthMilliseconds > 0);
         Assert.Equal([Path.GetFileName(track)], Playlist(restored));
         Assert.Equal((loopStart, loopEnd), (restoredPlayback.LoopStartMilliseconds, restoredPlayback.LoopEndMilliseconds));
-        Assert.Equal(.5, Find<ParitySlider>(restored, slider => slider.Maximum == 2 && slider.Minimum == .2).Value, 3);
+        Assert.Equal(.5, Find<ParitySlider>(restored, slider => slider.Minimum == .2).Value, 3);
         restored.Close();
         restoredPlayback.Dispose();
     }
@@ -193,7 +193,7 @@ public sealed class ProMainWindowTests
     }
 
     private static MainWindow CreateWindow(string data, DesktopPlaybackService playback, Func<Avalonia.Platform.Storage.FilePickerSaveOptions, Task<string?>>? savePicker = null)
-        => new(data, playback: playback, playlistSavePathPicker: savePicker,
+        => new(data, productionLayout: true, playback: playback, playlistSavePathPicker: savePicker,
             publicProUpdateDiscovery: new PublicProUpdateDiscovery(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }));
 
     private static async Task ShowAsync(Window window)
