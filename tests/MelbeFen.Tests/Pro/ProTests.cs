@@ -308,6 +308,29 @@ public sealed class ProFileTests
     }
 
     [Fact]
+    public async Task Second_instance_hands_its_files_to_the_first_and_ends()
+    {
+        var data = Directory.CreateTempSubdirectory("melbefen-pro-instance-").FullName;
+        var track = ProTestAudio.WriteSine(seconds: 1);
+        using var owner = WindowsOpenWithHost.Enter(data, [track], _ => { }, out var ownerExit)!;
+        Assert.Equal(0, ownerExit);
+        Assert.Equal([track], owner.InitialRequest!.Paths);
+        var received = new TaskCompletionSource<OpenWithRequest>();
+        owner.Start((request, token) =>
+        {
+            received.TrySetResult(request);
+            _ = Task.Run(() => owner.Complete(request.Id));
+            return Task.FromResult("queued");
+        });
+
+        string? failure = null;
+        var second = await Task.Run(() => WindowsOpenWithHost.Enter(data, [track, "notes.txt"], message => failure = message, out var exit) is null ? exit : -1);
+        Assert.Equal(0, second);
+        Assert.Null(failure);
+        Assert.Equal([track], (await received.Task).Paths);
+    }
+
+    [Fact]
     public void Recording_peaks_start_at_the_recorded_frame()
     {
         var aligned = RecordingWaveformAlignment.Align([1f, .5f], count: 10, lengthMilliseconds: 10_000,

@@ -60,7 +60,6 @@ internal sealed class WindowsOpenWithHost : IDisposable
         {
             using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.CurrentUserOnly);
             pipe.Connect((int)TimeSpan.FromSeconds(10).TotalMilliseconds);
-            pipe.ReadTimeout = (int)ClientTimeout.TotalMilliseconds;
             var message = JsonSerializer.SerializeToUtf8Bytes(new HandOverMessage(args, Environment.CurrentDirectory));
             WriteMessage(pipe, message);
             var answer = Encoding.UTF8.GetString(ReadMessage(pipe));
@@ -159,8 +158,8 @@ internal sealed class WindowsOpenWithHost : IDisposable
                 }
                 if (delivered is not null)
                 {
-                    answer = request.Paths.Length == 0 ? "completed" : await _admit!(request, _stop.Token).ConfigureAwait(false);
-                    if (answer == "queued" && request.Paths.Length > 0)
+                    answer = await _admit!(request, _stop.Token).ConfigureAwait(false);
+                    if (answer == "queued")
                     {
                         await delivered.Task.WaitAsync(ClientTimeout, _stop.Token).ConfigureAwait(false);
                         answer = "completed";
@@ -199,7 +198,6 @@ internal sealed class WindowsOpenWithHost : IDisposable
     {
         StopAdmission();
         _stop.Cancel();
-        _stop.Dispose();
         try { _ownership.ReleaseMutex(); } catch (ApplicationException) { }
         _ownership.Dispose();
     }
