@@ -192,6 +192,33 @@ public sealed class ProMainWindowTests
         Assert.InRange(check.Duration.TotalMilliseconds, 1500, 3000);
     }
 
+    [AvaloniaFact]
+    public async Task Layout_editor_adds_a_container_in_free_space_and_the_layout_reloads()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("melbefen-pro-layout-").FullName, "containers.json");
+        Dictionary<string, DashboardCard> Cards() => ContainerLayout.CreateDefault().Containers().SelectMany(node => node.Cards)
+            .ToDictionary(key => key, key => new DashboardCard(key, key.ToUpperInvariant(), new TextBlock { Text = key }, default));
+        var dashboard = new ContainerDashboard(Cards(), path) { Height = 1600 };
+        var window = new Window { Width = 1400, Height = 1700, Content = dashboard };
+        window.Show();
+        dashboard.SetEditing(true);
+        window.UpdateLayout();
+        var before = dashboard.Document.Containers().Count();
+
+        var free = dashboard.TranslatePoint(new Point(40, 1500), window)!.Value;
+        window.MouseDown(free, MouseButton.Right);
+        window.MouseUp(free, MouseButton.Right);
+        var add = ((IEnumerable<object>)((ContextMenu)dashboard.ContextMenu!).ItemsSource!).OfType<MenuItem>().Single();
+        Assert.Equal("Add container here", add.Header);
+        Click(add);
+        await WaitAsync(() => dashboard.Document.Containers().Count() == before + 1);
+
+        var reloaded = new ContainerDashboard(Cards(), path);
+        Assert.Equal(before + 1, reloaded.Document.Containers().Count());
+        Assert.True(reloaded.Document.Freeform);
+        window.Close();
+    }
+
     private static MainWindow CreateWindow(string data, DesktopPlaybackService playback, Func<Avalonia.Platform.Storage.FilePickerSaveOptions, Task<string?>>? savePicker = null)
         => new(data, productionLayout: true, playback: playback, playlistSavePathPicker: savePicker,
             publicProUpdateDiscovery: new PublicProUpdateDiscovery(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }));
