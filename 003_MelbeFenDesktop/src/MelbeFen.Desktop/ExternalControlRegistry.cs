@@ -24,7 +24,7 @@ internal static class DesktopExternalControlCatalog
             .ToArray();
 
     public static IReadOnlyList<DesktopExternalLearnTarget> ContinuousTargets { get; } =
-        Enum.GetValues<ContinuousControlTarget>()
+        Enum.GetValues<ContinuousControlTarget>().Distinct()
             .Select(target => new DesktopExternalLearnTarget(ContinuousLabel(target), ContinuousTarget: target))
             .OrderBy(target => target.Label, NaturalStringComparer.Instance)
             .ToArray();
