@@ -1,7 +1,9 @@
 // Stand-in for the miniaudio/Core Audio output and capture device (there is no sound card here).
 // A clock thread pulls the source in real time and renders it to the virtual device; the capture side
 // records the virtual input (the output, VirtualAudioDevice.LatencyMilliseconds later and quieter) with
-// Stopwatch timestamps. MELBEFEN_VIRTUAL_DEVICE_WAV names a WAV file that receives what is rendered.
+// Stopwatch timestamps. Like a device, the output reads one buffer period ahead of what sounds (on average, in
+// 10 ms blocks): Play fills that buffer at once, then a block is read as each one finishes sounding.
+// MELBEFEN_VIRTUAL_DEVICE_WAV names a WAV file that receives what is rendered.
 using System.Diagnostics;
 using MelbeFen.Audio.SoundTouch;
 using NAudio.Wave;
@@ -114,12 +116,15 @@ public sealed class MiniAudioOutput : IAudioOutput, IAudioCaptureEndpoint
         int channels = format.Channels, frames = Math.Max(1, format.SampleRate / BlocksPerSecond);
         var buffer = new float[frames * channels];
         long start = Stopwatch.GetTimestamp(), block = 0;
+        long ahead = Math.Max(0, (_configuration.BufferFrames > 0
+            ? VirtualAudioDevice.Ticks(_configuration.BufferFrames, _configuration.SampleRate)
+            : VirtualAudioDevice.Ticks(_configuration.BufferMilliseconds, 1000)) - VirtualAudioDevice.Ticks(frames, format.SampleRate) / 2);
         while (Volatile.Read(ref _renderGeneration) == generation)
         {
             long due = start + VirtualAudioDevice.Ticks(block * frames, format.SampleRate);
-            long wait = due - Stopwatch.GetTimestamp();
+            long wait = due - ahead - Stopwatch.GetTimestamp();
             if (wait > 0) { Thread.Sleep(TimeSpan.FromSeconds(wait / (double)Stopwatch.Frequency)); continue; }
-            if (-wait > Stopwatch.Frequency / 5) { start = Stopwatch.GetTimestamp(); block = 0; due = start; }
+            if (-wait - ahead > Stopwatch.Frequency / 5) { start = Stopwatch.GetTimestamp(); block = 0; due = start; }
             lock (_readGate)
             {
                 if (Volatile.Read(ref _renderGeneration) != generation) return;

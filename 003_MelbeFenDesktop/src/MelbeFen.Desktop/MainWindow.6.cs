@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window
             _recordingTimelineOffsetMilliseconds = (long)Math.Round(
                 metadata.SourceStartFrame * 1000.0 / 48000.0);
             _recordingSourceDurationMilliseconds = (long)Math.Round(
-                metadata.DurationMilliseconds / Math.Max(0.01, metadata.CaptureSpeed));
+                metadata.DurationMilliseconds * metadata.CaptureSpeed);
             _recordingControls.Waveform.DurationMilliseconds = _playback.LengthMilliseconds;
             ApplyStemMix();
         }
@@ -102,11 +102,11 @@ public sealed partial class MainWindow : Window
         var bridged = _playback.WaveformPeaks;
         if (takePeaks.Count == 0 || bridged.Count == 0 || _playback.LengthMilliseconds <= 0)
             return takePeaks;
-        var captureWallDurationMilliseconds = metadata.DurationMilliseconds
-            / Math.Max(0.01, metadata.CaptureSpeed);
+        var takeTimelineMilliseconds = metadata.DurationMilliseconds
+            * metadata.CaptureSpeed;
         return RecordingWaveformAlignment.Align(takePeaks, bridged.Count,
             _playback.LengthMilliseconds, metadata.SourceStartFrame,
-            captureWallDurationMilliseconds, 48000);
+            takeTimelineMilliseconds, 48000);
     }
 
     private void ApplyTheme(string colorScheme)
@@ -158,10 +158,10 @@ public sealed partial class MainWindow : Window
         // Peaks are captured in device source time.  Convert their retained
         // extent through the active speed and copy the full history into a linear,
         // aligned track-coordinate lane rather than restricting its visible width.
-        var captureWallMilliseconds = _liveRecordingCapturedFrames * 1000.0 / Math.Max(1, _liveRecordingSampleRate)
-            / Math.Max(0.01, _liveRecordingSpeed);
+        var takeTimelineMilliseconds = _liveRecordingCapturedFrames * 1000.0 / Math.Max(1, _liveRecordingSampleRate)
+            * _liveRecordingSpeed;
         var recordingBuckets = Math.Clamp((int)Math.Round(
-            captureWallMilliseconds / _playback.LengthMilliseconds * buckets.Length),
+            takeTimelineMilliseconds / _playback.LengthMilliseconds * buckets.Length),
             1, buckets.Length - startBucket);
         for (var index = 0; index < recordingBuckets; index++)
         {

@@ -153,6 +153,7 @@ public sealed class ProFeaturesTests : IDisposable
     [Theory]
     [InlineData(true, 10_000, 9_520)]
     [InlineData(false, 0, 24_240)]
+    [InlineData(false, 14_000, 13_520)]
     public void FirstPacketFrameComesFromThePlayheadOrFromPlaybackStart(bool wasPlaying, long position, long expected)
     {
         // 960 frames at 48 kHz = 20 ms of input at half speed = 480 source frames; playback started 0.53 s ago.

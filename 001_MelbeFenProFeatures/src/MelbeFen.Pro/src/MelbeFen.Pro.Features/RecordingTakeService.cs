@@ -189,13 +189,14 @@ public sealed class RecordingTakeService : IAsyncDisposable
 
     /// <summary>
     /// The source frame (48 kHz) of a packet's first sample, estimated from timestamps when the device gave none:
-    /// from the playhead when playback was already running, else from when playback was started.
+    /// from the playhead when playback was already running or the playhead has moved (it counts the output buffer
+    /// that Play filled, as the latency compensation does), else from when playback was started.
     /// </summary>
     public static long CapturePacketStartFrame(long initialFrame, bool wasPlaying, long positionFrame, int packetFrames,
         int sampleRate, double speed, long playbackStartedTimestamp, long nowTimestamp, long timestampFrequency)
     {
         var packetSeconds = sampleRate > 0 ? packetFrames / (double)sampleRate : 0;
-        if (wasPlaying)
+        if (wasPlaying || positionFrame > initialFrame)
             return Math.Max(0, positionFrame - (long)Math.Round(packetSeconds * speed * SynchronizedSampleRate));
         var playedSeconds = (nowTimestamp - playbackStartedTimestamp) / (double)timestampFrequency - packetSeconds;
         return Math.Max(0, initialFrame + (long)Math.Round(playedSeconds * speed * SynchronizedSampleRate));
