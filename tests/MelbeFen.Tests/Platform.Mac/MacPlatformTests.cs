@@ -35,6 +35,8 @@ public sealed class MacPlatformTests : IDisposable
         var configuration = new AudioDeviceConfiguration(SampleRate: 48_000, BufferMilliseconds: 20);
         const int clickFrame = 4_800;
         var click = new ClickProvider(configuration.SampleRate, clickFrame, 0.5f);
+        // The click's first read stamps the reference time: compile Read beforehand so that stamp is not late.
+        new ClickProvider(configuration.SampleRate, clickFrame, 0.5f).Read(new float[2], 0, 2);
         var packets = new List<AudioCapturePacket>();
         IAudioOutput playback = new MiniAudioOutputFactory().Create(configuration);
         IAudioOutput input = new MiniAudioOutput(configuration, requestLoopbackCapture: true);
