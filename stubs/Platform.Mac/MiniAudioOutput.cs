@@ -72,7 +72,8 @@ public sealed class MiniAudioOutput : IAudioOutput, IAudioCaptureEndpoint
     private void Halt(AudioOutputState state)
     {
         if (_state == AudioOutputState.Stopped) return;
-        Interlocked.Increment(ref _renderGeneration);
+        // As a device stop does, this returns once no render callback runs: no read follows it.
+        lock (_readGate) Interlocked.Increment(ref _renderGeneration);
         _state = state;
     }
 
