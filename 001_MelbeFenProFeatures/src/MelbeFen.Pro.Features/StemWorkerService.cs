@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text;
 using MelbeFen.Core;
+using Spike = MelbeFen.StemSeparation.Spike;
 
 namespace MelbeFen.Pro.Features;
 
@@ -42,10 +43,6 @@ public sealed class StemWorkerService : IDisposable
     }
 
     internal const int MaximumErrorCharacters = 16 * 1024;
-    // The worker protocol of MelbeFen.StemSeparation.Spike.StemWorkerProgram: its exit codes, its 44.1 kHz model rate
-    // and the whole-track memory of its StemMemoryPolicy (bytes per frame, session reserve).
-    private const int WorkerNativeExitUnconfirmed = 3, WorkerDiskFull = 4, WorkerSampleRate = 44_100;
-    private const long WorkerBytesPerFrame = 60, WorkerSessionBytes = 1536L * 1024 * 1024;
     private static readonly TimeSpan ExitConfirmation = TimeSpan.FromSeconds(10);
 
     public string? RetainedWorkspaceId { get; private set; }
@@ -72,8 +69,8 @@ public sealed class StemWorkerService : IDisposable
         cancellationToken.ThrowIfCancellationRequested();
         RetainedWorkspaceId = null;
         CleanupIncomplete = false;
-        long frames = checked((long)Math.Ceiling(duration.TotalSeconds * WorkerSampleRate));
-        if (checked(frames * WorkerBytesPerFrame + WorkerSessionBytes) > _reportedMemory())
+        long frames = checked((long)Math.Ceiling(duration.TotalSeconds * Spike.StemSeparator.SampleRate));
+        if (checked(frames * Spike.StemMemoryPolicy.BytesPerFrame + Spike.StemMemoryPolicy.SessionReserveBytes) > _reportedMemory())
             throw new InsufficientMemoryException("This track is too long to separate into stems with the memory available.");
         Directory.CreateDirectory(outputDirectory);
         AudioStorage.EnsureAvailable(outputDirectory,
@@ -146,9 +143,9 @@ public sealed class StemWorkerService : IDisposable
             switch (process.ExitCode)
             {
                 case 0: return;
-                case WorkerNativeExitUnconfirmed: retain = true; throw new IOException(error);
+                case Spike.StemWorkerProgram.NativeExitUnconfirmed: retain = true; throw new IOException(error);
                 // ENOSPC / ERROR_DISK_FULL, as AudioStorage.IsDiskFull recognises them.
-                case WorkerDiskFull: throw new IOException(error, OperatingSystem.IsWindows() ? unchecked((int)0x80070070) : 28);
+                case Spike.StemWorkerProgram.DiskFull: throw new IOException(error, OperatingSystem.IsWindows() ? unchecked((int)0x80070070) : 28);
                 default: throw new InvalidOperationException(error);
             }
         }
@@ -199,9 +196,7 @@ public sealed class StemWorkerService : IDisposable
             // Leave the job directory but do not delete or reuse it while liveness is unknown.
             active.Value.Workspace.RetainForPossiblyLiveProcess();
         }
-        try { if (!active.Value.Process.HasExited) active.Value.Process.Kill(true); }
-        catch (InvalidOperationException) { }
-        catch (System.ComponentModel.Win32Exception) { }
+        Stop(active.Value.Process);
     }
 
     // Collect bounded content; cancellation is an explicit supervisor path.
