@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using MelbeFen.Core;
 using Microsoft.ML.OnnxRuntime;
 
@@ -21,13 +20,11 @@ public static class CpuInferenceSessionFactory
     /// <summary>
     /// Opens the model on the CPU. The first run saves ONNX Runtime's optimized graph in the model cache;
     /// later runs load that copy. Without a cache lease (busy, full or unavailable) the model is optimized in memory.
+    /// <paramref name="modelSha256"/> is the model's verified SHA-256 (lowercase hex), the cache key.
     /// </summary>
-    public static CachedInferenceSession Create(string modelPath)
+    public static CachedInferenceSession Create(string modelPath, string modelSha256)
     {
-        string hash;
-        using (var stream = File.OpenRead(modelPath))
-            hash = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
-        var lease = OptimizedModelCache.TryAcquire(hash, new FileInfo(modelPath).Length);
+        var lease = OptimizedModelCache.TryAcquire(modelSha256, new FileInfo(modelPath).Length);
         try
         {
             if (lease is { HasCachedModel: true })

@@ -52,7 +52,7 @@ public static class StemSeparator
 
             var total = Stopwatch.StartNew();
             var phase = Stopwatch.StartNew();
-            using var cachedSession = CpuInferenceSessionFactory.Create(modelPath);
+            using var cachedSession = CpuInferenceSessionFactory.Create(modelPath, hash);
             var session = cachedSession.Session;
             var initialization = phase.Elapsed.TotalSeconds;
             using var runOptions = new RunOptions();
