@@ -67,13 +67,9 @@ internal sealed class VirtualAudioDevice
             for (long slot = first; slot < end; ++slot)
             {
                 long position = slot % Slots * SlotBytes;
-                if (_view.ReadInt64(position) == slot)
-                {
-                    left += _view.ReadSingle(position + 8);
-                    right += _view.ReadSingle(position + 12);
-                }
-                _view.Write(position + 8, left);
-                _view.Write(position + 12, right);
+                bool mixed = _view.ReadInt64(position) == slot;
+                _view.Write(position + 8, left + (mixed ? _view.ReadSingle(position + 8) : 0));
+                _view.Write(position + 12, right + (mixed ? _view.ReadSingle(position + 12) : 0));
                 _view.Write(position, slot);
             }
         }
