@@ -7,18 +7,10 @@ namespace MelbeFen.Free;
 /// </summary>
 public sealed class FreePlaybackService : IDisposable
 {
-    private readonly Func<PlaybackSession> _sessionFactory;
     private readonly object _gate = new();
     private PlaybackSession? _session;
     private double _volume = 100;
     private bool _muted;
-
-    public FreePlaybackService() : this(CreateDefaultSession) { }
-
-    internal FreePlaybackService(Func<PlaybackSession> sessionFactory)
-    {
-        _sessionFactory = sessionFactory ?? throw new ArgumentNullException(nameof(sessionFactory));
-    }
 
     public long PositionMilliseconds
     {
@@ -62,7 +54,7 @@ public sealed class FreePlaybackService : IDisposable
         {
             if (_session is null)
             {
-                _session = _sessionFactory();
+                _session = CreateDefaultSession();
                 _session.SetVolume(_volume, _muted);
             }
             return _session;
