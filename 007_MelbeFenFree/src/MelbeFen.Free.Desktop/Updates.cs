@@ -74,8 +74,6 @@ internal sealed class FreeUpdateChecks
             ?? throw new InvalidDataException("The download information is empty.");
         if (download.Sha256.Length != 64 || !download.Sha256.All(Uri.IsHexDigit))
             throw new InvalidDataException("The download has no valid SHA-256.");
-        if (string.IsNullOrWhiteSpace(download.FileName) || Path.GetFileName(download.FileName) != download.FileName)
-            throw new InvalidDataException("The download has no valid file name.");
         OnServer(download.DownloadUrl, server);
         return download;
     }
