@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
         Patterns = ["*.zip"]
     };
 
-    private static readonly HashSet<string> AudioExtensions = new(
+    internal static readonly HashSet<string> AudioExtensions = new(
         [".mp3", ".wav", ".wma", ".ogg", ".flac", ".aac", ".m4a"],
         StringComparer.OrdinalIgnoreCase);
 

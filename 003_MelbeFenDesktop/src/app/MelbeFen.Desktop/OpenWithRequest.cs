@@ -7,15 +7,7 @@ internal sealed record OpenWithRequest(Guid Id, string[] Paths, bool IsPlaylist)
 {
     internal const int MaximumPaths = 256;
 
-    private static readonly HashSet<string> AudioExtensions = new(
-        [".mp3", ".wav", ".wma", ".ogg", ".flac", ".aac", ".m4a"],
-        StringComparer.OrdinalIgnoreCase);
-
-    private static readonly HashSet<string> PlaylistExtensions = new(
-        [".m3u", ".m3u8", ".xspf"],
-        StringComparer.OrdinalIgnoreCase);
-
-    internal static bool IsAudioPath(string path) => AudioExtensions.Contains(Path.GetExtension(path));
+    internal static bool IsAudioPath(string path) => MainWindow.AudioExtensions.Contains(Path.GetExtension(path));
 
     /// <summary>
     /// Resolves the arguments against <paramref name="workingDirectory"/> (the current directory when null).
@@ -30,7 +22,7 @@ internal sealed record OpenWithRequest(Guid Id, string[] Paths, bool IsPlaylist)
             throw new InvalidDataException($"At most {MaximumPaths} files can be opened at once.");
         var baseDirectory = workingDirectory ?? Environment.CurrentDirectory;
         var paths = candidates.Select(argument => Path.GetFullPath(Path.Combine(baseDirectory, argument))).ToArray();
-        if (paths.Length == 1 && PlaylistExtensions.Contains(Path.GetExtension(paths[0])))
+        if (paths.Length == 1 && MainWindow.IsPlaylist(paths[0]))
             return new OpenWithRequest(Guid.NewGuid(), paths, true);
         return new OpenWithRequest(Guid.NewGuid(), paths.Where(IsAudioPath).Distinct(FileSystemPathComparer.Instance).ToArray(), false);
     }

@@ -37,7 +37,7 @@ public sealed partial class MainWindow : Window
     }
 
     internal static bool IsSupportedAudio(string path) => OpenWithRequest.IsAudioPath(path);
-    private static bool IsPlaylist(string path) => new[] { ".m3u", ".m3u8", ".xspf" }.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
+    internal static bool IsPlaylist(string path) => new[] { ".m3u", ".m3u8", ".xspf" }.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
     private static string Format(long milliseconds)
         => TimeSpan.FromMilliseconds(Math.Max(0, milliseconds)).ToString(@"mm\:ss");
     private static string FormatPrecise(long milliseconds)
