@@ -320,7 +320,11 @@ internal static partial class ParityDialogs
         if (preset is not null)
             footer.Children.Add(new ComboBox { ItemsSource = new[] { preset }, SelectedIndex = 0, Width = 156 });
         foreach (string action in actions)
-            footer.Children.Add(new Button { Content = action });
+        {
+            Button button = new() { Content = action };
+            button.Click += (_, _) => (TopLevel.GetTopLevel(button) as Window)?.Close(true);
+            footer.Children.Add(button);
+        }
         footer.Children.Add(DialogButton("Cancel", () => window.Close()));
         footer.Children.Add(DialogButton("Save", () => window.Close()));
         return footer;

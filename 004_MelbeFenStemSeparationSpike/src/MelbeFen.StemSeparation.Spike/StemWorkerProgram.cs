@@ -33,7 +33,7 @@ public static class StemWorkerProgram
             || !Enum.TryParse<StemDestinationPolicy>(options["policy"], out var policy) || !Enum.IsDefined(policy))
         {
             await error.WriteLineAsync("Usage: --stem-worker --source <audio> --output <folder> --model <onnx> --ffmpeg <ffmpeg> "
-                + "--format <Wav|Flac|Mp3> --policy <OverwriteVerified|Persistent|DeleteOnClose> [--private <folder>] [--model-sha256 <hex>]");
+                + "--format <Wav|Flac> --policy <OverwriteVerified|Persistent|DeleteOnClose> [--private <folder>] [--model-sha256 <hex>]");
             return InvalidArguments;
         }
         var progress = new LineProgress(output);

@@ -26,7 +26,8 @@ public static class StemCacheSets
     const string ManifestName = "stem-set.json";
     const string LockName = ".stem-publish.lock";
     internal const string StagingPrefix = ".stem-staging-";
-    static readonly string[] StemNames = ["drums", "bass", "other", "vocals", "guitar", "piano"];
+    // The mixer's lane order (Drums, Bass, Guitar, Piano, Vocal, Other): the session and the window index a set's paths by lane.
+    static readonly string[] StemNames = ["drums", "bass", "guitar", "piano", "vocals", "other"];
     static readonly StemFileFormat[] DiscoverableFormats = [StemFileFormat.Wav, StemFileFormat.Flac];
     static readonly SemaphoreSlim ProcessPublication = new(1, 1);
 

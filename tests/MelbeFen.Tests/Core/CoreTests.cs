@@ -180,12 +180,13 @@ public sealed class KeyboardMappingTests
 
 public sealed class StemCacheSetTests
 {
-    private static readonly string[] ModelOrder = ["drums", "bass", "other", "vocals", "guitar", "piano"];
+    // The mixer's lanes: Drums, Bass, Guitar, Piano, Vocal, Other.
+    private static readonly string[] LaneOrder = ["drums", "bass", "guitar", "piano", "vocals", "other"];
 
     private static void WriteSet(string directory, string extension, string content = "audio", int count = 6)
     {
         Directory.CreateDirectory(directory);
-        foreach (var name in ModelOrder.Take(count)) File.WriteAllText(Path.Combine(directory, name + extension), content);
+        foreach (var name in LaneOrder.Take(count)) File.WriteAllText(Path.Combine(directory, name + extension), content);
     }
 
     [Theory]
@@ -194,7 +195,7 @@ public sealed class StemCacheSetTests
     [InlineData(".wav", 5, null)]
     [InlineData(".mp3", 6, null)]
     [InlineData("both", 6, null)]
-    public void DiscoveryFindsOneCompleteSixStemSetInModelOrder(string extension, int count, StemFileFormat? expected)
+    public void DiscoveryFindsOneCompleteSixStemSetInLaneOrder(string extension, int count, StemFileFormat? expected)
     {
         using var folder = new TemporaryFolder();
         if (extension == "both") { WriteSet(folder.Path, ".wav"); WriteSet(folder.Path, ".flac"); }
@@ -202,8 +203,8 @@ public sealed class StemCacheSetTests
         var set = StemCacheSets.Discover(folder.Path);
         Assert.Equal(expected, set?.Format);
         if (set is not null)
-            Assert.Equal(ModelOrder.Select(name => Path.Combine(folder.Path, name + extension)), set.Paths);
-        Assert.Equal(ModelOrder, StemCacheSets.Names);
+            Assert.Equal(LaneOrder.Select(name => Path.Combine(folder.Path, name + extension)), set.Paths);
+        Assert.Equal(LaneOrder, StemCacheSets.Names);
     }
 
     [Fact]

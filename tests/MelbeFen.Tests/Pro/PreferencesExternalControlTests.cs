@@ -85,6 +85,24 @@ public sealed class PreferencesDialogTests
         owner.Close();
     }
 
+    [AvaloniaFact]
+    public async Task Clear_Cache_clears_the_model_cache_and_OK_closes_the_result()
+    {
+        var owner = new Window();
+        var cleared = 0;
+        owner.Content = ParityDialogs.BuildStoragePreferences(new TextBox(), owner, () => new ModelCacheInventory(4096, 2),
+            () => { cleared++; return new CacheClearResult(4096, 2); });
+        owner.Show();
+
+        Click(Named(owner, "Clear model cache..."));
+        await WaitAsync(() => owner.OwnedWindows.Count == 1);
+        Click(Named(owner.OwnedWindows[0], "Clear Cache"));
+        await WaitAsync(() => cleared == 1 && owner.OwnedWindows.SingleOrDefault()?.Title == "Model Cache");
+        Click(Named(owner.OwnedWindows[0], "OK"));
+        await WaitAsync(() => owner.OwnedWindows.Count == 0);
+        owner.Close();
+    }
+
     internal static T Find<T>(Window window, Func<T, bool> match) where T : Control
     {
         window.UpdateLayout(); // a tab's content joins the visual tree at the next layout pass

@@ -1,5 +1,10 @@
+extern alias Pro;
+
+using System.Reflection;
+using Avalonia.Headless.XUnit;
 using MelbeFen.Core;
 using MelbeFen.Pro.Features;
+using Pro::MelbeFen.Desktop;
 
 namespace MelbeFen.Tests.Stems;
 
@@ -9,17 +14,24 @@ public sealed class StemStorageMigrationTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, true);
 
-    [Fact]
-    public async Task MovePublishesTheStemFolderAtTheDestination()
+    [AvaloniaFact]
+    public async Task MovePublishesTheStemFolderAtTheDestinationAndRemovesTheOriginals()
     {
         var source = Path.Combine(_root, "old");
         var track = PublishStems(source);
         var destination = Path.Combine(_root, "new");
+        var data = Directory.CreateDirectory(Path.Combine(_root, "data")).FullName;
+        new DesktopPreferencesStore(data).Save(DesktopPreferences.Default with { StemStoragePath = source });
 
-        // As the preferences dialog does: move, save the new root, commit.
-        using (var move = await StemStorageMigration.MoveAsync(source, destination, CancellationToken.None))
-            move.Commit();
+        // As Preferences' Save does with a new stem folder: the window moves the folders, saves the new root and completes.
+        using var playback = new DesktopPlaybackService();
+        var window = new MainWindow(data, playback: playback,
+            publicProUpdateDiscovery: new PublicProUpdateDiscovery(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }));
+        var save = typeof(MainWindow).GetMethod("SavePreferencesWithStorageMoveAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.True(await (Task<bool>)save.Invoke(window, [window, DesktopPreferences.Default with { StemStoragePath = destination }])!);
 
+        Assert.Equal(destination, new DesktopPreferencesStore(data).Load().StemStoragePath);
+        Assert.False(Directory.Exists(track) && Directory.EnumerateFiles(track, "*.wav").Any());
         var moved = StemCacheSets.Discover(Path.Combine(destination, Path.GetFileName(track)));
         Assert.NotNull(moved);
         Assert.All(moved.Paths, path => Assert.Equal(Path.GetFileName(path), File.ReadAllText(path)));

@@ -32,10 +32,11 @@ public sealed class StemWorkerTests : IDisposable
         var set = StemCacheSets.Discover(Path.Combine(_root, "out"));
         Assert.NotNull(set);
         Assert.Equal(format, set.Format);
-        Assert.Equal(StemSeparator.StemNames.Select(name => name + StemCacheSets.Extension(format)), set.Paths.Select(Path.GetFileName));
+        // The set is handed to the mixer in its lane order: Drums, Bass, Guitar, Piano, Vocal, Other.
+        Assert.Equal(["drums", "bass", "guitar", "piano", "vocals", "other"], set.Paths.Select(Path.GetFileNameWithoutExtension));
         for (var stem = 0; stem < Gains.Length; stem++)
         {
-            var samples = await DecodeAsync(set.Paths[stem]);
+            var samples = await DecodeAsync(Path.Combine(_root, "out", StemSeparator.StemNames[stem] + StemCacheSets.Extension(format)));
             Assert.Equal(mix.Length, samples.Length);
             for (var i = 2; i < mix.Length; i++) Assert.Equal(Gains[stem] * mix[i], samples[i], 1e-4f);
         }

@@ -357,6 +357,7 @@ public sealed partial class MainWindow : Window
             if (!TrySavePreferences(preferences))
                 throw new IOException("The preferences file could not be written.");
             move.Commit();
+            move.Complete();
             _stemStorageMigrationPending = false;
             return true;
         }
