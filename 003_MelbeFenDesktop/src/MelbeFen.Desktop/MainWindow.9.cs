@@ -94,8 +94,8 @@ public sealed partial class MainWindow : Window
         finally
         {
             _handlingMidiInput = false;
+            SyncCs18Feedback();
         }
-        SyncCs18Feedback();
     }
 
     // The learn targets, device profiles and keyboard names call some actions differently from DispatchExternalAction,

@@ -171,12 +171,12 @@ public sealed class ExternalControlStreamTests
     {
         var folder = Directory.CreateTempSubdirectory("melbefen-pro-midi-").FullName;
         Environment.SetEnvironmentVariable("MELBEFEN_MIDI_DIRECTORY", folder);
-        Environment.SetEnvironmentVariable("MELBEFEN_MIDI_PORTS", "Test Fader");
+        Environment.SetEnvironmentVariable("MELBEFEN_MIDI_PORTS", "Test Fader;" + Cs18AiMcu.MainPortName);
         try
         {
             var data = Directory.CreateDirectory(Path.Combine(folder, "data")).FullName;
             DesktopExternalControlStore.Save(Path.Combine(data, "external-controls.json"), new ExternalControlSettings(
-                DeviceEnabled: new() { ["Test Fader"] = true },
+                DeviceEnabled: new() { ["Test Fader"] = true, [Cs18AiMcu.MainPortName] = true },
                 DeviceContinuousBindings: new() { ["Test Fader"] = [new ContinuousControlBinding("B0:07", ContinuousControlTarget.MasterVolume)] }));
             using var playback = new DesktopPlaybackService();
             var window = new MainWindow(data, playback: playback,
@@ -186,6 +186,13 @@ public sealed class ExternalControlStreamTests
 
             File.AppendAllText(Path.Combine(folder, "Test Fader.in"), "B0 07 40\n");
             await PreferencesDialogTests.WaitAsync(() => volume.Any(slider => Math.Abs(slider.Value - 64 * 100d / 127) < 0.5));
+
+            // The CS18's own master fader is followed by feedback on its output.
+            var feedback = Path.Combine(folder, Cs18AiMcu.MainPortName + ".out");
+            await Task.Delay(300);
+            var before = File.ReadAllText(feedback).Length;
+            File.AppendAllText(Path.Combine(folder, Cs18AiMcu.MainPortName + ".in"), "E8 00 20\n");
+            await PreferencesDialogTests.WaitAsync(() => File.ReadAllText(feedback).Length > before);
             window.Close();
         }
         finally

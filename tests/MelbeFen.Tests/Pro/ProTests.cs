@@ -104,6 +104,34 @@ public sealed class ProMainWindowTests
         restoredPlayback.Dispose();
     }
 
+    [AvaloniaFact]
+    public async Task Enter_assigned_in_the_shortcut_editor_acts_in_the_window()
+    {
+        var data = Directory.CreateTempSubdirectory("melbefen-pro-keys-").FullName;
+        using var playback = new DesktopPlaybackService();
+        var window = CreateWindow(data, playback);
+        await ShowAsync(window);
+        window.OpenStartupPaths([ProTestAudio.WriteSine(seconds: 2)]);
+
+        Click(((IEnumerable<object>)Find<MenuItem>(window, item => item.Header as string == "_Options").ItemsSource!)
+            .OfType<MenuItem>().Single(item => item.Header as string == "_Keyboard shortcuts..."));
+        await WaitAsync(() => window.OwnedWindows.Count == 1);
+        var editor = window.OwnedWindows[0];
+        var rows = Find<ListBox>(editor, _ => true);
+        rows.SelectedItem = rows.ItemsSource!.Cast<object>().First(row => row.ToString()!.StartsWith("Reset Speed "));
+        Click(Find<Button>(editor, button => button.Content as string == "Change primary"));
+        editor.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        Click(Find<Button>(editor, button => button.Content as string == "Save"));
+        await WaitAsync(() => window.OwnedWindows.Count == 0);
+
+        var speed = Find<ParitySlider>(window, slider => slider.Minimum == .2);
+        speed.Value = .5;
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+        window.KeyRelease(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+        Assert.Equal(1, speed.Value);
+        window.Close();
+    }
+
     [AvaloniaTheory]
     [InlineData("list.m3u8")]
     [InlineData("list.m3u")]

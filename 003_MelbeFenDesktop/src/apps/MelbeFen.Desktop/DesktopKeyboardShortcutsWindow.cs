@@ -221,7 +221,7 @@ internal sealed class DesktopKeyboardShortcutsWindow : Window
             return;
         }
         var gesture = new KeyboardGesture(
-            e.Key.ToString(),
+            KeyboardInputRouting.NormalizeKey(e.Key.ToString()),
             e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta),
             e.KeyModifiers.HasFlag(KeyModifiers.Shift),
             e.KeyModifiers.HasFlag(KeyModifiers.Alt));
