@@ -79,16 +79,11 @@ internal sealed class DesktopLicenseManager : IDisposable
     internal bool CanRetryKeychainAccess => _keychainReadFailure is not null && _store.SupportsKeychainRetry;
 
     /// <summary>The journalled online operation awaiting its answer (<c>activate</c>, <c>renew</c>, <c>deactivate</c>),
-    /// or <c>unavailable</c> when activation cannot run or the journal cannot be read.</summary>
+    /// or <c>unavailable</c> when the journal cannot be read.</summary>
     internal string? PendingCommercialOperation
     {
         get
         {
-            if (_trust is null)
-            {
-                return "unavailable";
-            }
-
             try
             {
                 return _store.ReadIntent()?.Operation;

@@ -207,14 +207,13 @@ internal sealed class NewSongRecordingWindow : Window
         _status.Text = "Saving...";
         try
         {
-            lock (_gate) { _writer!.Dispose(); _writer = null; }
             await new LoopExporter().ExportAsync(_takePath, path, 0, Math.Max(1, lengthMilliseconds), 1, normalizeOutput: false);
             Close(new NewSongRecordingResult(path, _audio, (int)(_minutes.Value ?? 5), _stopAfter.IsChecked == true, (int)(_stopAfterSeconds.Value ?? 300)));
         }
         catch (Exception exception)
         {
             _status.Text = "Could not save the song: " + exception.Message;
-            _record.IsEnabled = false;
+            _save.IsEnabled = _record.IsEnabled = true;
         }
     }
 

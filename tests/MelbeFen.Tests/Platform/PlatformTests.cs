@@ -41,7 +41,7 @@ public sealed class SupportDiagnosticsTests
     }
 
     [Fact]
-    public void SupportBundleRewritesOlderLogsWithoutTheirPersonalFields()
+    public async Task SupportBundleRewritesOlderLogsWithoutTheirPersonalFields()
     {
         var data = Directory.CreateTempSubdirectory("melbefen-diagnostics-").FullName;
         var logs = Directory.CreateDirectory(Path.Combine(data, "logs")).FullName;
@@ -55,6 +55,8 @@ public sealed class SupportDiagnosticsTests
             data = new { path = PersonalPath, channels = 2, os = "Linux", version = "/home/alice" }
         }) + "\nnot json\n");
         SupportDiagnostics.Initialize("Free", "2.0.0", data);
+        SupportDiagnostics.Warning("free.open-file-failed", "Could not open " + PersonalPath);
+        await SupportDiagnostics.FlushAsync();
 
         var bundle = SupportDiagnostics.PrepareSupportBundle();
         var text = string.Join("\n", bundle.Entries.Select(entry => entry.Contents));
@@ -70,6 +72,7 @@ public sealed class SupportDiagnosticsTests
         Assert.Equal(2, legacy.GetProperty("data").GetProperty("channels").GetDouble());
         Assert.Equal("Linux", legacy.GetProperty("data").GetProperty("os").GetString());
         Assert.False(legacy.GetProperty("data").TryGetProperty("version", out _));
+        Assert.Contains("\"event\":\"free.open-file-failed\"", text);
         using var manifest = JsonDocument.Parse(bundle.Entries.Single(entry => entry.Name == "bundle-manifest.json").Contents);
         Assert.True(manifest.RootElement.GetProperty("skippedRecordCount").GetInt32() >= 1);
     }

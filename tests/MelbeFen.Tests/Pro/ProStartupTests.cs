@@ -26,6 +26,7 @@ public sealed class ProStartupTests
         Assert.Equal(ShutdownMode.OnExplicitShutdown, desktop.ShutdownMode);
         Assert.Contains(gate.GetVisualDescendants().OfType<TextBlock>(),
             text => text.Text?.StartsWith("Not active\nActivation is not available in this build") == true);
+        Assert.DoesNotContain(gate.GetVisualDescendants().OfType<TextBlock>(), text => text.Text?.Contains("Repair secure storage") == true);
 
         var close = gate.GetVisualDescendants().OfType<Button>().Single(button => button.Content as string == "Close");
         close.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

@@ -89,6 +89,9 @@ public sealed class ProMainWindowTests
 
         Find<ParitySlider>(window, slider => slider.Minimum == .2).Value = .5;
         Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == "50%");
+        var equalizer = CardMenuItem(window, "equalizer");
+        equalizer.IsChecked = false;
+        Click(equalizer);
 
         window.Close();
         playback.Dispose();
@@ -100,6 +103,7 @@ public sealed class ProMainWindowTests
         Assert.Equal([Path.GetFileName(track)], Playlist(restored));
         Assert.Equal((loopStart, loopEnd), (restoredPlayback.LoopStartMilliseconds, restoredPlayback.LoopEndMilliseconds));
         Assert.Equal(.5, Find<ParitySlider>(restored, slider => slider.Minimum == .2).Value, 3);
+        Assert.False(CardMenuItem(restored, "equalizer").IsChecked);
         restored.Close();
         restoredPlayback.Dispose();
     }
@@ -198,12 +202,14 @@ public sealed class ProMainWindowTests
     {
         var song = ProTestAudio.WriteSine(seconds: 1);
         var saved = Path.Combine(Path.GetDirectoryName(song)!, "edited.ogg");
+        // The first place chosen cannot be written (its folder is a file); the take is then saved to the second.
+        var places = new Queue<string>([Path.Combine(song, "edited.ogg"), saved]);
         using var playback = new DesktopPlaybackService();
         var owner = new Window();
         owner.Show();
         var editor = new NewSongRecordingWindow(playback, new MelbeFen.Audio.SoundTouch.AudioDeviceConfiguration(), 5, false, null)
         {
-            SavePathPicker = _ => Task.FromResult<string?>(saved)
+            SavePathPicker = _ => Task.FromResult<string?>(places.Dequeue())
         };
         await editor.LoadExistingSongAsync(song);
         var result = editor.ShowDialog<NewSongRecordingResult?>(owner);
@@ -212,7 +218,11 @@ public sealed class ProMainWindowTests
         await WaitAsync(() => playback.IsCapturing);
         await WaitAsync(() => record.Content as string == "Stop");
         await Task.Delay(700);
-        Click(Find<Button>(editor, button => button.Content as string == "Save..."));
+        var save = Find<Button>(editor, button => button.Content as string == "Save...");
+        Click(save);
+        await WaitAsync(() => editor.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text?.StartsWith("Could not save the song") == true));
+        Assert.True(save.IsEnabled);
+        Click(save);
         var song2 = await result.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal(saved, song2?.Path);
         Assert.False(playback.IsCapturing);
@@ -263,6 +273,11 @@ public sealed class ProMainWindowTests
     private static MenuItem FileMenuItem(Window window, string header)
         => ((IEnumerable<object>)Find<MenuItem>(window, item => item.Header as string == "_File").ItemsSource!)
             .OfType<MenuItem>().Single(item => item.Header as string == header);
+
+    private static MenuItem CardMenuItem(Window window, string card)
+        => ((IEnumerable<object>)((IEnumerable<object>)Find<MenuItem>(window, item => item.Header as string == "_View").ItemsSource!)
+            .OfType<MenuItem>().Single(item => item.Header as string == "Show / hide cards").ItemsSource!)
+            .OfType<MenuItem>().Single(item => item.Header as string == card);
 
     private static T Find<T>(Window window, Func<T, bool> match) where T : Control
         => window.GetVisualDescendants().OfType<T>().Where(control => control.IsEffectivelyVisible).First(match);

@@ -114,7 +114,7 @@ public sealed partial class MainWindow : Window
             _cardVisibilityMenu.ItemsSource = _dashboardCards.Values.Select(card =>
             {
                 var item = new MenuItem { Header = card.Key, ToggleType = MenuItemToggleType.CheckBox, IsChecked = card.IsVisible };
-                item.Click += (_, _) => { card.IsVisible = item.IsChecked; UpdateDashboardExtent(); RefreshDashboardMenus(); SaveSession(); };
+                item.Click += (_, _) => { card.IsVisible = item.IsChecked; _containerDashboard?.CardChanged(card); UpdateDashboardExtent(); RefreshDashboardMenus(); SaveSession(); };
                 return item;
             }).ToArray();
         if (_restoreViewMenu is not null)
