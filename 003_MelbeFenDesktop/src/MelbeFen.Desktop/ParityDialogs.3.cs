@@ -325,8 +325,8 @@ internal static partial class ParityDialogs
             button.Click += (_, _) => (TopLevel.GetTopLevel(button) as Window)?.Close(true);
             footer.Children.Add(button);
         }
-        footer.Children.Add(DialogButton("Cancel", () => window.Close()));
-        footer.Children.Add(DialogButton("Save", () => window.Close()));
+        footer.Children.Add(DialogButton("Cancel", () => (window ?? TopLevel.GetTopLevel(footer) as Window)?.Close()));
+        footer.Children.Add(DialogButton("Save", () => (window ?? TopLevel.GetTopLevel(footer) as Window)?.Close()));
         return footer;
     }
 

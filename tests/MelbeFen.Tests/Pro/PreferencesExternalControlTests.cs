@@ -90,7 +90,7 @@ public sealed class PreferencesDialogTests
     {
         var owner = new Window();
         var cleared = 0;
-        owner.Content = ParityDialogs.BuildStoragePreferences(new TextBox(), owner, () => new ModelCacheInventory(4096, 2),
+        owner.Content = ParityDialogs.BuildStoragePreferences(new TextBox(), owner, () => new ModelCacheInventory(cleared == 0 ? 4096 : 0, 2 - 2 * cleared),
             () => { cleared++; return new CacheClearResult(4096, 2); });
         owner.Show();
 
@@ -99,6 +99,11 @@ public sealed class PreferencesDialogTests
         Click(Named(owner.OwnedWindows[0], "Clear Cache"));
         await WaitAsync(() => cleared == 1 && owner.OwnedWindows.SingleOrDefault()?.Title == "Model Cache");
         Click(Named(owner.OwnedWindows[0], "OK"));
+        await WaitAsync(() => owner.OwnedWindows.Count == 0);
+
+        Click(Named(owner, "Clear model cache...")); // nothing left: the result window comes at once
+        await WaitAsync(() => owner.OwnedWindows.SingleOrDefault()?.Title == "Model Cache");
+        Click(Named(owner.OwnedWindows[0], "Cancel"));
         await WaitAsync(() => owner.OwnedWindows.Count == 0);
         owner.Close();
     }
