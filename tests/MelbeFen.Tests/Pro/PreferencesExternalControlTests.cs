@@ -90,7 +90,7 @@ public sealed class PreferencesDialogTests
     {
         var owner = new Window();
         var cleared = 0;
-        owner.Content = ParityDialogs.BuildStoragePreferences(new TextBox(), owner, () => new ModelCacheInventory(cleared == 0 ? 4096 : 0, 2 - 2 * cleared),
+        owner.Content = ParityDialogs.BuildStoragePreferences(new TextBox(), owner, () => cleared == 0 ? new ModelCacheInventory(4096, 2) : new ModelCacheInventory(0, 0),
             () => { cleared++; return new CacheClearResult(4096, 2); });
         owner.Show();
 
