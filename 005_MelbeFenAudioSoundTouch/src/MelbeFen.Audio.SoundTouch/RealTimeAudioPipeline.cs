@@ -16,6 +16,7 @@ public sealed class RealTimeAudioPipeline : IAsyncDisposable
     private readonly AudioFormat _format;
     private readonly Task _worker;
     private readonly CancellationTokenSource _shutdown = new();
+    private readonly object _processorGate = new();
     private long _droppedBlocks;
     private long _outputSamples;
     private float _maximumOutputPeak;
@@ -32,7 +33,7 @@ public sealed class RealTimeAudioPipeline : IAsyncDisposable
         _format = format.Validate();
         _input = Channel.CreateBounded<PcmBlock>(new BoundedChannelOptions(queueCapacity)
         {
-            SingleReader = true,
+            SingleReader = false,
             SingleWriter = false,
             FullMode = BoundedChannelFullMode.Wait,
             AllowSynchronousContinuations = false,
@@ -123,18 +124,21 @@ public sealed class RealTimeAudioPipeline : IAsyncDisposable
 
     public void Flush()
     {
-        while (_input.Reader.TryRead(out var block))
+        lock (_processorGate)
         {
-            block.Dispose();
-        }
+            while (_input.Reader.TryRead(out var block))
+            {
+                block.Dispose();
+            }
 
-        _processor.Reset();
-        _sink.Clear();
+            _processor.Reset();
+            _sink.Clear();
+        }
     }
 
     public void Drain()
     {
-        _input.Writer.TryWrite(PcmBlock.CreateDrain());
+        _input.Writer.WriteAsync(PcmBlock.CreateDrain()).AsTask().GetAwaiter().GetResult();
     }
 
     public void SetVolume(float volume, bool muted)
@@ -165,6 +169,8 @@ public sealed class RealTimeAudioPipeline : IAsyncDisposable
             await foreach (var block in _input.Reader.ReadAllAsync(_shutdown.Token).ConfigureAwait(false))
             {
                 using (block)
+                lock (_processorGate)
+                try
                 {
                     var written = block.IsDrain
                         ? _processor.Drain(output, _format)
@@ -187,6 +193,11 @@ public sealed class RealTimeAudioPipeline : IAsyncDisposable
 
                     Interlocked.Add(ref _outputSamples, written);
                     _sink.Write(output.AsSpan(0, written));
+                }
+                catch (Exception)
+                {
+                    // One bad block (an incomplete frame, a failed write) is lost, not the stream.
+                    Interlocked.Increment(ref _droppedBlocks);
                 }
             }
         }

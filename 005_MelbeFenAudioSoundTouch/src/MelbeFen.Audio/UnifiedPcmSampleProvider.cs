@@ -250,8 +250,8 @@ public sealed class UnifiedPcmSampleProvider : ISampleProvider, IDisposable
             _stemStreams[index].ReadExactly(_inputBytes.AsSpan(0, bytes));
             var loaded = MemoryMarshal.Cast<byte, float>(_inputBytes.AsSpan(0, bytes));
             double radians = (Math.Clamp(setting.Pan, -1, 1) + 1) * Math.PI / 4;
-            float left = (float)(Math.Cos(radians) * Math.Sqrt(2) * Math.Clamp(setting.Volume / 100, 0, 1));
-            float right = (float)(Math.Sin(radians) * Math.Sqrt(2) * Math.Clamp(setting.Volume / 100, 0, 1));
+            float left = (float)(Math.Cos(radians) * Math.Sqrt(2) * Math.Clamp(setting.Volume / 100, 0, 1) * Math.Max(0, setting.Gain));
+            float right = (float)(Math.Sin(radians) * Math.Sqrt(2) * Math.Clamp(setting.Volume / 100, 0, 1) * Math.Max(0, setting.Gain));
             for (int i = 0; i < loaded.Length; i += 2)
             {
                 _input[i] += loaded[i] * left;

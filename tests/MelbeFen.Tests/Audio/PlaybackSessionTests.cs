@@ -80,6 +80,23 @@ public sealed class PlaybackSessionTests : IDisposable
         Assert.Equal(500, session.PositionMilliseconds);
     }
 
+    [Fact]
+    public void StemLaneGainScalesItsStem()
+    {
+        var source = WriteSine(440, 1, 0.5f);
+        var stems = Directory.CreateDirectory(Path.Combine(_directory, "stems")).FullName;
+        foreach (var name in StemCacheSets.Names) File.Copy(source, Path.Combine(stems, name + ".wav"));
+        using var session = Open(source);
+        Assert.Equal(6, session.LoadCachedStems(source, stems).Count);
+
+        // Main muted; the first stem at half gain (its lane's peak normalization), the others muted.
+        session.SetMainMix(new StemMixSettings(Muted: true));
+        session.SetStemMix(true, [new StemMixSettings(Gain: 0.5), .. Enumerable.Repeat(new StemMixSettings(Muted: true), 5)]);
+        Assert.True(session.Play());
+
+        Assert.InRange(Pull(Rate / 2).Max(), 0.24f, 0.26f);
+    }
+
     private PlaybackSession Open(string path)
     {
         var session = new PlaybackSession(new NormalizedAudioImporter(), _outputs);
