@@ -74,8 +74,10 @@ public sealed class ProFeaturesTests : IDisposable
         Assert.False(new Cs18AiMcuDecoder(Cs18AiMcuPort.Extender).TryProcess(new MidiMessage((byte)status, (byte)data1, (byte)data2), out _));
     }
 
-    [Fact]
-    public async Task TakeAtHalfSpeedIsPlacedAtItsSourceFrameCorrectedForSpeedAndLatency()
+    [Theory]
+    [InlineData(44_100)]
+    [InlineData(0)] // a device that gives no sample rate: the configured rate holds for every packet
+    public async Task TakeAtHalfSpeedIsPlacedAtItsSourceFrameCorrectedForSpeedAndLatency(int packetRate)
     {
         const int rate = 44_100, packetFrames = rate / 20, latencyMs = 100;
         const long sourceStart = 96_000;
@@ -95,7 +97,7 @@ public sealed class ProFeaturesTests : IDisposable
                 samples[i] = t is >= 0.6 and < 0.8 ? (float)(0.5 * Math.Sin(2 * Math.PI * 1000 * t)) : 0f;
             }
             if (first == 0) take.SetSourceStartFrame(sourceStart);
-            Assert.True(take.TryWrite(new AudioCapturePacket(samples, rate, 1)));
+            Assert.True(take.TryWrite(new AudioCapturePacket(samples, packetRate, 1)));
         }
 
         var metadata = await take.CompleteAsync();

@@ -234,12 +234,13 @@ public sealed class RecordingTakeService : IAsyncDisposable
         {
             await foreach (var packet in _packets.Reader.ReadAllAsync().ConfigureAwait(false))
             {
+                var sampleRate = packet.SampleRate > 0 ? packet.SampleRate : _request.Audio.SampleRate;
                 if (_sampleRate == 0)
                 {
-                    _sampleRate = packet.SampleRate > 0 ? packet.SampleRate : _request.Audio.SampleRate;
+                    _sampleRate = sampleRate;
                     _channels = packet.Channels;
                 }
-                else if (packet.SampleRate != _sampleRate || packet.Channels != _channels)
+                else if (sampleRate != _sampleRate || packet.Channels != _channels)
                 {
                     _overflowed = true;
                     continue;
