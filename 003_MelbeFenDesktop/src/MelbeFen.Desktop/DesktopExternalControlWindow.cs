@@ -512,6 +512,7 @@ internal sealed class DesktopExternalControlWindow : Window
             var file = ExternalControlPersistence.ImportProfile(picked[0].Path.LocalPath);
             _profiles[_currentName] = file.Protocol;
             _bindings[_currentName] = new(file.Bindings);
+            _interpretations[_currentName] = new(file.Interpretations ?? [], StringComparer.OrdinalIgnoreCase);
             _continuous[_currentName] = new(file.ContinuousBindings.Where(binding => !IsInvalidHuiContinuousKey(binding.MessageKey)));
             _modifiers[_currentName] = file.Modifiers is { Count: > 0 } ? new(file.Modifiers) : DefaultModifierDefinitions(_currentName, file.Protocol);
             _laneButtons[_currentName] = new(file.LaneButtonBindings ?? []);

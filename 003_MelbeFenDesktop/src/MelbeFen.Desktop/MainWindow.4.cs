@@ -203,7 +203,10 @@ namespace MelbeFen.Desktop;
             if (_playlist.SelectedPath is not null)
                 OpenSelectedTrack();
             else
+            {
+                _playback.Stop();
                 ClearTrackDisplay();
+            }
         }
 
         private async Task ClearPlaylistAsync()
@@ -477,6 +480,7 @@ namespace MelbeFen.Desktop;
 
         private void ClearTrackDisplay()
         {
+            _loadedTrackPath = null;
             SetStemFolder(null);
             _track.Text = "No track loaded";
             _compactTrack.Text = _track.Text;

@@ -177,6 +177,15 @@ public sealed class ProMainWindowTests
         await window.OpenExternalPlaylistAsync(playlist);
         Assert.Equal([Path.GetFileName(track)], Playlist(window));
         await WaitAsync(() => window.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text?.StartsWith("Could not open playlist") == true));
+
+        // Removing the kept track while it plays stops it and leaves no track loaded.
+        window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+        window.KeyRelease(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+        await WaitAsync(() => playback.State == MelbeFen.Audio.SoundTouch.AudioOutputState.Playing);
+        Click(Find<Button>(window, button => ToolTip.GetTip(button) is "Remove selected track"));
+        Assert.Empty(Playlist(window));
+        Assert.NotEqual(MelbeFen.Audio.SoundTouch.AudioOutputState.Playing, playback.State);
+        Assert.False(Find<Button>(window, button => button.Content as string == "Use existing stems...").IsEnabled);
         window.Close();
     }
 
