@@ -25,6 +25,7 @@ public sealed class WasapiAudioOutput(AudioDeviceConfiguration configuration) : 
     private MMDevice? _captureDevice;
     private BufferedWaveProvider? _monitorBuffer;
     private VolumeSampleProvider? _monitorVolume;
+    private double _monitorLevelDecibels = configuration.MonitorLevelDecibels;
 
     public WasapiAudioOutput(int latencyMilliseconds) : this(new AudioDeviceConfiguration(
         BufferMilliseconds: latencyMilliseconds))
@@ -43,9 +44,10 @@ public sealed class WasapiAudioOutput(AudioDeviceConfiguration configuration) : 
 
     public double MonitorLevelDecibels
     {
-        get => _configuration.MonitorLevelDecibels;
+        get => _monitorLevelDecibels;
         set
         {
+            _monitorLevelDecibels = value;
             if (_monitorVolume is not null) _monitorVolume.Volume = DecibelsToGain(value);
         }
     }
@@ -112,7 +114,7 @@ public sealed class WasapiAudioOutput(AudioDeviceConfiguration configuration) : 
             if (monitor.WaveFormat.Channels == 1) monitor = new MonoToStereoSampleProvider(monitor);
             if (monitor.WaveFormat.SampleRate != source.WaveFormat.SampleRate)
                 monitor = new WdlResamplingSampleProvider(monitor, source.WaveFormat.SampleRate);
-            _monitorVolume = new VolumeSampleProvider(monitor) { Volume = DecibelsToGain(_configuration.MonitorLevelDecibels) };
+            _monitorVolume = new VolumeSampleProvider(monitor) { Volume = DecibelsToGain(_monitorLevelDecibels) };
             var persistentSource = new PersistentSampleProvider(source);
             var mix = new MixingSampleProvider([persistentSource, _monitorVolume]) { ReadFully = true };
             _renderSource = mix;
@@ -221,7 +223,8 @@ public sealed class WasapiAudioOutput(AudioDeviceConfiguration configuration) : 
         }
         _capture.DataAvailable += OnDataAvailable;
         _capture.RecordingStopped += OnRecordingStopped;
-        _capture.StartRecording();
+        try { _capture.StartRecording(); }
+        catch { DisposeCapture(); throw; }
     }
 
     public void StopCapture() => _capture?.StopRecording();
