@@ -12,7 +12,7 @@ public sealed class RealTimeAudioPipelineTests
     private static readonly AudioFormat Stereo = new(48_000, 2);
 
     [Fact]
-    public async Task A_bad_block_is_counted_and_Drain_waits_for_room_then_flushes_the_tail()
+    public async Task ABadBlockIsCountedAndDrainWaitsForRoomThenFlushesTheTail()
     {
         var sink = new HeldSink();
         var pipeline = new RealTimeAudioPipeline(new SoundTouchAudioProcessor { Parameters = new(1.0, 2, 0) }, sink, Stereo, queueCapacity: 2);
@@ -37,7 +37,7 @@ public sealed class RealTimeAudioPipelineTests
     }
 
     [Fact]
-    public async Task Flush_waits_for_the_block_in_process()
+    public async Task FlushWaitsForTheBlockInProcess()
     {
         var sink = new HeldSink();
         var pipeline = new RealTimeAudioPipeline(new SoundTouchAudioProcessor { Parameters = new(1.0, 2, 0) }, sink, Stereo);

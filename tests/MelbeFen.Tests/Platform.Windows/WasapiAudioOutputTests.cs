@@ -8,7 +8,7 @@ namespace MelbeFen.Tests.Platform.Windows;
 public sealed class WasapiAudioOutputTests
 {
     [Fact]
-    public void Monitor_level_set_before_initialization_is_kept_through_a_reinitialization()
+    public void MonitorLevelSetBeforeInitializationIsKeptThroughAReinitialization()
     {
         using var output = new WasapiAudioOutput(new AudioDeviceConfiguration(), _ => new IdlePlayer());
         var source = new SilenceProvider(WaveFormat.CreateIeeeFloatWaveFormat(48_000, 2)).ToSampleProvider();
