@@ -37,11 +37,11 @@ public sealed class PreparedStemStorageMove : IDisposable
             foreach (var file in folder.Files.Where(file => !file.Coordination))
             {
                 token.ThrowIfCancellationRequested();
-                var item = Path.Combine(source, file.RelativePath);
-                var dto = Path.Combine(target, file.RelativePath);
-                PrivateOwnedStorage.RequireOrdinaryPath(item);
+                var sourcePath = Path.Combine(source, file.RelativePath);
+                var targetPath = Path.Combine(target, file.RelativePath);
+                PrivateOwnedStorage.RequireOrdinaryPath(sourcePath);
                 var input = new FileStream(
-                    item,
+                    sourcePath,
                     FileMode.Open,
                     FileAccess.Read,
                     FileShare.Read,
@@ -49,7 +49,7 @@ public sealed class PreparedStemStorageMove : IDisposable
                     useAsync: true);
                 using (scope.Own(input))
                 {
-                    var output = PrivateOwnedStorage.OpenFile(dto, FileMode.CreateNew);
+                    var output = PrivateOwnedStorage.OpenFile(targetPath, FileMode.CreateNew);
                     using (scope.Own(output))
                     using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
                     {
@@ -66,7 +66,7 @@ public sealed class PreparedStemStorageMove : IDisposable
                         _hashes.Add(Path.Combine(folder.Name, file.RelativePath), hash.GetHashAndReset());
                     }
                 }
-                File.SetLastWriteTimeUtc(dto, file.Modified);
+                File.SetLastWriteTimeUtc(targetPath, file.Modified);
                 Report(++count == _plan.FileCount);
             }
             if (!Matches(source, folder, token, scope) || !Matches(target, folder, token, scope, destination: true)) throw new IOException("A stem folder changed while copying. Original folders and storage settings were retained.");
