@@ -19,25 +19,25 @@ public sealed class DesktopPreferencesStore
             try
             {
                 if(!File.Exists(_path))return DesktopPreferences.Default;
-                DesktopPreferences? v=JsonSerializer.Deserialize<DesktopPreferences>(File.ReadAllText(_path));
-                if(v is null)return DesktopPreferences.Default;
+                DesktopPreferences? stored=JsonSerializer.Deserialize<DesktopPreferences>(File.ReadAllText(_path));
+                if(stored is null)return DesktopPreferences.Default;
                 Dictionary<string,string> colors=PreferenceDefaults.StemColors.ToDictionary(pair=>pair.Key,pair=>pair.Value,StringComparer.OrdinalIgnoreCase);
-                foreach(var pair in v.StemColors??new Dictionary<string,string>())
+                foreach(var pair in stored.StemColors??new Dictionary<string,string>())
                     if(colors.ContainsKey(pair.Key)&&PreferenceDefaults.IsHexColor(pair.Value))colors[pair.Key]=pair.Value;
-                return v with
+                return stored with
                 {
-                    StemStoragePath=string.IsNullOrWhiteSpace(v.StemStoragePath)?PreferenceDefaults.StemStoragePath:Path.GetFullPath(v.StemStoragePath),
-                    ColorScheme=PreferenceDefaults.IsColorScheme(v.ColorScheme)?v.ColorScheme:"Dark",
+                    StemStoragePath=string.IsNullOrWhiteSpace(stored.StemStoragePath)?PreferenceDefaults.StemStoragePath:Path.GetFullPath(stored.StemStoragePath),
+                    ColorScheme=PreferenceDefaults.IsColorScheme(stored.ColorScheme)?stored.ColorScheme:"Dark",
                     StemColors=colors,
-                    DefaultEqualizerPreset=new[]{"Flat","Guitar Focus","Vocal Reduce","Bass Focus","Treble Focus"}.Contains(v.DefaultEqualizerPreset,StringComparer.Ordinal)?v.DefaultEqualizerPreset:"Flat",
-                    EndBehavior=Enum.IsDefined(v.EndBehavior)?v.EndBehavior:TrackEndBehavior.LoopTrack,
-                    StemFileFormat=Enum.IsDefined(v.StemFileFormat)?v.StemFileFormat:StemFileFormat.Wav,
-                    AudioDevices=ValidateAudio(v.AudioDevices),AudioLatencyCalibrations=ValidateCalibrations(v.AudioLatencyCalibrations),
-                    RecentFiles=ValidateRecent(v.RecentFiles),RecentPlaylists=ValidateRecent(v.RecentPlaylists),
-                    PreferencesWidth=Math.Max(620,v.PreferencesWidth),PreferencesHeight=Math.Max(540,v.PreferencesHeight),
-                    NewSongRecordingMinutes=Math.Clamp(v.NewSongRecordingMinutes,1,60),
-                    NewSongStopAfterSeconds=v.NewSongStopAfterSeconds is null?null:Math.Clamp(v.NewSongStopAfterSeconds.Value,1,3600),
-                    MasterVolume=Math.Clamp(v.MasterVolume,0,100)
+                    DefaultEqualizerPreset=new[]{"Flat","Guitar Focus","Vocal Reduce","Bass Focus","Treble Focus"}.Contains(stored.DefaultEqualizerPreset,StringComparer.Ordinal)?stored.DefaultEqualizerPreset:"Flat",
+                    EndBehavior=Enum.IsDefined(stored.EndBehavior)?stored.EndBehavior:TrackEndBehavior.LoopTrack,
+                    StemFileFormat=Enum.IsDefined(stored.StemFileFormat)?stored.StemFileFormat:StemFileFormat.Wav,
+                    AudioDevices=ValidateAudio(stored.AudioDevices),AudioLatencyCalibrations=ValidateCalibrations(stored.AudioLatencyCalibrations),
+                    RecentFiles=ValidateRecent(stored.RecentFiles),RecentPlaylists=ValidateRecent(stored.RecentPlaylists),
+                    PreferencesWidth=Math.Max(620,stored.PreferencesWidth),PreferencesHeight=Math.Max(540,stored.PreferencesHeight),
+                    NewSongRecordingMinutes=Math.Clamp(stored.NewSongRecordingMinutes,1,60),
+                    NewSongStopAfterSeconds=stored.NewSongStopAfterSeconds is null?null:Math.Clamp(stored.NewSongStopAfterSeconds.Value,1,3600),
+                    MasterVolume=Math.Clamp(stored.MasterVolume,0,100)
                 };
             }
             catch(Exception exception) when(exception is IOException or JsonException or UnauthorizedAccessException)
