@@ -137,7 +137,7 @@ public static class StemStorageMigration
         foreach (StemMoveFile file in files.Where(file => Path.GetFileName(file.RelativePath) == "recording.json" && file.Bytes is > 0 and <= 1_048_576))
         {
             string parent = Path.GetDirectoryName(file.RelativePath)!;
-            // Relevant TakeStore layouts: <track>/recording.json, <track>/.recording-v2/recording.json or
+            // Relevant recording layouts: <track>/recording.json, <track>/.recording-v2/recording.json or
             // <track>/.recording-v2/history/<32-hex>/recording.json. Ignore recording.json files elsewhere.
             string v2 = parent == ".recording-v2" ? string.Empty
                 : parent.StartsWith(".recording-v2" + Path.DirectorySeparatorChar, StringComparison.Ordinal) ? parent[(".recording-v2".Length + 1)..] : parent;
@@ -151,11 +151,11 @@ public static class StemStorageMigration
                 byte[] bytes = new byte[(int)stream.Length];
                 stream.ReadExactly(bytes);
                 if (stream.ReadByte() != -1) continue;
-                var m = JsonSerializer.Deserialize<RecordingTakeMetadata>(bytes);
-                if (m is not { SchemaVersion: 1, MasterFile: "recording-master.wav", SynchronizedFile: "recording-sync.wav" })
+                var metadata = JsonSerializer.Deserialize<RecordingTakeMetadata>(bytes);
+                if (metadata is not { SchemaVersion: RecordingTakeMetadata.CurrentSchemaVersion, MasterFile: RecordingStorage.MasterFileName, SynchronizedFile: RecordingStorage.SynchronizedFileName })
                     continue;
-                if (files.Any(item => item.RelativePath == Path.Combine(parent, m.MasterFile) && item.Bytes > 0)
-                    && files.Any(item => item.RelativePath == Path.Combine(parent, m.SynchronizedFile) && item.Bytes > 0)) return true;
+                if (files.Any(item => item.RelativePath == Path.Combine(parent, metadata.MasterFile) && item.Bytes > 0)
+                    && files.Any(item => item.RelativePath == Path.Combine(parent, metadata.SynchronizedFile) && item.Bytes > 0)) return true;
             }
             catch (JsonException) { }
         }
