@@ -32,9 +32,9 @@ public static class AudioLatencyCorrelation
             double dot = 0, referenceEnergy = 0, capturedEnergy = 0;
             for (var index = 0; index < overlap; index++)
             {
-                var reference0 = referenceEnvelope[referenceStart + index];
-                var captured0 = capturedEnvelope[capturedStart + index];
-                dot += reference0 * captured0; referenceEnergy += reference0 * reference0; capturedEnergy += captured0 * captured0;
+                var referenceValue = referenceEnvelope[referenceStart + index];
+                var capturedValue = capturedEnvelope[capturedStart + index];
+                dot += referenceValue * capturedValue; referenceEnergy += referenceValue * referenceValue; capturedEnergy += capturedValue * capturedValue;
             }
             var correlation = dot / Math.Sqrt(Math.Max(double.Epsilon, referenceEnergy * capturedEnergy));
             correlations[lag + maximumLag] = correlation;
