@@ -23,15 +23,15 @@ public static class StemCacheAssociation
             "old stem cache import");
         if (!OperatingSystem.IsWindows())
             TrackStorageIdentity.Initialize(target, sourcePath);
-        var stagingDirectory = Guid.NewGuid().ToString("N");
-        var staging = StemCacheSets.CreateStaging(target, stagingDirectory);
+        var stagingName = Guid.NewGuid().ToString("N");
+        var staging = StemCacheSets.CreateStaging(target, stagingName);
         try
         {
             foreach (var path in source.Paths)
                 TrackStorageIdentity.CopyRetainedFile(path, Path.Combine(staging, Path.GetFileName(path)));
             foreach (var path in source.Paths)
                 validateAudio(Path.Combine(staging, Path.GetFileName(path)));
-            StemCacheSets.Publish(target, stagingDirectory, source.Format, CancellationToken.None, () =>
+            StemCacheSets.Publish(target, stagingName, source.Format, CancellationToken.None, () =>
             {
                 if (File.Exists(Path.Combine(target, "stem-set.json")) ||
                     StemCacheSets.Names.Any(name => File.Exists(Path.Combine(target, $"{name}.wav")) ||
@@ -41,7 +41,7 @@ public static class StemCacheAssociation
         }
         finally
         {
-            StemJobFiles.CleanupStaging(target, stagingDirectory);
+            StemJobFiles.CleanupStaging(target, stagingName);
         }
     }
 }
