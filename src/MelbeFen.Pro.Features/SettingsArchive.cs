@@ -105,10 +105,10 @@ internal static partial class SettingsArchive
 
     private static void ValidateControlDictionary(System.Collections.IDictionary dictionary)
     {
-        var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (System.Collections.DictionaryEntry pair in dictionary)
         {
-            if (!paths.Add((string)pair.Key))
+            if (!keys.Add((string)pair.Key))
             {
                 throw Invalid();
             }
