@@ -102,8 +102,8 @@ public sealed class ExternalControlProcessor
 
         control = message.ToString();
         interpretation = _interpretations.GetValueOrDefault(control, AutomaticMidiInterpretation(message, _protocol));
-        var releaseCommand = message.Command == 0x80 ? (byte)(0x90 | message.Channel) : message.Status;
-        return ProcessLogical($"MIDI:{releaseCommand:X2}:{message.Data1:X2}", interpretation);
+        var pressStatus = message.Command == 0x80 ? (byte)(0x90 | message.Channel) : message.Status;
+        return ProcessLogical($"MIDI:{pressStatus:X2}:{message.Data1:X2}", interpretation);
     }
 
     /// <summary>Release all physical-control and modifier state.</summary>
@@ -195,10 +195,10 @@ public sealed class ExternalControlProcessor
         Func<T, ExternalModifiers> modifiers)
         where T : class
     {
-        var matchingKey = bindings.Where(candidate => key(candidate).Equals(continuousKey, StringComparison.OrdinalIgnoreCase)
+        var matching = bindings.Where(candidate => key(candidate).Equals(continuousKey, StringComparison.OrdinalIgnoreCase)
             || key(candidate).Equals(bindingKey, StringComparison.OrdinalIgnoreCase));
-        return matchingKey.FirstOrDefault(candidate => modifiers(candidate) == _modifiers)
-            ?? matchingKey.FirstOrDefault(candidate => modifiers(candidate) == ExternalModifiers.None);
+        return matching.FirstOrDefault(candidate => modifiers(candidate) == _modifiers)
+            ?? matching.FirstOrDefault(candidate => modifiers(candidate) == ExternalModifiers.None);
     }
 
     private bool TryGetResult(string key, out ExternalControlResult result)
@@ -230,12 +230,12 @@ public sealed class ExternalControlProcessor
                 && _laneButtons.TryGetValue(key[5..], out binding));
 
     private bool ParticipatesInChord(string control)
-        => _bindings.Keys.Any(action => action.StartsWith("CHORD:", StringComparison.OrdinalIgnoreCase) && action.Contains(control, StringComparison.OrdinalIgnoreCase))
+        => _bindings.Keys.Any(key => key.StartsWith("CHORD:", StringComparison.OrdinalIgnoreCase) && key.Contains(control, StringComparison.OrdinalIgnoreCase))
             || (control.StartsWith("HUI:", StringComparison.OrdinalIgnoreCase)
                 && _bindings.Keys.Any(key => key.StartsWith("HUI:", StringComparison.OrdinalIgnoreCase)
                     && key.EndsWith(control[4..], StringComparison.OrdinalIgnoreCase)
                     && !key.Equals(control, StringComparison.OrdinalIgnoreCase)))
-            || _laneButtons.Keys.Any(action => action.StartsWith("CHORD:", StringComparison.OrdinalIgnoreCase) && action.Contains(control, StringComparison.OrdinalIgnoreCase))
+            || _laneButtons.Keys.Any(key => key.StartsWith("CHORD:", StringComparison.OrdinalIgnoreCase) && key.Contains(control, StringComparison.OrdinalIgnoreCase))
             || (control.StartsWith("HUI:", StringComparison.OrdinalIgnoreCase)
                 && _laneButtons.Keys.Any(key => key.StartsWith("HUI:", StringComparison.OrdinalIgnoreCase)
                     && key.EndsWith(control[4..], StringComparison.OrdinalIgnoreCase)
