@@ -85,7 +85,6 @@ public sealed class FolderDropScan
 
     private FolderDropResult Scan(string[] roots, bool rootLimited, Func<string, bool> isAudio, Func<string, IEnumerable<string>> enumerate, Func<string, FileAttributes> attributes, FolderDropLimits limits)
     {
-        Stopwatch elapsed = _elapsed;
         HashSet<string> seen = new(MelbeFen.Core.FileSystemPathComparer.Instance);
         Stack<(string Path, int Depth)> stack = new();
         foreach (string root in roots.Reverse()) stack.Push((root, 0));
@@ -98,14 +97,14 @@ public sealed class FolderDropScan
             while (stack.TryPop(out var item))
             {
                 _token.ThrowIfCancellationRequested();
-                if (elapsed.Elapsed >= TimeSpan.FromSeconds(limits.Seconds)) { limited = true; break; }
+                if (_elapsed.Elapsed >= TimeSpan.FromSeconds(limits.Seconds)) { limited = true; break; }
                 try
                 {
                     string path = Path.GetFullPath(item.Path);
                     if (!seen.Add(path)) continue;
                     FileAttributes kind = attributes(path);
                     _token.ThrowIfCancellationRequested();
-                    if (elapsed.Elapsed >= TimeSpan.FromSeconds(limits.Seconds)) { limited = true; break; }
+                    if (_elapsed.Elapsed >= TimeSpan.FromSeconds(limits.Seconds)) { limited = true; break; }
                     if ((kind & FileAttributes.ReparsePoint) != 0) { rejected++; continue; }
                     if ((kind & FileAttributes.Directory) == 0)
                     {
@@ -122,14 +121,14 @@ public sealed class FolderDropScan
                     {
                         if (enumerated >= limits.Entries) { limited = true; continue; }
                         var childrenSource = enumerate(path);
-                        if (elapsed.Elapsed >= TimeSpan.FromSeconds(limits.Seconds)) { limited = true; break; }
+                        if (_elapsed.Elapsed >= TimeSpan.FromSeconds(limits.Seconds)) { limited = true; break; }
                         using var enumerator = childrenSource.GetEnumerator();
                         while (true)
                         {
                             _token.ThrowIfCancellationRequested();
-                            if (enumerated >= limits.Entries || elapsed.Elapsed >= TimeSpan.FromSeconds(limits.Seconds)) { limited = true; break; }
+                            if (enumerated >= limits.Entries || _elapsed.Elapsed >= TimeSpan.FromSeconds(limits.Seconds)) { limited = true; break; }
                             if (!enumerator.MoveNext()) break;
-                            if (elapsed.Elapsed >= TimeSpan.FromSeconds(limits.Seconds)) { limited = true; break; }
+                            if (_elapsed.Elapsed >= TimeSpan.FromSeconds(limits.Seconds)) { limited = true; break; }
                             enumerated++;
                             children.Add(enumerator.Current);
                         }
