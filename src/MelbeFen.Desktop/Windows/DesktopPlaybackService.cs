@@ -589,10 +589,10 @@ public sealed class DesktopPlaybackService : IDisposable
         {
             int samples = (int)(sampleRate * 1.5);
             var mono = new float[samples];
-            int[] toneFrequencies = [100, 237, 511, 889, 1217];
-            foreach (int frequency in toneFrequencies)
+            int[] burstOnsetsMilliseconds = [100, 237, 511, 889, 1217];
+            foreach (int onsetMilliseconds in burstOnsetsMilliseconds)
             {
-                int start = frequency * sampleRate / 1000;
+                int start = onsetMilliseconds * sampleRate / 1000;
                 const double burstMilliseconds = 9;
                 int length = (int)(sampleRate * burstMilliseconds / 1000);
                 for (int offset = 0; offset < length && start + offset < mono.Length; offset++)
