@@ -201,8 +201,7 @@ public sealed class DesktopPlaybackService : IDisposable
     /// <param name="decibels">Input trim in decibels.</param>
     public void SetInputTrim(double decibels)
     {
-        var updated = (_audioConfiguration with { InputTrimDecibels = decibels }).Validate();
-        _audioConfiguration = updated;
+        _audioConfiguration = (_audioConfiguration with { InputTrimDecibels = decibels }).Validate();
         Volatile.Write(ref _inputTrimGain, DecibelsToGain(decibels));
     }
     public void StartCapture(bool monitoringEnabled, double monitorLevelDecibels)
