@@ -331,14 +331,14 @@ public sealed class WasapiAudioOutput(AudioDeviceConfiguration configuration) : 
 
     private float[] SelectInputChannels(float[] samples, int sourceChannels)
     {
-        int output = (int)_configuration.ChannelMode;
-        if (sourceChannels == output && _configuration.WindowsInputChannel == 0) return samples;
+        int outputChannels = (int)_configuration.ChannelMode;
+        if (sourceChannels == outputChannels && _configuration.WindowsInputChannel == 0) return samples;
         int frames = samples.Length / sourceChannels;
-        var result = new float[frames * output];
+        var result = new float[frames * outputChannels];
         int first = Math.Clamp(_configuration.WindowsInputChannel, 0, sourceChannels - 1);
         for (int frame = 0; frame < frames; ++frame)
-            for (int channel = 0; channel < output; ++channel)
-                result[frame * output + channel] = samples[frame * sourceChannels + Math.Min(sourceChannels - 1, first + channel)];
+            for (int channel = 0; channel < outputChannels; ++channel)
+                result[frame * outputChannels + channel] = samples[frame * sourceChannels + Math.Min(sourceChannels - 1, first + channel)];
         return result;
     }
     private static float[] DecodeSamples(byte[] buffer, int bytesRecorded, WaveFormat format)
