@@ -345,9 +345,9 @@ public sealed class MainWindow : Window
     {
         if (e.Key == Key.F1 && e.KeyModifiers == KeyModifiers.None) { e.Handled = true; if (!_helpKeyDown) { _helpKeyDown = true; OpenHelp(); } return; }
         if (e.Source is ParitySlider && e.Key is Key.Left or Key.Right or Key.Up or Key.Down) return;
-        bool commit = e.KeyModifiers.HasFlag(KeyModifiers.Control) || (OperatingSystem.IsMacOS() && e.KeyModifiers.HasFlag(KeyModifiers.Meta));
+        bool control = e.KeyModifiers.HasFlag(KeyModifiers.Control) || (OperatingSystem.IsMacOS() && e.KeyModifiers.HasFlag(KeyModifiers.Meta));
         string key = KeyboardInputRouting.NormalizeKey(e.Key.ToString());
-        if (!_keyboard.TryResolve(new KeyboardGesture(key, commit, e.KeyModifiers.HasFlag(KeyModifiers.Shift), e.KeyModifiers.HasFlag(KeyModifiers.Alt)), out var action)) return;
+        if (!_keyboard.TryResolve(new KeyboardGesture(key, control, e.KeyModifiers.HasFlag(KeyModifiers.Shift), e.KeyModifiers.HasFlag(KeyModifiers.Alt)), out var action)) return;
         if (action == KeyboardAction.PlayPause && e.Key == Key.Space) { if (_spacePlayPauseDown) { e.Handled = true; return; } _spacePlayPauseDown = true; }
         switch (action)
         {
