@@ -406,6 +406,6 @@ public sealed class MainWindow : Window
         return button;
     }
     private static T At<T>(T control, int row = 0, int column = 0) where T : Control { Grid.SetRow(control, row); Grid.SetColumn(control, column); return control; }
-    private static string Format(long milliseconds) { var value = TimeSpan.FromMilliseconds(Math.Max(0, milliseconds)); return value.ToString("mm\\:ss\\.fff"); }
+    private static string Format(long milliseconds) { return TimeSpan.FromMilliseconds(Math.Max(0, milliseconds)).ToString("mm\\:ss\\.fff"); }
     private static TextBlock LoopDisplay(string text, string color) => new() { Text = text, FontFamily = FontFamily.Parse("Consolas"), FontSize = 13.2, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center, Foreground = Brush.Parse(color) };
 }
