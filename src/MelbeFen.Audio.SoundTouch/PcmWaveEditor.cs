@@ -7,9 +7,9 @@ public static class PcmWaveEditor
     public static void RemoveSelection(string source, string destination, long startMilliseconds, long endMilliseconds)
     {
         using var reader=new WaveFileReader(source);
-        bool isFloat=reader.WaveFormat.Encoding==WaveFormatEncoding.Extensible&&
+        bool isSupportedExtensible=reader.WaveFormat.Encoding==WaveFormatEncoding.Extensible&&
             reader.WaveFormat.BitsPerSample is 16 or 24 or 32;
-        bool isPcm=isFloat&&reader.WaveFormat.BlockAlign==reader.WaveFormat.Channels*reader.WaveFormat.BitsPerSample/8;
+        bool isPcm=isSupportedExtensible&&reader.WaveFormat.BlockAlign==reader.WaveFormat.Channels*reader.WaveFormat.BitsPerSample/8;
         if(reader.WaveFormat.Encoding is not WaveFormatEncoding.Pcm and not WaveFormatEncoding.IeeeFloat&&!isPcm)
             throw new InvalidOperationException("Selection editing requires PCM recording audio.");
         long start=Align((long)(startMilliseconds/1000d*reader.WaveFormat.AverageBytesPerSecond),reader.WaveFormat.BlockAlign);
