@@ -132,17 +132,17 @@ public sealed class UnifiedPcmSampleProvider : ISampleProvider, IDisposable
             count -= count % channels;
             if (UsesNeutralProcessing)
                 return ReadWithoutTimeStretch(buffer, offset, count, channels);
-            int n = 0;
-            while (n < count)
+            int written = 0;
+            while (written < count)
             {
-                var destination = buffer.AsSpan(offset + n, count - n);
+                var destination = buffer.AsSpan(offset + written, count - written);
                 int maximumFrames = Math.Min(InputFrames, destination.Length / channels);
                 int received = _processor.ReceiveSamples(ref destination, maximumFrames);
                 if (received > 0)
                 {
                     int produced = received * channels;
                     ApplyGainAndEqualizer(destination[..produced]);
-                    n += produced;
+                    written += produced;
                     _renderedFrame = Math.Min(FrameCount, _renderedFrame + received * _speed);
                 }
                 else if (_sourceFrame < FrameCount)
@@ -164,8 +164,8 @@ public sealed class UnifiedPcmSampleProvider : ISampleProvider, IDisposable
                     break;
                 }
             }
-            UpdateOutputPeaks(buffer.AsSpan(offset, n), channels);
-            return n;
+            UpdateOutputPeaks(buffer.AsSpan(offset, written), channels);
+            return written;
         }
     }
 
@@ -283,10 +283,10 @@ public sealed class UnifiedPcmSampleProvider : ISampleProvider, IDisposable
     private static void ApplyLaneMix(Span<float> samples, StemMixSettings setting)
     {
         if (setting.Muted) { samples.Clear(); return; }
-        double r = (Math.Clamp(setting.Pan, -1, 1) + 1) * Math.PI / 4;
+        double radians = (Math.Clamp(setting.Pan, -1, 1) + 1) * Math.PI / 4;
         double level = Math.Clamp(setting.Volume / 100, 0, 1) * Math.Max(0, setting.Gain);
-        float left = (float)(Math.Cos(r) * Math.Sqrt(2) * level);
-        float right = (float)(Math.Sin(r) * Math.Sqrt(2) * level);
+        float left = (float)(Math.Cos(radians) * Math.Sqrt(2) * level);
+        float right = (float)(Math.Sin(radians) * Math.Sqrt(2) * level);
         for (int i = 0; i < samples.Length; i += 2) { samples[i] *= left; samples[i + 1] *= right; }
     }
 
