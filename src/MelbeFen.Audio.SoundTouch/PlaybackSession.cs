@@ -563,7 +563,7 @@ public sealed class PlaybackSession : IDisposable
             {
                 imported[index] = _importer.Import(paths[index]);
             });
-            var importedStems = imported.Select(stem => stem).ToArray();
+            var importedStems = imported.ToArray();
             Array.Clear(imported);
 
             UnifiedPcmSampleProvider? provider = null;

@@ -176,7 +176,7 @@ public sealed class UnifiedPcmSampleProvider : ISampleProvider, IDisposable
         int produced = 0;
         while (produced < count)
         {
-            int frames = (int)Math.Min(InputFrames, (count - produced) / channels);
+            int frames = Math.Min(InputFrames, (count - produced) / channels);
             int available = (int)Math.Min(frames, FrameCount - _sourceFrame);
             if (available <= 0)
             {
