@@ -76,7 +76,7 @@ public sealed class NormalizedAudioImporter : INormalizedAudioImporter
             process.StartInfo.ArgumentList.Add("-i"); process.StartInfo.ArgumentList.Add(sourcePath);
             process.StartInfo.ArgumentList.Add("-map"); process.StartInfo.ArgumentList.Add("0:a:0");
             process.StartInfo.ArgumentList.Add("-vn"); process.StartInfo.ArgumentList.Add("-ac");
-            process.StartInfo.ArgumentList.Add("2"); process.StartInfo.ArgumentList.Add("-ar");
+            process.StartInfo.ArgumentList.Add(Channels.ToString()); process.StartInfo.ArgumentList.Add("-ar");
             process.StartInfo.ArgumentList.Add(SampleRate.ToString()); process.StartInfo.ArgumentList.Add("-c:a");
             process.StartInfo.ArgumentList.Add("pcm_f32le"); process.StartInfo.ArgumentList.Add("-f");
             process.StartInfo.ArgumentList.Add("f32le"); process.StartInfo.ArgumentList.Add("pipe:1");

@@ -1103,12 +1103,12 @@ public sealed class PlaybackSession : IDisposable
 
     private static long FramesToMilliseconds(long frames)
     {
-        return (long)Math.Round(frames * 1000.0 / 48000.0);
+        return (long)Math.Round(frames * 1000.0 / NormalizedAudioImporter.SampleRate);
     }
 
     private static long MillisecondsToFrames(long milliseconds)
     {
-        return (long)Math.Round(milliseconds * 48000L / 1000.0);
+        return (long)Math.Round(milliseconds * NormalizedAudioImporter.SampleRate / 1000.0);
     }
 
     private bool IsCurrentPlayRequest(long intent, long track, IAudioOutput output)

@@ -19,8 +19,8 @@ public sealed class UnifiedPcmSampleProvider : ISampleProvider, IDisposable
     private readonly long _recordingStartFrame;
     private const int InputFrames = 4096;
     private readonly SoundTouchProcessor _processor = new();
-    private readonly float[] _input = new float[InputFrames * 2];
-    private readonly byte[] _inputBytes = new byte[InputFrames * 8];
+    private readonly float[] _input = new float[InputFrames * NormalizedAudioImporter.Channels];
+    private readonly byte[] _inputBytes = new byte[InputFrames * NormalizedAudioImporter.BytesPerFrame];
     private StemMixSettings[] _stemMix;
     private double _speed = 1.0;
     private int _semitones;
@@ -148,7 +148,7 @@ public sealed class UnifiedPcmSampleProvider : ISampleProvider, IDisposable
                 else if (_sourceFrame < FrameCount)
                 {
                     int read = (int)Math.Min(InputFrames, FrameCount - _sourceFrame);
-                    int bytes = read * 2 * sizeof(float);
+                    int bytes = read * NormalizedAudioImporter.BytesPerFrame;
                     ReadSourceFrames(_sourceFrame, read, bytes);
                     _processor.PutSamples(_input.AsSpan(0, read * channels), read);
                     _sourceFrame += read;
@@ -184,7 +184,7 @@ public sealed class UnifiedPcmSampleProvider : ISampleProvider, IDisposable
                 break;
             }
             int samples = available * channels;
-            ReadSourceFrames(_sourceFrame, available, available * 2 * sizeof(float));
+            ReadSourceFrames(_sourceFrame, available, available * NormalizedAudioImporter.BytesPerFrame);
             _input.AsSpan(0, samples).CopyTo(buffer.AsSpan(offset + produced, samples));
             _sourceFrame += available;
             _renderedFrame = _sourceFrame;
@@ -219,7 +219,7 @@ public sealed class UnifiedPcmSampleProvider : ISampleProvider, IDisposable
             bool anySolo = mix.Solo | recordingSolo;
             if (!mix.Muted && (!anySolo || mix.Solo))
             {
-                _stream.Position = frame * 2 * sizeof(float);
+                _stream.Position = frame * NormalizedAudioImporter.BytesPerFrame;
                 _stream.ReadExactly(_inputBytes.AsSpan(0, bytesToRead));
                 var loaded = MemoryMarshal.Cast<byte, float>(_inputBytes.AsSpan(0, bytesToRead));
                 ApplyLaneMix(loaded, mix);
@@ -233,8 +233,8 @@ public sealed class UnifiedPcmSampleProvider : ISampleProvider, IDisposable
         bool anyStemSolo = _mainMix.Solo || _stemMix.Any(setting => setting.Solo) | recordingSolo;
         if (!_mainMix.Muted && (!anyStemSolo || _mainMix.Solo) && frame < _audio.FrameCount)
         {
-            int bytes = (int)Math.Min(framesToRead, _audio.FrameCount - frame) * 2 * sizeof(float);
-            _stream.Position = frame * 2 * sizeof(float);
+            int bytes = (int)Math.Min(framesToRead, _audio.FrameCount - frame) * NormalizedAudioImporter.BytesPerFrame;
+            _stream.Position = frame * NormalizedAudioImporter.BytesPerFrame;
             _stream.ReadExactly(_inputBytes.AsSpan(0, bytes));
             var loaded = MemoryMarshal.Cast<byte, float>(_inputBytes.AsSpan(0, bytes));
             ApplyLaneMix(loaded, _mainMix);
@@ -245,8 +245,8 @@ public sealed class UnifiedPcmSampleProvider : ISampleProvider, IDisposable
             var setting = _stemMix[index];
             if (setting.Muted || anyStemSolo && !setting.Solo) continue;
             if (frame >= _stems[index].FrameCount) continue;
-            int bytes = (int)Math.Min(framesToRead, _stems[index].FrameCount - frame) * 2 * sizeof(float);
-            _stemStreams[index].Position = frame * 2 * sizeof(float);
+            int bytes = (int)Math.Min(framesToRead, _stems[index].FrameCount - frame) * NormalizedAudioImporter.BytesPerFrame;
+            _stemStreams[index].Position = frame * NormalizedAudioImporter.BytesPerFrame;
             _stemStreams[index].ReadExactly(_inputBytes.AsSpan(0, bytes));
             var loaded = MemoryMarshal.Cast<byte, float>(_inputBytes.AsSpan(0, bytes));
             double radians = (Math.Clamp(setting.Pan, -1, 1) + 1) * Math.PI / 4;
@@ -271,8 +271,8 @@ public sealed class UnifiedPcmSampleProvider : ISampleProvider, IDisposable
         int overlapFrames = checked((int)(Math.Min(sourceEnd, recordingEnd) - destinationStart));
         int destinationOffset = checked((int)(destinationStart - frame));
         long recordingFrame = destinationStart - _recordingStartFrame;
-        int byteCount = overlapFrames * 2 * sizeof(float);
-        _recordingStream.Position = recordingFrame * 2 * sizeof(float);
+        int byteCount = overlapFrames * NormalizedAudioImporter.BytesPerFrame;
+        _recordingStream.Position = recordingFrame * NormalizedAudioImporter.BytesPerFrame;
         _recordingStream.ReadExactly(_inputBytes.AsSpan(0, byteCount));
         var loaded = MemoryMarshal.Cast<byte, float>(_inputBytes.AsSpan(0, byteCount));
         ApplyLaneMix(loaded, _recordingMix);
