@@ -14,7 +14,7 @@ public sealed class BufferedPcmSampleProvider : ISampleProvider, IDisposable
 {
     private readonly UnifiedPcmSampleProvider _source;
     private readonly float[] _ring;
-    private readonly float[] _producer;
+    private readonly float[] _producerBuffer;
     private readonly Task _producerTask;
     private readonly AutoResetEvent _wake = new(false);
     private readonly CancellationTokenSource _shutdown = new();
@@ -51,7 +51,7 @@ public sealed class BufferedPcmSampleProvider : ISampleProvider, IDisposable
             ProducerFrames * 2,
             WaveFormat.SampleRate * Math.Clamp(bufferMilliseconds, 250, 5_000) / 1_000);
         _ring = new float[capacity * WaveFormat.Channels];
-        _producer = new float[ProducerFrames * WaveFormat.Channels];
+        _producerBuffer = new float[ProducerFrames * WaveFormat.Channels];
         _playbackBaseFrame = source.PositionFrames;
         _producerTask = Task.Factory.StartNew(
             Produce, CancellationToken.None,
@@ -275,7 +275,7 @@ public sealed class BufferedPcmSampleProvider : ISampleProvider, IDisposable
             while (!_shutdown.IsCancellationRequested)
             {
                 var free = _ring.Length - BufferedSamples;
-                if (free < _producer.Length || Volatile.Read(ref _productionEnded) != 0)
+                if (free < _producerBuffer.Length || Volatile.Read(ref _productionEnded) != 0)
                 {
                     _wake.WaitOne(50);
                     continue;
@@ -283,12 +283,12 @@ public sealed class BufferedPcmSampleProvider : ISampleProvider, IDisposable
                 int produced;
                 lock (_producerGate)
                 {
-                    produced = _source.Read(_producer, 0, Math.Min(_producer.Length, free));
+                    produced = _source.Read(_producerBuffer, 0, Math.Min(_producerBuffer.Length, free));
                     if (produced > 0)
                     {
                         _beforeBufferPublication?.Invoke();
                         var write = Volatile.Read(ref _writtenSamples);
-                        CopyToRing(write, _producer.AsSpan(0, produced));
+                        CopyToRing(write, _producerBuffer.AsSpan(0, produced));
                         // Publish only after the samples are in the ring. The real-time reader never
                         // observes a half-written queue entry.
                         Volatile.Write(ref _writtenSamples, write + produced);
