@@ -58,7 +58,6 @@ public static class StemSeparator
             using var runOptions = new RunOptions();
             ValidateModel(session);
 
-            const int segmentFrames = StemSeparator.SegmentFrames;
             int stemCount = StemSeparator.StemNames.Length;
             int frameCount = audio.FrameCount;
             var norm = ComputeReferenceStatistics(audio);
@@ -69,10 +68,10 @@ public static class StemSeparator
             for (int c = 0; c < chunks; c++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                int start = c * StemSeparator.StrideFrames, length = Math.Min(segmentFrames, frameCount - start);
-                var input = new float[2 * segmentFrames];
-                for (int i = 0; i < length; i++) { input[i] = (audio.Left[start+i] - norm.Mean)/norm.StandardDeviation; input[segmentFrames+i] = (audio.Right[start+i] - norm.Mean)/norm.StandardDeviation; }
-                using var mix = OrtValue.CreateTensorValueFromMemory(input, new long[] { 1, 2, segmentFrames });
+                int start = c * StrideFrames, length = Math.Min(SegmentFrames, frameCount - start);
+                var input = new float[2 * SegmentFrames];
+                for (int i = 0; i < length; i++) { input[i] = (audio.Left[start+i] - norm.Mean)/norm.StandardDeviation; input[SegmentFrames+i] = (audio.Right[start+i] - norm.Mean)/norm.StandardDeviation; }
+                using var mix = OrtValue.CreateTensorValueFromMemory(input, new long[] { 1, 2, SegmentFrames });
                 using var results = session.Run(runOptions, new Dictionary<string, OrtValue> { ["mix"] = mix }, new[] { "stems" });
                 AccumulateChunk(results[0], accum, weights, window, start, length);
                 progress?.Report(new SeparationProgress("inference", c + 1, chunks, total.Elapsed.TotalSeconds));
