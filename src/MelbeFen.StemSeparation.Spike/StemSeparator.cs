@@ -125,13 +125,13 @@ public static class StemSeparator
         double sum = 0;
         for (int i = 0; i < audio.FrameCount; i++) sum += (audio.Left[i] + audio.Right[i]) * 0.5;
         double mean = sum / audio.FrameCount;
-        double sum2 = 0;
+        double squaredDeviations = 0;
         for (int i = 0; i < audio.FrameCount; i++)
         {
             double value = (audio.Left[i] + audio.Right[i]) * 0.5 - mean;
-            sum2 += value * value;
+            squaredDeviations += value * value;
         }
-        double std = Math.Sqrt(sum2 / (audio.FrameCount - 1));
+        double std = Math.Sqrt(squaredDeviations / (audio.FrameCount - 1));
         return new((float)mean, (float)(std + 1e-8));
     }
 
