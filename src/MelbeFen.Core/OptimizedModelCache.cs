@@ -146,9 +146,9 @@ public static class OptimizedModelCache
     {
         RequireOrdinary(root);
         Directory.CreateDirectory(root);
-        string p = Path.Combine(root, LockName);
-        RequireOrdinary(p);
-        return new FileStream(p, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        string lockPath = Path.Combine(root, LockName);
+        RequireOrdinary(lockPath);
+        return new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
     }
 
     internal static List<FileInfo> Inspect(string root, ModelCacheLimits limits)
@@ -160,8 +160,8 @@ public static class OptimizedModelCache
         var result = new List<FileInfo>();
         foreach (string entry in entries)
         {
-            FileAttributes attr = File.GetAttributes(entry);
-            if ((attr & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0)
+            FileAttributes attributes = File.GetAttributes(entry);
+            if ((attributes & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0)
                 continue;
             string name = Path.GetFileName(entry);
             if (name == LockName) continue;
@@ -173,15 +173,15 @@ public static class OptimizedModelCache
     internal static void RequireOrdinary(string path)
     {
         string full = Path.GetFullPath(path);
-        for (string? p = full; !string.IsNullOrEmpty(p); p = Path.GetDirectoryName(p))
+        for (string? item = full; !string.IsNullOrEmpty(item); item = Path.GetDirectoryName(item))
         {
-            FileAttributes attr;
-            try { attr = File.GetAttributes(p); }
+            FileAttributes attributes;
+            try { attributes = File.GetAttributes(item); }
             catch (FileNotFoundException) { continue; }
             catch (DirectoryNotFoundException) { continue; }
-            if ((attr & FileAttributes.ReparsePoint) == 0) continue;
-            if (OperatingSystem.IsMacOS() && p is "/var" or "/tmp" or "/etc" &&
-                new DirectoryInfo(p).ResolveLinkTarget(true)?.FullName == "/private" + p)
+            if ((attributes & FileAttributes.ReparsePoint) == 0) continue;
+            if (OperatingSystem.IsMacOS() && item is "/var" or "/tmp" or "/etc" &&
+                new DirectoryInfo(item).ResolveLinkTarget(true)?.FullName == "/private" + item)
                 continue;
             throw new IOException("Model cache cannot follow filesystem links.");
         }
