@@ -82,7 +82,7 @@ public static class SupportDiagnostics
         using var output = new MemoryStream();
         using (var archive = new ZipArchive(output, ZipArchiveMode.Create, true))
         {
-            int entry = 0, skipped = 0;
+            int logFiles = 0, skipped = 0;
             foreach (var log in CaptureLogSnapshots(_logDirectory, out skipped))
             {
                 string? text;
@@ -105,9 +105,9 @@ public static class SupportDiagnostics
                     skipped++;
                     continue;
                 }
-                using var writer = new StreamWriter(archive.CreateEntry($"logs/session-{++entry:D2}.jsonl", CompressionLevel.Optimal).Open());
-                using var text_reader = new StringReader(text);
-                while (text_reader.ReadLine() is { } line)
+                using var writer = new StreamWriter(archive.CreateEntry($"logs/session-{++logFiles:D2}.jsonl", CompressionLevel.Optimal).Open());
+                using var reader = new StringReader(text);
+                while (reader.ReadLine() is { } line)
                     if (line.Length <= 32768)
                         try { using var document = JsonDocument.Parse(line, new JsonDocumentOptions { MaxDepth = 32 }); writer.WriteLine(DiagnosticPrivacy.SanitizeLegacy(document.RootElement)); }
                         catch (Exception ex) when (ex is JsonException or InvalidDataException) { skipped++; }
@@ -130,7 +130,7 @@ public static class SupportDiagnostics
             WriteEntry(archive, "bundle-manifest.json", JsonSerializer.Serialize(new
             {
                 schemaVersion = 1,
-                logFileCount = entry,
+                logFileCount = logFiles,
                 skippedRecordCount = skipped,
                 truncated = false,
                 counters = _writer?.Counters,
