@@ -34,7 +34,7 @@ internal sealed class DiagnosticLogWriter
 		Func<DateTimeOffset>? now = null,
 		Action<string>? beforeDelete = null)
 	{
-		_limits = limits ?? new(256, 16 * 1024, 1024 * 1024, 10, 10L * 1024 * 1024, 14);
+		_limits = limits ?? new();
 		if(_limits.QueueRecords < 1 || _limits.RecordBytes < 1
 			|| _limits.FileBytes < _limits.RecordBytes
 			|| _limits.Files < 1 || _limits.TotalBytes < _limits.FileBytes || _limits.AgeDays < 1) throw new ArgumentOutOfRangeException(nameof(limits));
