@@ -53,7 +53,7 @@ public sealed partial class ContainerDashboard : global::Avalonia.Controls.Panel
     }
     private void ClearEditorMenu()
     {
-        (ContextMenu as ContextMenu)?.Close(); ContextMenu = null;
+        ContextMenu?.Close(); ContextMenu = null;
     }
     public Control BuildToolbar()
     {
@@ -868,9 +868,9 @@ public sealed partial class ContainerDashboard : global::Avalonia.Controls.Panel
         if (!File.Exists(ViewsPath)) return;
         try
         {
-            var data = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(ViewsPath));
-            if (data == null) return;
-            foreach (var (name, json) in data.Take(30))
+            var stored = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(ViewsPath));
+            if (stored == null) return;
+            foreach (var (name, json) in stored.Take(30))
                 if (!string.IsNullOrWhiteSpace(name) && name.Length <= 80
                     && json != null && json.Length <= 1_000_000) _views[name] = json;
         }
