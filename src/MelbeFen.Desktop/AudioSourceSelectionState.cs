@@ -39,7 +39,7 @@ internal sealed class AudioSourceSelectionState
     }
 
     /// <summary>Switches the recording source; macOS records from input devices only.</summary>
-    public void SwitchChannelMode(AudioSourceKind kind, bool isMac)
+    public void SwitchSource(AudioSourceKind kind, bool isMac)
     {
         RequireSource(kind, isMac);
         Configuration = Configuration with { SourceKind = kind, InputDeviceId = InputId(kind) };
@@ -48,12 +48,12 @@ internal sealed class AudioSourceSelectionState
     /// <summary>Switches between mono and stereo recording (on macOS from an input); an invalid result leaves the route unchanged.</summary>
     public void SwitchChannelMode(bool mono, bool isMac)
     {
-        if (isMac && Configuration.SourceKind != AudioSourceKind.Input) SwitchChannelMode(AudioSourceKind.Input, isMac);
+        if (isMac && Configuration.SourceKind != AudioSourceKind.Input) SwitchSource(AudioSourceKind.Input, isMac);
         Configuration = (Configuration with { ChannelMode = mono ? RecordingChannelMode.Mono : RecordingChannelMode.Stereo }).Validate();
     }
 
     /// <summary>Endpoint ids as the Windows audio APIs spell them: the same endpoint's GUID text may come in either case.</summary>
-    public static IReadOnlyList<string> OutputAliases(IEnumerable<string> ids) =>
+    public static IReadOnlyList<string> EndpointIdAliases(IEnumerable<string> ids) =>
         ids.SelectMany(id => new[] { id, id.ToLowerInvariant(), id.ToUpperInvariant() }).Distinct(StringComparer.Ordinal).ToArray();
 
     private static void RequireSource(AudioSourceKind kind, bool isMac)

@@ -105,7 +105,7 @@ internal static partial class ParityDialogs
         sourceKind.SelectionChanged += (_, _) =>
         {
             if (populatingAudioDevices) return;
-            try { sourceSelection.SwitchChannelMode(SelectedSourceKind(), isMac); }
+            try { sourceSelection.SwitchSource(SelectedSourceKind(), isMac); }
             catch (ArgumentException) { }
             RefreshInputChoices();
             UpdateAudioDependentControls();
@@ -134,10 +134,10 @@ internal static partial class ParityDialogs
             try { using var d = getAsioDriverDetails(asioDriver.SelectedItem?.ToString() ?? "Default ASIO Driver");
                 var selected = sourceSelection.Configuration with
                 {
-                    InputDeviceId = AudioSourceSelectionState.OutputAliases(d.InputIds).Contains(sourceSelection.Configuration.InputDeviceId, StringComparer.Ordinal)
+                    InputDeviceId = AudioSourceSelectionState.EndpointIdAliases(d.InputIds).Contains(sourceSelection.Configuration.InputDeviceId, StringComparer.Ordinal)
                         ? sourceSelection.Configuration.InputDeviceId
                         : d.PreferredInputId,
-                    OutputDeviceId = AudioSourceSelectionState.OutputAliases(d.OutputIds).Contains(sourceSelection.Configuration.OutputDeviceId, StringComparer.Ordinal)
+                    OutputDeviceId = AudioSourceSelectionState.EndpointIdAliases(d.OutputIds).Contains(sourceSelection.Configuration.OutputDeviceId, StringComparer.Ordinal)
                         ? sourceSelection.Configuration.OutputDeviceId
                         : d.PreferredOutputId
                 };
