@@ -131,15 +131,15 @@ internal static partial class ParityDialogs
             RefreshInputChoices();
         };
         asioDriver.SelectionChanged += (_, _) => { if (populatingAsio) return;
-            try { using var d = getAsioDriverDetails(asioDriver.SelectedItem?.ToString() ?? "Default ASIO Driver");
+            try { using var driver = getAsioDriverDetails(asioDriver.SelectedItem?.ToString() ?? "Default ASIO Driver");
                 var selected = sourceSelection.Configuration with
                 {
-                    InputDeviceId = AudioSourceSelectionState.EndpointIdAliases(d.InputIds).Contains(sourceSelection.Configuration.InputDeviceId, StringComparer.Ordinal)
+                    InputDeviceId = AudioSourceSelectionState.EndpointIdAliases(driver.InputIds).Contains(sourceSelection.Configuration.InputDeviceId, StringComparer.Ordinal)
                         ? sourceSelection.Configuration.InputDeviceId
-                        : d.PreferredInputId,
-                    OutputDeviceId = AudioSourceSelectionState.EndpointIdAliases(d.OutputIds).Contains(sourceSelection.Configuration.OutputDeviceId, StringComparer.Ordinal)
+                        : driver.PreferredInputId,
+                    OutputDeviceId = AudioSourceSelectionState.EndpointIdAliases(driver.OutputIds).Contains(sourceSelection.Configuration.OutputDeviceId, StringComparer.Ordinal)
                         ? sourceSelection.Configuration.OutputDeviceId
-                        : d.PreferredOutputId
+                        : driver.PreferredOutputId
                 };
                 sourceSelection.Reset(selected); }
             catch (Exception) { }
@@ -161,7 +161,7 @@ internal static partial class ParityDialogs
                 }); }
             catch (ArgumentException) { }
             UpdateAsioSectionVisibility();
-            UpdatePreferredBuffer();
+            UpdateEffectiveBufferText();
             RefreshInputChoices();
             UpdateCalibrationStatus();
         };
@@ -185,10 +185,10 @@ internal static partial class ParityDialogs
             ShowDetectionStatus();
             try
             {
-                var m = monitorLevel.Value == null ? 0 : Convert.ToDouble(monitorLevel.Value, CultureInfo.InvariantCulture);
+                var monitorLevelDecibels = monitorLevel.Value == null ? 0 : Convert.ToDouble(monitorLevel.Value, CultureInfo.InvariantCulture);
                 var result = await detectLatency(CommittedAudioConfiguration(
                     SelectedBackend(), sourceKind.SelectedIndex == 1 && !isMac ? AudioSourceKind.CapturedOutput : AudioSourceKind.Input,
-                    input.SelectedIndex < inputChannelOffsets.Length ? inputChannelOffsets[input.SelectedIndex] : 0m, m));
+                    input.SelectedIndex < inputChannelOffsets.Length ? inputChannelOffsets[input.SelectedIndex] : 0m, monitorLevelDecibels));
                 if (!result.Succeeded) { calibrationStatus.Text = result.Message; return; }
                 if (!CalibrationTargetsCurrentOrOriginalRoute(calibrationKey, SelectedBackend(), sourceSelection.Configuration, initial))
                 { calibrationStatus.Text = "Latency calibration ignored because the selected route changed."; return; }
@@ -205,8 +205,8 @@ internal static partial class ParityDialogs
                 detectingLatency = false; UpdateDetectionControls(); UpdateCalibrationStatus();
             }
         }
-        foreach (var s in new[]{backend,output,sourceKind,input,inputChannel,channelMode,sampleRate,bitDepth,asioDriver,asioInput,asioOutput})
-            s.SelectionChanged += (_, _) => { UpdateAudioDependentControls(); UpdatePreferredBuffer(); };
+        foreach (var selector in new[]{backend,output,sourceKind,input,inputChannel,channelMode,sampleRate,bitDepth,asioDriver,asioInput,asioOutput})
+            selector.SelectionChanged += (_, _) => { UpdateAudioDependentControls(); UpdateEffectiveBufferText(); };
         buffer.SelectionChanged += (_, _) => { if (effectiveBuffer is not null) effectiveBuffer.Text = SelectedEffectiveBufferText(); };
         try { manualCompensation.IsChecked = audio.LatencyCompensationMilliseconds != 0
                     && !calibrations.ContainsKey(CalibrationKey(SelectedBackend(), sourceSelection.Configuration)!); }
@@ -239,19 +239,19 @@ internal static partial class ParityDialogs
         var content = new Border { BorderThickness = new Thickness(1) };
         content.Child = languagePanel;
         content.Classes.Add("card");
-        var catalogue = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 0 };
+        var sectionTabs = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 0 };
         foreach (var (text, body) in new (string, Control)[] {
             ("General", languagePanel), ("Storage", BuildStoragePreferences(stemPath, owner,
                 measureModelCache,
                 clearModelCache,
                 stemFormat, recoverDefaultStorage is null ? null : () => RecoverStorage(owner, recoverDefaultStorage)))
             , ("Appearance", colorPanel),
-            ("Audio", BuildAudioPreferences(isMac, equalizerEnabled, equalizerPreset, trackEnd, backend, output, sourceKind, input, inputChannel, channelMode, sampleRate, bitDepth, buffer, asioDriver, asioInput, asioOutput, compensation, manualCompensation, calibrationStatus, monitorLevel, effectiveBuffer, inputRouteStatus, () => _ = ConfirmAudioReset(), OpenAsioControlPanel, () => _ = AutomaticLatency()))
+            ("Audio", BuildAudioPreferences(isMac, equalizerEnabled, equalizerPreset, trackEnd, backend, output, sourceKind, input, inputChannel, channelMode, sampleRate, bitDepth, buffer, asioDriver, asioInput, asioOutput, compensation, manualCompensation, calibrationStatus, monitorLevel, effectiveBuffer, inputRouteStatus, () => _ = ConfirmAudioRefresh(), OpenAsioControlPanel, () => _ = AutomaticLatency()))
         })
         {
             var button = LightButton(text, () => content.Child = body);
             button.Padding = new Thickness(8, 3); button.Margin = new Thickness(0); button.MinWidth = 0;
-            catalogue.Children.Add(button);
+            sectionTabs.Children.Add(button);
         }
         window = new Window { Title = "MelbeFenoratory Pro Preferences" };
         window.Width = 665; window.Height = 572;
@@ -259,11 +259,11 @@ internal static partial class ParityDialogs
         window.MinWidth = 620; window.MinHeight = 540; window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
         if (initial.PreferencesX is { } px && initial.PreferencesY is { } py) window.Position = new PixelPoint(px, py);
         var cancel = LightButton("Cancel", () => window.Close(false)); cancel.MinWidth = 90;
-        window.Closing += (_, _) => { if (detectingLatency) React(audio.LatencyCompensationMilliseconds); };
+        window.Closing += (_, _) => { if (detectingLatency) RestoreCompensation(audio.LatencyCompensationMilliseconds); };
         var apply = LightButton("Apply", () => Apply(window)); apply.MinWidth = 90;
         var save = LightButton("Save", async () => { if (await ApplyPreferencesAsync()) window.Close(true); }); save.MinWidth = 90;
         window.Content = new Grid { Margin = new Thickness(18), RowDefinitions = new RowDefinitions("Auto,*,Auto"), Children = {
-            catalogue, At(content, 0, 1), At(new StackPanel { Orientation = Orientation.Horizontal,
+            sectionTabs, At(content, 0, 1), At(new StackPanel { Orientation = Orientation.Horizontal,
                 HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0), Children = { cancel, apply, save } }, 0, 2)
         }};
         window.ShowDialog(owner);
@@ -346,8 +346,8 @@ internal static partial class ParityDialogs
             }
             catch (ArgumentException) { return "Select valid audio settings."; }
         }
-        void UpdatePreferredBuffer() => effectiveBuffer.Text = SelectedEffectiveBufferText();
-        void React(int milliseconds) => compensation.Value = milliseconds;
+        void UpdateEffectiveBufferText() => effectiveBuffer.Text = SelectedEffectiveBufferText();
+        void RestoreCompensation(int milliseconds) => compensation.Value = milliseconds;
         Task<bool> ApplyPreferencesAsync() => controller.SavePreferences();
         void Apply(Window target) { draft.Window = target; _ = controller.SavePreferences(); }
         void OpenAsioControlPanel() => controller.ShowAsioControlPanelClick();
@@ -356,7 +356,7 @@ internal static partial class ParityDialogs
         {
             if (await controller.SavePreferences()) await controller.RecoverDefaultClick();
         }
-        async Task ConfirmAudioReset()
+        async Task ConfirmAudioRefresh()
         {
             if (await Confirm(window ?? owner, "Refresh audio devices",
                     "Refresh the device lists? Selected devices that are no longer connected return to the system default.", "Refresh") != true)
