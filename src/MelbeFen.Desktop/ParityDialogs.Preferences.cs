@@ -51,7 +51,7 @@ internal static partial class ParityDialogs
 
         private string CalibrationKey(AudioDeviceConfiguration configuration) => draft.AudioPreferencesFingerprint(configuration);
 
-        private object AudioDiagnosticFields(AudioDeviceConfiguration configuration) => draft.AudioPreferenceCacheKey(configuration);
+        private object AudioDiagnosticFields(AudioDeviceConfiguration configuration) => draft.AudioPreferenceDiagnosticFields(configuration);
 
         /// <summary>macOS capture runs in the capture helper and needs a recording device to open.</summary>
         private bool MacCaptureCanStart() => !draft.IsMac || catalog.Inputs.Count > 0;
