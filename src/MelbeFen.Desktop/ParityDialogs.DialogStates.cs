@@ -383,8 +383,7 @@ internal static partial class ParityDialogs
 
     private static TextBox PreferenceTextBox(string text, double minWidth = 0)
     {
-        var control = new TextBox { Text = text, MinWidth = minWidth, Height = 28, MinHeight = 28, MaxHeight = 28, Padding = new(5, 2), VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new(0) };
-        return control;
+        return new TextBox { Text = text, MinWidth = minWidth, Height = 28, MinHeight = 28, MaxHeight = 28, Padding = new(5, 2), VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new(0) };
     }
 
     private static Button PreferenceButton(string label, Action? action)

@@ -96,9 +96,9 @@ internal static partial class ParityDialogs
     internal static Task<string> ShowUpdateAvailable(Window owner, string version, int revision, string details)
     {
         var dialog = new Window { Title="Update available", Width=560, Height=230, CanResize=false, WindowStartupLocation=WindowStartupLocation.CenterOwner };
-        var install = LightButton("Update now", () => dialog.Close("now"));
-        var later = LightButton("Remind me later", () => dialog.Close("later"));
-        var ignore = LightButton("Ignore this update", () => dialog.Close("ignore"));
+        var install = LightButton("Update now", () => dialog.Close(UpdateChoice.UpdateNow));
+        var later = LightButton("Remind me later", () => dialog.Close(UpdateChoice.Later));
+        var ignore = LightButton("Ignore this update", () => dialog.Close(UpdateChoice.IgnoreUpdate));
         string label = version + (revision > 0 ? $" (revision {revision})" : "");
         dialog.Content = new Grid { Margin=new(20), RowDefinitions=new("*,Auto"), Children=
         {

@@ -115,7 +115,7 @@ internal static partial class ParityDialogs
             }
             else
             {
-                message = $"Cleared {verifiedFiles} optimized model files ({Mb(reachableBytes)}). {result.BytesRetained / 1048576d:0.#} MiB remain for other versions or uninspected roots.";
+                message = $"Cleared {verifiedFiles} optimized model files ({Mb(reachableBytes)}). {Mb(result.BytesRetained)} remain for other versions or uninspected roots.";
             }
             await Dispatcher.UIThread.InvokeAsync(() => _ = new Window
             {
