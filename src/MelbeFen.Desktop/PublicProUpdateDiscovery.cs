@@ -78,9 +78,7 @@ internal sealed class PublicProUpdateDiscovery : IDisposable
                 await resource.WriteAsync(buffer.AsMemory(0, count), nested.Token).ConfigureAwait(false);
                 hasher.AppendData(buffer.AsSpan(0, count));
             }
-            byte[] actualBytes;
-            actualBytes = hasher.GetHashAndReset();
-            var actual = Convert.ToHexString(actualBytes).ToLowerInvariant();
+            var actual = Convert.ToHexString(hasher.GetHashAndReset()).ToLowerInvariant();
             var manifest = LicenseKeyCodec.TryParseLowerSha256(actual, out var expected)
                 ? PublicProReleaseTrust.ParseManifest(resource.ToArray(), expected)
                 : throw new InvalidOperationException("Computed SHA-256 was malformed.");
@@ -94,11 +92,11 @@ internal sealed class PublicProUpdateDiscovery : IDisposable
                 || !string.Equals(releaseVersion.LegacyVersionText, AppIdentity.AssemblyVersion, StringComparison.Ordinal)
                 || (releaseVersion.PreRelease.Count > 0 && !Trust.AllowsPrereleaseBuild))
                 throw new InvalidOperationException("Official Pro release version does not match this app build identity.");
-            var installedRelativeTime = _now();
-            if (installedRelativeTime == default(DateTimeOffset))
+            var now = _now();
+            if (now == default(DateTimeOffset))
                 throw new InvalidOperationException("Local update-time provider returned the unset/default timestamp.");
             if (!DateTimeOffset.TryParse(manifest.ReleasedUtc, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var releasedUtc)
-                || releasedUtc - installedRelativeTime > TimeSpan.FromDays(Trust.MaximumPublishingSkewDays))
+                || releasedUtc - now > TimeSpan.FromDays(Trust.MaximumPublishingSkewDays))
                 throw new InvalidOperationException("Official Pro release timestamp is outside the trusted publishing skew.");
             if (PublicProReleaseTrust.Compare(releaseVersion, manifest.ReleaseRevision, installed, installedRevision) <= 0
                 || !string.IsNullOrWhiteSpace(highestVersion)
