@@ -15,11 +15,11 @@ internal sealed class LayoutEditOverlay : Control
 
     public override void Render(DrawingContext context)
     {
-        var color = Blocked ? Brushes.OrangeRed : Brushes.DodgerBlue;
-        var pen = new Pen(color, 1);
+        var brush = Blocked ? Brushes.OrangeRed : Brushes.DodgerBlue;
+        var pen = new Pen(brush, 1);
         foreach (var rect in Preview)
             context.DrawRectangle(new SolidColorBrush(Color.FromArgb(28, 30, 144, 255)), pen, rect);
         if (Selected is { } selected)
-            context.DrawRectangle(null, new Pen(color, 3), selected);
+            context.DrawRectangle(null, new Pen(brush, 3), selected);
     }
 }

@@ -60,10 +60,9 @@ public sealed class StereoLevelMeter : Control
             var inactive = InactiveSegmentColor(ActualThemeVariant);
             var leftBrush = new SolidColorBrush(leftDb >= db ? color : inactive);
             var rightBrush = new SolidColorBrush(rightDb >= db ? color : inactive);
-            var width = barWidth;
-            context.FillRectangle(leftBrush, new Rect(leftX + barWidth - width, y + 1,
-                width, Math.Max(2, segment - 2)));
-            context.FillRectangle(rightBrush, new Rect(rightX, y + 1, width, Math.Max(2, segment - 2)));
+            context.FillRectangle(leftBrush, new Rect(leftX, y + 1,
+                barWidth, Math.Max(2, segment - 2)));
+            context.FillRectangle(rightBrush, new Rect(rightX, y + 1, barWidth, Math.Max(2, segment - 2)));
             if (i % Math.Max(1, segments / 10) == 0 || i == segments - 1)
             {
                 var label = new FormattedText(Math.Round(db).ToString("0", CultureInfo.InvariantCulture),
