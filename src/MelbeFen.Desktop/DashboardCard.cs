@@ -63,7 +63,7 @@ public sealed class DashboardCard : Border
         {
             Padding = new Thickness(7, 2),
             Cursor = new Cursor(StandardCursorType.SizeAll),
-            Child = new TextBlock { Text = title, FontSize = 10, FontWeight = FontWeight.SemiBold, Classes = { "subtle" } }
+            Child = new TextBlock { Text = title, FontSize = GridSize, FontWeight = FontWeight.SemiBold, Classes = { "subtle" } }
         };
         _collapseButton = HeaderButton("−", "Collapse card");
         _hideButton = HeaderButton("×", "Hide card");
