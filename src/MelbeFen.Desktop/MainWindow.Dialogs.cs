@@ -298,17 +298,17 @@ public sealed partial class MainWindow : Window
                 var currentTimestamp = Stopwatch.GetTimestamp();
                 var packetDuration = (long)Math.Round(
                     (double)packet.Frames / packet.SampleRate * Stopwatch.Frequency);
-                var packetEndTimestamp = packet.HasStartTimestamp
+                var packetStartTimestamp = packet.HasStartTimestamp
                     ? (long)Math.Round(
                         packet.StartTimestamp * (double)Stopwatch.Frequency / packet.TimestampFrequency)
                     : currentTimestamp - packetDuration;
                 var firstPacketStart = Interlocked.CompareExchange(
                     ref _recordingFirstPacketStartTimestamp,
-                    packetEndTimestamp,
+                    packetStartTimestamp,
                     0);
                 if (firstPacketStart == 0)
                 {
-                    firstPacketStart = packetEndTimestamp;
+                    firstPacketStart = packetStartTimestamp;
                 }
                 var anchored =
                     _playback.TryGetPositionFrameAtTimestamp(
@@ -317,7 +317,7 @@ public sealed partial class MainWindow : Window
                         out var sourceFrame);
                 if (!anchored &&
                     !OperatingSystem.IsMacOS() &&
-                    firstPacketStart == packetEndTimestamp)
+                    firstPacketStart == packetStartTimestamp)
                 {
                     var currentPositionFrame = (long)Math.Round(_playback.PositionMilliseconds * 48_000d / 1000d);
                     sourceFrame = RecordingTakeService.CapturePacketStartFrame(

@@ -47,7 +47,7 @@ public sealed partial class MainWindow : Window
         _externalAppendTransaction = true;
         try
         {
-            var externalSelectionChanged = _playlist.Add(paths) > 0; _playlistIsDirty = originalDirty || externalSelectionChanged;
+            var tracksAdded = _playlist.Add(paths) > 0; _playlistIsDirty = originalDirty || tracksAdded;
             _playlist.Select(_playlist.Paths.ToList().FindIndex(path => FileSystemPathComparer.Instance.Equals(path, paths[0])));
             RefreshPlaylist(); loaded = OpenSelectedTrack(false, true);
             if (!loaded) { _playlist.Replace(originalPaths); if (originalSelection >= 0) _playlist.Select(originalSelection); _playlistIsDirty = originalDirty; RefreshPlaylist(); }

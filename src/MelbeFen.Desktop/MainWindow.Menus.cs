@@ -25,9 +25,9 @@ public sealed partial class MainWindow : Window
         var addPlaylist = MenuItem("_Add Playlist...", async () => await AddPlaylistAsync());
         _cancelFolderImportMenuItem = MenuItem("Cancel folder import", () => _folderDropScan?.Cancel());
         _cancelFolderImportMenuItem.IsVisible = false;
-        var export = MenuItem("_Save Playlist...", async () => await SavePlaylistAsAsync());
-        var exportClip = MenuItem("Export Selected _Loop...", async () => await ExportLoopAsync());
-        _fileExportLoopMenuItem = exportClip;
+        var savePlaylist = MenuItem("_Save Playlist...", async () => await SavePlaylistAsAsync());
+        var exportLoop = MenuItem("Export Selected _Loop...", async () => await ExportLoopAsync());
+        _fileExportLoopMenuItem = exportLoop;
         var clearPlaylist = MenuItem("_Clear Playlist", async () => await ClearPlaylistAsync());
         var exit = MenuItem("E_xit", Close);
         var fileModifier = OperatingSystem.IsMacOS() ? KeyModifiers.Meta : KeyModifiers.Control;
@@ -38,8 +38,8 @@ public sealed partial class MainWindow : Window
         var file = new MenuItem { Header = "_File", ItemsSource = new object[]
         {
             newSong, open, folder, openPlaylist, addPlaylist, _cancelFolderImportMenuItem,
-            _recentFilesMenu, _recentPlaylistsMenu, new Separator(), export, clearPlaylist,
-            new Separator(), exportClip, new Separator(), exit
+            _recentFilesMenu, _recentPlaylistsMenu, new Separator(), savePlaylist, clearPlaylist,
+            new Separator(), exportLoop, new Separator(), exit
         } };
         RefreshRecentMenus();
         file.SubmenuOpened += (_, e) => { if (ReferenceEquals(e.Source, file)) RefreshRecentMenus(); };

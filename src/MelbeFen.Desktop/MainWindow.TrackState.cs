@@ -99,12 +99,12 @@ public sealed partial class MainWindow : Window
     private IReadOnlyList<float> AlignRecordingPeaks(IReadOnlyList<float> takePeaks,
         RecordingTakeMetadata metadata)
     {
-        var bridged = _playback.WaveformPeaks;
-        if (takePeaks.Count == 0 || bridged.Count == 0 || _playback.LengthMilliseconds <= 0)
+        var trackPeaks = _playback.WaveformPeaks;
+        if (takePeaks.Count == 0 || trackPeaks.Count == 0 || _playback.LengthMilliseconds <= 0)
             return takePeaks;
         var takeTimelineMilliseconds = metadata.DurationMilliseconds
             * metadata.CaptureSpeed;
-        return RecordingWaveformAlignment.Align(takePeaks, bridged.Count,
+        return RecordingWaveformAlignment.Align(takePeaks, trackPeaks.Count,
             _playback.LengthMilliseconds, metadata.SourceStartFrame,
             takeTimelineMilliseconds, 48000);
     }
@@ -118,9 +118,9 @@ public sealed partial class MainWindow : Window
         if (Avalonia.Application.Current is { } application)
             application.RequestedThemeVariant = variant;
         RequestedThemeVariant = variant;
-        var waveform = Brush.Parse(variant == ThemeVariant.Light ? "#5D7185" : "#A9B7C8");
-        _waveform.WaveColor = waveform;
-        _compactWaveform.WaveColor = waveform;
+        var waveformBrush = Brush.Parse(variant == ThemeVariant.Light ? "#5D7185" : "#A9B7C8");
+        _waveform.WaveColor = waveformBrush;
+        _compactWaveform.WaveColor = waveformBrush;
         _waveform.InvalidateVisual();
         _compactWaveform.InvalidateVisual();
         RefreshSelectedMixerLane(MixerLanes());
@@ -148,9 +148,9 @@ public sealed partial class MainWindow : Window
     private void UpdateLiveRecordingWaveform()
     {
         if (_recordingControls is null || _liveRecordingPeaks.Count == 0) return;
-        var bridged = _playback.WaveformPeaks;
-        if (bridged.Count == 0 || _playback.LengthMilliseconds <= 0) return;
-        var buckets = new float[bridged.Count];
+        var trackPeaks = _playback.WaveformPeaks;
+        if (trackPeaks.Count == 0 || _playback.LengthMilliseconds <= 0) return;
+        var buckets = new float[trackPeaks.Count];
         var startBucket = Math.Clamp((int)Math.Round(
             _liveRecordingStartFrame * 1000.0 / 48000.0
             / _playback.LengthMilliseconds * buckets.Length), 0, buckets.Length);
