@@ -146,12 +146,12 @@ public sealed partial class MainWindow : Window
             var destinations = CoreMidiOutput.GetDevices();
             foreach (var destination in destinations)
                 SupportDiagnostics.Information("midi.endpoint-discovered", "MIDI destination discovered.", new { kind = "destination", destination.Id, destination.Name, destination.UniqueId, destination.EntityName, destination.DeviceName });
-            var destination_device = Cs18AiMcu.MatchingOutput(inputName, destinations);
-            if (destination_device is null)
+            var matchingDestination = Cs18AiMcu.MatchingOutput(inputName, destinations);
+            if (matchingDestination is null)
             { SupportDiagnostics.Warning("midi.cs18-output-unavailable", "CS18AI input connected without a matching MIDI output.", new { inputName }); return; }
-            var output = new CoreMidiOutput(); output.Open(destination_device.Id);
+            var output = new CoreMidiOutput(); output.Open(matchingDestination.Id);
             _cs18Outputs.Add(port, output);
-            SupportDiagnostics.Information("midi.cs18-duplex-connected", "CS18AI MCU input and feedback output connected.", new { inputName, output = destination_device.Name, endpoint = destination_device.UniqueId, entity = destination_device.EntityName, device = destination_device.DeviceName, port, match = "trimmed display names equal ignoring case" });
+            SupportDiagnostics.Information("midi.cs18-duplex-connected", "CS18AI MCU input and feedback output connected.", new { inputName, output = matchingDestination.Name, endpoint = matchingDestination.UniqueId, entity = matchingDestination.EntityName, device = matchingDestination.DeviceName, port, match = "trimmed display names equal ignoring case" });
         }
         catch (Exception error)
         { SupportDiagnostics.Failure("midi.cs18-output-failed", "Could not open CS18AI MIDI feedback output.", error, new { inputName }); if (_cs18Outputs.Remove(port, out var old)) old.Dispose(); }

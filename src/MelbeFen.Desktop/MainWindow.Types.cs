@@ -272,12 +272,12 @@ public sealed partial class MainWindow : Window
         {
             var direction = right ? 1 : -1;
             var geometry = new StreamGeometry();
-            using (var context2 = geometry.Open())
+            using (var figure = geometry.Open())
             {
-                context2.BeginFigure(tip, true);
-                context2.LineTo(new Point(tip.X - direction * size, tip.Y - size * 0.65), true);
-                context2.LineTo(new Point(tip.X - direction * size, tip.Y + size * 0.65), true);
-                context2.EndFigure(true);
+                figure.BeginFigure(tip, true);
+                figure.LineTo(new Point(tip.X - direction * size, tip.Y - size * 0.65), true);
+                figure.LineTo(new Point(tip.X - direction * size, tip.Y + size * 0.65), true);
+                figure.EndFigure(true);
                 context.DrawGeometry(brush, null, geometry);
             }
         }
