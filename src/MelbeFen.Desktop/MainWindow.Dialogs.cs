@@ -319,7 +319,7 @@ public sealed partial class MainWindow : Window
                     !OperatingSystem.IsMacOS() &&
                     firstPacketStart == packetStartTimestamp)
                 {
-                    var currentPositionFrame = (long)Math.Round(_playback.PositionMilliseconds * 48_000d / 1000d);
+                    var currentPositionFrame = (long)Math.Round(_playback.PositionMilliseconds * RecordingTakeService.SynchronizedSampleRate / 1000d);
                     sourceFrame = RecordingTakeService.CapturePacketStartFrame(
                         _recordingInitialSourceFrame,
                         _recordingPlaybackWasPlaying,

@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window
             var playbackWasPlaying=_playback.State==AudioOutputState.Playing;
             if(_recordingControls is{} recordingControl)_playback.SetRecordingMix(false,new(recordingControl.Volume.Value,recordingControl.Pan.Value,recordingControl.Muted,recordingControl.Soloed,1));
             if(OperatingSystem.IsMacOS())await _playback.StartCaptureReadyAsync(false,audio.MonitorLevelDecibels);
-            var sourceFrame=(long)Math.Round(_playback.PositionMilliseconds*48000L/1000d);
+            var sourceFrame=(long)Math.Round(_playback.PositionMilliseconds*RecordingTakeService.SynchronizedSampleRate/1000d);
             var take=new RecordingTakeService(new(_loadedTrackPath,output,_playback.FfmpegPath,sourceFrame,_speed.Value,(int)_pitch.Value,(int)_cents.Value,audio));
             _liveRecordingPeaks.Clear();_liveRecordingStartFrame=sourceFrame;_liveRecordingCapturedFrames=0;_liveRecordingSampleRate=audio.SampleRate;_liveRecordingSpeed=_speed.Value;
             _recordingPlaybackWasPlaying=playbackWasPlaying;_recordingInitialSourceFrame=sourceFrame;_recordingPlaybackStartedTimestamp=Stopwatch.GetTimestamp();
@@ -195,7 +195,7 @@ public sealed partial class MainWindow : Window
             var merged=replacement with
             {
                 SourceStartFrame=0,CaptureSpeed=1,CaptureSemitones=0,CaptureCents=0,
-                SampleRate=48000,Channels=2,BitDepth=32,CapturedFrames=frames
+                SampleRate=RecordingTakeService.SynchronizedSampleRate,Channels=2,BitDepth=32,CapturedFrames=frames
             };
             await File.WriteAllTextAsync(stagedMetadata,System.Text.Json.JsonSerializer.Serialize(
                 merged,new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));

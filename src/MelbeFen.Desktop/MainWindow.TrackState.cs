@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
             _recordingControls.Waveform.Peaks = AlignRecordingPeaks(takePeaks, metadata);
             _recordingControls.SourcePath = alignedPath;
             _recordingTimelineOffsetMilliseconds = (long)Math.Round(
-                metadata.SourceStartFrame * 1000.0 / 48000.0);
+                metadata.SourceStartFrame * 1000.0 / RecordingTakeService.SynchronizedSampleRate);
             _recordingSourceDurationMilliseconds = (long)Math.Round(
                 metadata.DurationMilliseconds * metadata.CaptureSpeed);
             _recordingControls.Waveform.DurationMilliseconds = _playback.LengthMilliseconds;
@@ -106,7 +106,7 @@ public sealed partial class MainWindow : Window
             * metadata.CaptureSpeed;
         return RecordingWaveformAlignment.Align(takePeaks, trackPeaks.Count,
             _playback.LengthMilliseconds, metadata.SourceStartFrame,
-            takeTimelineMilliseconds, 48000);
+            takeTimelineMilliseconds, RecordingTakeService.SynchronizedSampleRate);
     }
 
     private void ApplyTheme(string colorScheme)
@@ -152,7 +152,7 @@ public sealed partial class MainWindow : Window
         if (trackPeaks.Count == 0 || _playback.LengthMilliseconds <= 0) return;
         var buckets = new float[trackPeaks.Count];
         var startBucket = Math.Clamp((int)Math.Round(
-            _liveRecordingStartFrame * 1000.0 / 48000.0
+            _liveRecordingStartFrame * 1000.0 / RecordingTakeService.SynchronizedSampleRate
             / _playback.LengthMilliseconds * buckets.Length), 0, buckets.Length);
         if (startBucket >= buckets.Length) return;
         // Peaks are captured in device source time.  Convert their retained
