@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window
         ToolTip.SetTip(speedReset, "Speed; hover to adjust, click to reset");
         ToolTip.SetTip(pitchReset, "Pitch; hover to adjust, click to reset");
         var speedSlider = CompactSliderPopup(speedReset, 20, _speed.Maximum * 100, _speed.Value * 100, 100, value => _speed.Value = value / 100);
-        var pitchSlider = CompactSliderPopup(pitchReset, -12, 12, _pitch.Value, 0, value => _pitch.Value = value, _compactPitch);
+        var pitchSlider = CompactSliderPopup(pitchReset, PlaybackLimits.MinimumSemitones, PlaybackLimits.MaximumSemitones, _pitch.Value, 0, value => _pitch.Value = value, _compactPitch);
         ToolTip.SetTip(_compactVolumeButton, "Master volume; hover to adjust, right-click to reset");
         var volumeSlider = CompactSliderPopup(_compactVolumeButton, 0, 100, _volume.Value, 100, value => _volume.Value = value, _compactVolume);
         RegisterExternalLearnTarget(speedReset, new DesktopExternalLearnTarget("Speed", ContinuousTarget: ContinuousControlTarget.Speed));

@@ -64,10 +64,10 @@ public sealed partial class MainWindow : Window
         Margin = new Thickness(12, 6)
     };
     private readonly ParitySlider _position = new() { Minimum = 0, Maximum = 1 };
-    private readonly ParitySlider _speed = new() { Minimum = .2, Maximum = 2, Value = 1, ResetValue = 1 };
-    private readonly ParitySlider _pitch = new() { Minimum = -12, Maximum = 12, Value = 0 };
-    private readonly ParitySlider _compactPitch = new() { Minimum = -12, Maximum = 12, Value = 0 };
-    private readonly ParitySlider _cents = new() { Minimum = -100, Maximum = 100, Value = 0 };
+    private readonly ParitySlider _speed = new() { Minimum = PlaybackLimits.MinimumRate, Maximum = PlaybackLimits.MaximumRate, Value = 1, ResetValue = 1 };
+    private readonly ParitySlider _pitch = new() { Minimum = PlaybackLimits.MinimumSemitones, Maximum = PlaybackLimits.MaximumSemitones, Value = 0 };
+    private readonly ParitySlider _compactPitch = new() { Minimum = PlaybackLimits.MinimumSemitones, Maximum = PlaybackLimits.MaximumSemitones, Value = 0 };
+    private readonly ParitySlider _cents = new() { Minimum = PlaybackLimits.MinimumCents, Maximum = PlaybackLimits.MaximumCents, Value = 0 };
     private readonly ParitySlider _volume = new() { Minimum = 0, Maximum = 100, Value = 100, ResetValue = 100 };
     private readonly ParitySlider _masterPan = new() { Minimum = -1, Maximum = 1, Value = 0 };
     private readonly TextBlock _masterPanDisplay = new() { Text = "C", FontSize = 12, Classes = { "subtle" }, VerticalAlignment = VerticalAlignment.Center };
