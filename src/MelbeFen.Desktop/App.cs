@@ -72,7 +72,7 @@ public sealed class App : Application
     internal string AdmitExternalRequest(OpenWithRequest request)
     {
         if (_fileActivationsStopped) return "closing";
-        if (_pendingFileActivations.Count >= 32 || request.Paths.Length > 256) return "busy";
+        if (_pendingFileActivations.Count >= 32 || request.Paths.Length > OpenWithRequest.MaximumPaths) return "busy";
         if (_activeFileActivation?.Id == request.Id || _pendingFileActivations.Any(pending => pending.Id == request.Id)) return "queued";
         _pendingFileActivations.Enqueue(request);
         Dispatcher.UIThread.Post(() => _ = DeliverFileActivationsAsync(), DispatcherPriority.Background);
@@ -130,9 +130,9 @@ public sealed class App : Application
     private void OnFileActivated(object? sender, ActivatedEventArgs args)
     {
         if (_fileActivationsStopped || args is not FileActivatedEventArgs activation) return;
-        var paths = activation.Files.Take(257).OfType<IStorageFile>().Select(LocalAudioPath).OfType<string>().Where(path => _fileActivationWindow is not null || !_coldAudioArguments.Contains(path)).ToArray();
+        var paths = activation.Files.Take(OpenWithRequest.MaximumPaths + 1).OfType<IStorageFile>().Select(LocalAudioPath).OfType<string>().Where(path => _fileActivationWindow is not null || !_coldAudioArguments.Contains(path)).ToArray();
         if (paths.Length == 0) return;
-        if (paths.Length > 256 || _pendingFileActivations.Count >= 32)
+        if (paths.Length > OpenWithRequest.MaximumPaths || _pendingFileActivations.Count >= 32)
         {
             SupportDiagnostics.Warning("application.file-open-limit", "Too many pending audio files; retry after the application is ready.");
             return;
