@@ -37,16 +37,15 @@ public sealed partial class MainWindow : Window
         _nudge.FontSize = 10;
         _nudge.Margin = new Thickness(3, 0);
         _nudge.VerticalAlignment = VerticalAlignment.Center;
-        var bar = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Spacing = 2 };
-        bar.Children.Add(setLoopStart);
-        bar.Children.Add(loopStartEarlier);
-        bar.Children.Add(loopStartLater);
-        bar.Children.Add(setLoopEnd);
-        bar.Children.Add(loopEndEarlier);
-        bar.Children.Add(loopEndLater);
-        bar.Children.Add(_nudge);
-        bar.Children.Add(clearLoop);
-        var panel = bar;
+        var panel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Spacing = 2 };
+        panel.Children.Add(setLoopStart);
+        panel.Children.Add(loopStartEarlier);
+        panel.Children.Add(loopStartLater);
+        panel.Children.Add(setLoopEnd);
+        panel.Children.Add(loopEndEarlier);
+        panel.Children.Add(loopEndLater);
+        panel.Children.Add(_nudge);
+        panel.Children.Add(clearLoop);
         if (combined)
         {
             panel.Children.Clear();

@@ -143,7 +143,7 @@ namespace MelbeFen.Desktop;
             var previous = _playlist.Paths.ToArray();
             var previousSelection = _playlist.SelectedIndex;
             var previousDirty = _playlistIsDirty;
-            var added = _playlist.Add(paths.Where(path => !string.IsNullOrWhiteSpace(path)).Select(path => path));
+            var added = _playlist.Add(paths.Where(path => !string.IsNullOrWhiteSpace(path)));
             RefreshPlaylist();
             if (added > 0)
                 _playlistIsDirty = true;

@@ -203,7 +203,7 @@ public sealed partial class MainWindow : Window
 
     internal static FilePickerOpenOptions PlaylistPickerOptions(string title)
     {
-        var options = new FilePickerOpenOptions
+        return new FilePickerOpenOptions
         {
             Title = title,
             AllowMultiple = false,
@@ -216,7 +216,6 @@ public sealed partial class MainWindow : Window
                 }
             }.Concat(PlaylistFileTypes).ToArray()
         };
-        return options;
     }
 
     internal Task OpenExternalPlaylistAsync(string path, CancellationToken cancellationToken = default)

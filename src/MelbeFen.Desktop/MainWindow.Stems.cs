@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
 
     private Control BuildRecordingRow(string color)
     {
-        var row = (Grid)BuildStemRow("Audio", color);
+        var row = BuildStemRow("Audio", color);
         _recordingControls = _stemControls[^1];
         _stemControls.RemoveAt(_stemControls.Count - 1);
         _recordingControls.Label.Text = "Audio";
@@ -85,8 +85,7 @@ public sealed partial class MainWindow : Window
 
     private static StackPanel StemSlider(string label, ParitySlider slider)
     {
-        StackPanel panel = new() { Margin = new(5, 0), Children = { new TextBlock { Text = label, FontSize = 9, Classes = { "subtle" } }, slider } };
-        return panel;
+        return new StackPanel { Margin = new(5, 0), Children = { new TextBlock { Text = label, FontSize = 9, Classes = { "subtle" } }, slider } };
     }
 
     private Control BuildRightRail()
@@ -96,8 +95,7 @@ public sealed partial class MainWindow : Window
         rail.Children.Add(RailCard(BuildVolumeCard()));
         rail.Children.Add(RailCard(BuildPanCard()));
         rail.Children.Add(BuildEqualizerCard());
-        ScrollViewer railViewer = new() { VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, Padding = new(0, 0, 16, 0), Content = rail };
-        return railViewer;
+        return new ScrollViewer { VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, Padding = new(0, 0, 16, 0), Content = rail };
     }
     private static Border RailCard(Control child) { var card=Card(child); card.Margin=new(0,0,0,8); return card; }
 
@@ -115,8 +113,7 @@ public sealed partial class MainWindow : Window
         _volume.Orientation=Orientation.Vertical; _volume.Height=double.NaN; _volume.MinHeight=60; _volume.VerticalAlignment=VerticalAlignment.Stretch; _volume.HorizontalAlignment=HorizontalAlignment.Center;
         var meterCell=new Grid { RowDefinitions=new("*"), ColumnDefinitions=new("*,Auto,8,Auto,*"), Margin=new(0,7,0,2), Children={At(_volume,1), At(_stereoMeter,3)} };
         if(_containerLayoutEnabled)_studyVolumeControls=meterCell;
-        var volumePanel=new Grid { RowDefinitions=new("Auto,*"), Children={header, At(meterCell,0,1)} };
-        return volumePanel;
+        return new Grid { RowDefinitions=new("Auto,*"), Children={header, At(meterCell,0,1)} };
     }
 
     private Control BuildPanCard(bool includeTitle = true)

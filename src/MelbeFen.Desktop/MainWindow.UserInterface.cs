@@ -198,7 +198,6 @@ public sealed partial class MainWindow
 		RegisterExternalLearnTarget(loopStart, new DesktopExternalLearnTarget("Set loop start", Action: MelbeFen.Core.KeyboardAction.SetLoopStart));
 		RegisterExternalLearnTarget(loopEnd, new DesktopExternalLearnTarget("Set loop end", Action: MelbeFen.Core.KeyboardAction.SetLoopEnd));
 		RegisterExternalLearnTarget(_transportLoopButton, new DesktopExternalLearnTarget("Toggle loop", Action: MelbeFen.Core.KeyboardAction.ToggleLoop));
-		var shell = new Border { Padding = new(8, 0), VerticalAlignment = VerticalAlignment.Top, Child = transportRow, Classes = { "transportBar" } };
-		return shell;
+		return new Border { Padding = new(8, 0), VerticalAlignment = VerticalAlignment.Top, Child = transportRow, Classes = { "transportBar" } };
 	}
 }
