@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
 		}
 	}
 
-	private void OnDragOver(object? s, DragEventArgs e)
+	private void OnDragOver(object? sender, DragEventArgs e)
 	{
 		e.DragEffects = e.DataTransfer.TryGetFiles()?.Any(IsSupportedDrop) == true
 			? DragDropEffects.Copy
@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window
 		e.Handled = true;
 	}
 
-	private async void OnDrop(object? s, DragEventArgs e)
+	private async void OnDrop(object? sender, DragEventArgs e)
 	{
 		var paths = (e.DataTransfer.TryGetFiles() ?? [])
 			.Select(item => item.TryGetLocalPath()).Where(path => path != null).Cast<string>().ToArray();
